@@ -1,0 +1,6 @@
+public class ProcConfig
+{
+	public ProcConfig()
+	{
+	}
+}
