@@ -1,26 +1,7 @@
-using AjaxPro;
 using DBAdapte;
-using SolteTec.DataSet;
-using SolteTec.ExchangeFormat;
-using SolteTec.ExchangeFormat.Oracle;
-using SolteTec.ReportUsing;
-using SolteTec.Runtimes;
-using SolteTec.NorviviaFileStream;
 using System.Web;
 using System.Web.UI;
-using SolteTec.DataSetJson;
-using SolteTec.PubcJson;
-using ExcelExport = SolteTec.ExportExcel.ExcelExport;
 using System.Data.OleDb;
-using SolteTec.LinqViaSQL.DetailItemByOrder;
-using SolteTec.SubjectCriteria;
-using SolteTec.Redis;
-using ServiceStack;
-using ServiceStack.Redis;
-using SolteTec;
-using NorviviaClassExt.ReadJsonToJObject;
-using SolteTec.RedisDB0;
-using NorviviaEncodeLib;
 
 public static class ExtensionFunction
 {

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Collections.Generic;
 using System.Data;
-using DBAdapte;
 
 
 public class IPMacConfig

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 
-using NorviviaEncodeLib;
 using System.Xml;
 using System.Web;
 using System.Text;
-using NorviviaJWT;
 using Newtonsoft.Json;
 using RedisService;
 

@@ -13,6 +13,7 @@ using Linger.Common;
 using NorviviaClassExt;
 using NorviviaWebUIPublic;
 using DBAdapte;
+using SolteTec;
 using FreeGrid;
 
 

@@ -5,6 +5,7 @@ using System.Web.UI.WebControls;
 using System.Xml;
 
 using FreeGrid;
+using SolteTec;
 
 public class NorviviaGantteGraph : NorviviaAscxControl
 {

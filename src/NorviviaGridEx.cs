@@ -6,8 +6,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
-using NorviviaClassExt;
-using JALDEZAGridServer;
 using SolteTec;
 
 using DBAdapte;

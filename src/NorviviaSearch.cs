@@ -1,6 +1,5 @@
 using System.Xml;
 using System.Web.UI;
-using NorviviaClassExt;
 using System.Web.UI.WebControls;
 using FreeGrid;
 

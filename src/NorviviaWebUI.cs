@@ -7,7 +7,6 @@ using System.Web;
 using AjaxPro;
 using DBAdapte;
 using SolteTec;
-using Newtonsoft.Json.Linq;
 using Norvivia;
 using NorviviaClassExt;
 using NorviviaEncode;

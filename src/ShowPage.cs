@@ -6,10 +6,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using AjaxPro;
-using JqPro;
-using WebUsing;
 using NorviviaClassExt;
-using HFWeb;
 
 /// <summary>
 /// 列表查看页面基类

@@ -8,12 +8,7 @@ using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Web;
 using System.Web.UI.WebControls;
-using DBAdapte;
 using FreeGrid;
-using ControlTemplate;
-using Linger.Common;
-using NorviviaExcel;
-using ATL.MainProcess;
 
 /// <summary>
 /// StaFunction 的摘要说明

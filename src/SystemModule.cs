@@ -1,7 +1,5 @@
 using System.Web;
 using System.Web.Services;
-using Linger.Common;
-using FreeGrid;
 using UserPrivilege;
 
 /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Web;
 using System.Threading;
-using DBAdapte;
 using System.Web.Script.Serialization;
 
 namespace FreeGrid

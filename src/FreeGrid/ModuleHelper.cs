@@ -5,9 +5,6 @@ using System.Data;
 using System.Text;
 using System.Xml;
 using DBAdapte;
-using NorviviaClassExt;
-using PDPClientFrameWork;
-using FreeGrid;
 using SolteTec;
 
 namespace FreeGrid

@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 
 using NorviviaClassExt;
-using XmlUsing;
 
 namespace FreeGrid
 {

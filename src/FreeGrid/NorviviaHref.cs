@@ -4,7 +4,6 @@ using System.Web.UI.WebControls;
 
 
 using NorviviaClassExt;
-using XmlUsing;
 
 namespace FreeGrid
 {

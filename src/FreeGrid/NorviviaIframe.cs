@@ -5,7 +5,6 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
 using NorviviaClassExt;
-using XmlUsing;
 
 namespace FreeGrid
 {

@@ -2,8 +2,6 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
-using NorviviaClassExt;
-using XmlUsing;
 
 namespace FreeGrid
 {

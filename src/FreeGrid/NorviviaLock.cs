@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NorviviaClassExt;
 namespace FreeGrid
 {
     public class LockControl

@@ -5,22 +5,11 @@ using System.Xml;
 using System.Web.UI.WebControls;
 
 
-using NorviviaXml;
 using XmlUsing;
 using SolteTec;
-using AjaxPro;
-using StringUsing;
 using DBAdapte;
-using WebUsing;
-using GridModel;
-using Norvivia.Enums;
 
 using NorviviaClassExt;
-using Norvivia.Cached;
-using Norvivia.Commens;
-using Norvivia.Config;
-using Norvivia.Encrypt;
-using Newtonsoft.Json;
 
 namespace FreeGrid
 {

@@ -6,17 +6,10 @@ using System.Web.UI;
 
 using System.Xml;
 
-using NorviviaXml;
 using XmlUsing;
-using SolteTec;
-using WebUsing;
 
-using GridModel;
-using DBAdapte;
-using GridBase;
 
 using NorviviaClassExt;
-using Norvivia.Enums;
 using System;
 
 namespace FreeGrid

@@ -3,17 +3,8 @@ using System.Web.UI.WebControls;
 using System.Web.UI;
 
 
-using NorviviaXml;
-using XmlUsing;
-using SolteTec;
-using WebUsing;
 
-using GridModel;
-using DBAdapte;
-using GridBase;
 
-using NorviviaClassExt;
-using Norvivia.Enums;
 
 namespace FreeGrid
 {

@@ -5,21 +5,11 @@ using System.Web.UI;
 
 using System.Xml;
 
-using NorviviaXml;
 using XmlUsing;
 using SolteTec;
 using WebUsing;
-using GridModel;
-using DBAdapte;
-using GridBase;
-using Norvivia.Enums;
 
 using NorviviaClassExt;
-using Norvivia.Cached;
-using Norvivia.Commens;
-using Norvivia.Config;
-using Norvivia.Encrypt;
-using Newtonsoft.Json;
 
 namespace FreeGrid
 {

@@ -5,22 +5,9 @@ using System.Web.UI.WebControls;
 using System.Web.UI;
 
 
-using NorviviaXml;
-using XmlUsing;
-using SolteTec;
-using WebUsing;
-using GridModel;
-using DBAdapte;
-using GridBase;
-using Norvivia.Enums;
 
 using NorviviaClassExt;
-using Norvivia.Cached;
 using System;
-using Norvivia.Commens;
-using Norvivia.Config;
-using Norvivia.Encrypt;
-using Newtonsoft.Json;
 
 namespace FreeGrid
 {

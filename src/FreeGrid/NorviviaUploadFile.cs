@@ -2,6 +2,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
+using System.Xml;
 
 using NorviviaClassExt;
 using XmlUsing;

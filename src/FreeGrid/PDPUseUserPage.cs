@@ -5,8 +5,6 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using UserPrivilege;
-using SolteTec;
-using DBAdapte;
 
 namespace FreeGrid
 {

@@ -1,12 +1,10 @@
 using System;
-using System.ComponentModel;
 using System.Collections.Generic;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using System.Xml;
 using System.Reflection;
 using System.Web;
-using FreeGrid;
 namespace SolteTec
 {
 [Serializable]
