@@ -1,0 +1,180 @@
+-- Norvivia 数据库结构（SQLite）。启动命令在库文件不存在时用本文件建库，测试也用它建新库。
+-- 日期时间存为文本 'yyyy-MM-dd HH:mm:ss'。
+
+-- 菜单模块
+CREATE TABLE tbModuleInfo (
+    moduleid INTEGER PRIMARY KEY AUTOINCREMENT,
+    modulename TEXT,
+    moduletype INTEGER,
+    modulearg TEXT,
+    img TEXT,
+    imghover TEXT,
+    imgselect TEXT,
+    modulepriv TEXT,
+    pmoduleid INTEGER,
+    moduleidx INTEGER
+);
+
+-- 上传文件；filetype 0 为磁盘文件（filepath 为路径），1 为库内文件（filepath 为 tbBinaryFiles.fileid）
+CREATE TABLE tbUploadFiles (
+    fileid INTEGER PRIMARY KEY AUTOINCREMENT,
+    filename TEXT,
+    filetype INTEGER,
+    filepath TEXT,
+    filetime DATETIME,
+    fileuser TEXT
+);
+
+CREATE TABLE tbBinaryFiles (
+    fileid INTEGER PRIMARY KEY AUTOINCREMENT,
+    filecontent BLOB
+);
+
+-- IP/MAC 配置；type 1 允许登录，2 禁止时段，3 允许跨域的来源。StartTime/EndTime 为小时数或日期时间
+CREATE TABLE tbIpConfig (
+    id INTEGER PRIMARY KEY AUTOINCREMENT,
+    IP TEXT,
+    Mac TEXT,
+    StartTime TEXT,
+    EndTime TEXT,
+    type INTEGER
+);
+
+-- 用户允许的登录地址；某用户没有行即不限制
+CREATE TABLE unify_priv_address (
+    ID INTEGER PRIMARY KEY AUTOINCREMENT,
+    IP TEXT,
+    ADDRESS TEXT,
+    USERNUM INTEGER
+);
+
+CREATE TABLE unify_priv_user_resp_rela (
+    resp_area_id TEXT,
+    user_id TEXT
+);
+
+CREATE TABLE unify_priv_user_operation_rela (
+    user_id TEXT,
+    opt_id TEXT
+);
+
+CREATE TABLE unify_priv_operation_resp_rela (
+    resp_area_id TEXT,
+    opt_id TEXT
+);
+
+CREATE TABLE unify_priv_resp_area_layer (
+    parent_id TEXT,
+    son_id TEXT
+);
+
+-- 审计日志（DBAdapter.AddAuditLog 写入）
+CREATE TABLE tbUserAuditLog (
+    logid INTEGER PRIMARY KEY AUTOINCREMENT,
+    logtime DATETIME,
+    logusername TEXT,
+    logusernum TEXT,
+    logtype TEXT,
+    logip TEXT,
+    loglevel INTEGER,
+    logcontent TEXT,
+    logextra TEXT,
+    logresult INTEGER,
+    logexceptlevel INTEGER
+);
+
+CREATE TABLE tbuserauditlogtype (
+    LOGTYPEID INTEGER PRIMARY KEY AUTOINCREMENT,
+    LOGTYPEDESC TEXT,
+    LOGTYPEEXCEPTLEVEL INTEGER,
+    ISAUDIT INTEGER,
+    ISTOCONFIG INTEGER
+);
+
+-- 登录记录（LoginSql.xml）：每次登录一行，errorcount 0 为成功，1 为失败
+CREATE TABLE tbLoginInfo (
+    id INTEGER PRIMARY KEY AUTOINCREMENT,
+    logintime DATETIME,
+    loginip TEXT,
+    loginid TEXT,
+    errorcount INTEGER,
+    loginfail INTEGER,
+    loginname TEXT,
+    sessionid TEXT
+);
+
+-- 控件目录与控件属性配置
+CREATE TABLE tbCtrlInfo (
+    ctrltag TEXT,
+    ctrldll TEXT,
+    ctrlname TEXT,
+    ctrldesc TEXT,
+    jsclass TEXT
+);
+
+-- cfgname 's' 为样式行，keyname 对应 tbCtrlStyle.stylename
+CREATE TABLE tbCtrlConfig (
+    cfgid INTEGER PRIMARY KEY AUTOINCREMENT,
+    tagname TEXT,
+    cfgname TEXT,
+    keyname TEXT,
+    keydesc TEXT,
+    keytype INTEGER,
+    defvalue TEXT,
+    pcfgid INTEGER,
+    iscommon INTEGER
+);
+
+CREATE TABLE tbCtrlStyle (
+    stylename TEXT,
+    styledesc TEXT,
+    styletype INTEGER,
+    defaultvalue TEXT,
+    parentstyle TEXT,
+    shortname TEXT
+);
+
+-- 用户、部门与权限
+CREATE TABLE dbUser (
+    usernum INTEGER PRIMARY KEY AUTOINCREMENT,
+    userid TEXT,
+    username TEXT,
+    usertype INTEGER,
+    activetime DATETIME
+);
+
+CREATE TABLE dbDept (
+    deptidx INTEGER PRIMARY KEY AUTOINCREMENT,
+    pDeptIdx INTEGER
+);
+
+CREATE TABLE dbStaUserRela (
+    staid TEXT,
+    userid TEXT
+);
+
+CREATE TABLE tbprivbits (
+    bitID TEXT,
+    bitValue INTEGER,
+    bitDesc TEXT,
+    ifVisible INTEGER
+);
+
+CREATE TABLE tbPrivGroupBit (
+    privgroupID INTEGER,
+    bitValue INTEGER,
+    programNum INTEGER
+);
+
+CREATE TABLE tbUserGroupBit (
+    usernum INTEGER,
+    bitValue INTEGER,
+    programNum INTEGER
+);
+
+-- 流程
+CREATE TABLE tbItemHis (
+    itemid TEXT,
+    flowid TEXT,
+    flowstate INTEGER
+);
