@@ -1,7 +1,8 @@
 -- Norvivia 数据库结构（SQLite）。启动命令在库文件不存在时用本文件建库，测试也用它建新库。
 -- 日期时间存为文本 'yyyy-MM-dd HH:mm:ss'。
 
--- 菜单模块
+-- 菜单模块。modulepriv：空为人人可见；否则为逗号分隔的权限位值(tbprivbits.bitValue)，如 "12,15"，
+-- 用户持有其中任一位即可（直接授予 tbUserGroupBit，或经角色 tbUserPrivGroup + tbPrivGroupBit）
 CREATE TABLE tbModuleInfo (
     moduleid INTEGER PRIMARY KEY AUTOINCREMENT,
     modulename TEXT,
@@ -134,18 +135,30 @@ CREATE TABLE tbCtrlStyle (
     shortname TEXT
 );
 
--- 用户、部门与权限
+-- 用户、部门与权限。userid 为登录名；userpwd 为口令的 md5（32位小写十六进制，客户端 md5.js 计算后提交）；
+-- usertype 1 正常、2 休眠；issuper 1 为超级用户；deptidx 为所在部门
 CREATE TABLE dbUser (
     usernum INTEGER PRIMARY KEY AUTOINCREMENT,
     userid TEXT,
     username TEXT,
+    userpwd TEXT,
     usertype INTEGER,
-    activetime DATETIME
+    activetime DATETIME,
+    issuper INTEGER DEFAULT 0,
+    deptidx INTEGER
+);
+
+-- 口令修改记录
+CREATE TABLE dbUserPasswd (
+    usernum INTEGER,
+    userpwd TEXT,
+    changetime DATETIME
 );
 
 CREATE TABLE dbDept (
     deptidx INTEGER PRIMARY KEY AUTOINCREMENT,
-    pDeptIdx INTEGER
+    pDeptIdx INTEGER,
+    deptname TEXT
 );
 
 CREATE TABLE dbStaUserRela (
@@ -160,17 +173,30 @@ CREATE TABLE tbprivbits (
     ifVisible INTEGER
 );
 
+-- 用户的角色
+CREATE TABLE tbUserPrivGroup (
+    usernum INTEGER,
+    privgroupID INTEGER
+);
+
+-- 角色的权限位
 CREATE TABLE tbPrivGroupBit (
     privgroupID INTEGER,
     bitValue INTEGER,
     programNum INTEGER
 );
 
+-- 直接授予用户的权限位（programNum 0）
 CREATE TABLE tbUserGroupBit (
     usernum INTEGER,
     bitValue INTEGER,
     programNum INTEGER
 );
+
+-- 最少数据：部门 1；管理员 admin / Admin@123（序号1，超级用户），用户 user2 / User2@123（序号2）
+INSERT INTO dbDept (deptidx, pDeptIdx, deptname) VALUES (1, NULL, '总部');
+INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (1, 'admin', '管理员', '0e7517141fb53f21ee439b355b5a1d0a', 1, 1, 1);
+INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (2, 'user2', '用户二', '9da6aa796e617af6d1d2c946e93a4451', 1, 0, 1);
 
 -- 流程
 CREATE TABLE tbItemHis (

@@ -31,4 +31,20 @@ public class NorviviaGrid
     {
         return GetCurrDBManager().GetDBAdapter("ConnUser");
     }
+
+    /// <summary>
+    /// 用户与权限（用户库）
+    /// </summary>
+    public static UserPrivilege.UserCtrlClass GetUserPrivilege()
+    {
+        return new UserPrivilege.UserCtrlClass(GetUserDB());
+    }
+
+    /// <summary>
+    /// 部门查询（用户库）
+    /// </summary>
+    public static Linger.Device.DeviceParamOperate GetDeviceParamOperate()
+    {
+        return new Linger.Device.DeviceParamOperate(GetUserDB());
+    }
 }

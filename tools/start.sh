@@ -1,13 +1,14 @@
 #!/usr/bin/env bash
 # Builds the program, lays out site/, creates the database from db/schema.sql when it is missing,
 # and serves site/ with fastcgi-mono-server4 behind nginx on 127.0.0.1.
-# Settings: PORT (default 8080), FCGI_PORT (default 9000). Stop with Ctrl-C or `bash tools/start.sh stop`.
+# Settings: PORT (default 8080), FCGI_PORT (default 9000), REDIS_PORT (default 6379). Stop with Ctrl-C or `bash tools/start.sh stop`.
 set -u
 cd "$(dirname "$0")/.."
 top=$(pwd)
 run="$top/run"
 PORT=${PORT:-8080}
 FCGI_PORT=${FCGI_PORT:-9000}
+REDIS_PORT=${REDIS_PORT:-6379}
 
 stop()
 {
@@ -26,6 +27,7 @@ fi
 stop
 mkdir -p "$run/nginx"
 dotnet build src/Norvivia.csproj -nologo -v q || exit 1
+sed -i "s/<CacheREDIS ip=\"127.0.0.1\" port=\"[0-9]*\"/<CacheREDIS ip=\"127.0.0.1\" port=\"$REDIS_PORT\"/" site/bin/ConnCfg.xml
 
 db="$top/site/App_Data/norvivia.db"
 if [ ! -f "$db" ]; then
@@ -61,6 +63,9 @@ http {
     }
 }
 CONF
+
+redis-server --port $REDIS_PORT --bind 127.0.0.1 --save '' --daemonize no > "$run/redis.log" 2>&1 &
+echo $! > "$run/redis.pid"
 
 export MONO_IOMAP=all
 fastcgi-mono-server4 /applications=/:"$top/site/" /socket=tcp:127.0.0.1:$FCGI_PORT > "$run/fastcgi.log" 2>&1 &

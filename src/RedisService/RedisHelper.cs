@@ -6,7 +6,7 @@ using StackExchange.Redis;
 namespace RedisService
 {
     /// <summary>
-    /// Redis 连接：节点(bin/ConnCfg.xml 的 ROOT/名称)的文本是连接串，如 127.0.0.1:6379
+    /// Redis 连接：节点为 bin/ConnCfg.xml 的 ROOT/名称，属性 ip、port
     /// </summary>
     public class RedisHelper : IDisposable
     {
@@ -15,7 +15,7 @@ namespace RedisService
 
         public RedisHelper(XmlNode cfg)
         {
-            strConn = cfg.InnerText.Trim();
+            strConn = cfg.Attributes["ip"].Value + ":" + cfg.Attributes["port"].Value;
         }
 
         public RedisClient Client { get; private set; }
