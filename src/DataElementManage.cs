@@ -376,7 +376,7 @@ public class DataElementManage
 
         string strSql = string.Empty;
 
-        strSql = "delete " + SqlName(strTableName) + " where 1=1 ";
+        strSql = "delete from " + SqlName(strTableName) + " where 1=1 ";
 
         for (int i = 0; i < str_Title.Length; i++)
         {

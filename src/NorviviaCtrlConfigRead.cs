@@ -42,9 +42,9 @@ public class NorviviaCtrlConfigRead
 		}
 		else
 		{
-			strSQL = "(SELECT to_char(cfgid) cfgid,tagname,cfgname,keyname,keydesc,keytype,defvalue,to_char(pcfgid) pcfgid,iscommon FROM tbCtrlConfig WHERE tagname='" + strTagValue + "' AND cfgname<>'s' AND (iscommon is null or iscommon = 1)) UNION ";
-			strSQL += "(SELECT to_char(cfgid) cfgid,cc.tagname,cc.cfgname,cs.stylename AS keyname,cs.styledesc,cs.styletype,cs.defaultvalue,cs.parentstyle,cc.iscommon FROM ";
-			strSQL += "(SELECT * FROM tbCtrlConfig WHERE tagname='" + strTagValue + "' AND cfgname='s' AND (iscommon is null or iscommon = 1))  cc LEFT JOIN tbCtrlStyle cs ON cc.keyname=cs.stylename)";
+			strSQL = "SELECT to_char(cfgid) cfgid,tagname,cfgname,keyname,keydesc,keytype,defvalue,to_char(pcfgid) pcfgid,iscommon FROM tbCtrlConfig WHERE tagname='" + strTagValue + "' AND cfgname<>'s' AND (iscommon is null or iscommon = 1) UNION ";
+			strSQL += "SELECT to_char(cfgid) cfgid,cc.tagname,cc.cfgname,cs.stylename AS keyname,cs.styledesc,cs.styletype,cs.defaultvalue,cs.parentstyle,cc.iscommon FROM ";
+			strSQL += "(SELECT * FROM tbCtrlConfig WHERE tagname='" + strTagValue + "' AND cfgname='s' AND (iscommon is null or iscommon = 1))  cc LEFT JOIN tbCtrlStyle cs ON cc.keyname=cs.stylename";
 		}
 		return GetPropListDataBySql(db, strSQL, ref lstData);
 	}
