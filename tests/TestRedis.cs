@@ -43,6 +43,7 @@ namespace Norvivia.Tests
 
         public static void Point()
         {
+            TestSite.Init();
             string strFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "bin/ConnCfg.xml");
             if (!File.Exists(strFile)) TestDb.Create();
             XmlDocument doc = new XmlDocument();
