@@ -129,7 +129,7 @@ public class StaFunction
     }
     public static DataTable GetAllUserTable()
     {
-        return null;
+        return NorviviaGrid.GetUserDB().ExecuteDataSet("SELECT userid AS id, usernum AS [no], username AS name FROM dbUser").Tables[0];
     }
 
     public static DataTable GetSystemUseUserList(string strBit)
