@@ -69,5 +69,10 @@ nginx -c "$run/nginx.conf" -g "daemon off;" > "$run/nginx/stdout.log" 2>&1 &
 echo $! > "$run/nginxd.pid"
 
 trap 'stop; exit 0' INT TERM
+# the first request starts the application: make it before anyone else does
+for i in $(seq 1 60); do
+    curl -s -o /dev/null "http://127.0.0.1:$PORT/Web.config" && break
+    sleep 1
+done
 echo "Norvivia: http://127.0.0.1:$PORT/"
 wait
