@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Xml;
+using FreeGrid;
 using DBAdapte;
 using Xunit;
 
@@ -171,6 +173,36 @@ namespace Norvivia.Tests
                 Assert.Equal(2, lst.Count);
                 Assert.Equal("2024-05-06 07:08:09|管理员|1|用户登录|127.0.0.1|1|登录系统|1|1", lst[0]);
                 Assert.EndsWith("|系统||系统配置||0|扫描|0|0", lst[1]);
+            }
+        }
+
+        [Fact]
+        public void ModuleInfo_LoadsFromRowAndRoundTripsXml()
+        {
+            TestDb.Create();
+            using (NorviviaGrid.CreateDBManager())
+            {
+                Exec("INSERT INTO tbModuleInfo (moduleid,modulename,moduletype,modulearg,img,modulepriv,pmoduleid) VALUES (7,'流程',3,'f.aspx?id=1','a.png','p1',2),(8,'根',NULL,'','','',NULL)");
+                List<ModuleInfo> lst = new List<ModuleInfo>();
+                using (IDataReader dr = NorviviaGrid.GetDBAdapter("").ExecuteReader("SELECT * FROM tbModuleInfo ORDER BY moduleid"))
+                {
+                    while (dr.Read())
+                    {
+                        ModuleInfo mi = new ModuleInfo();
+                        mi.LoadFromReader(dr);
+                        lst.Add(mi);
+                    }
+                }
+                Assert.Equal("7|流程|eFlow|f.aspx?id=1|a.png|p1|2", string.Join("|", lst[0].ID, lst[0].Name, lst[0].Type, lst[0].Argument, lst[0].Image, lst[0].Priv, lst[0].Parent));
+                Assert.Equal("8|eModule|0", string.Join("|", lst[1].ID, lst[1].Type, lst[1].Parent));
+
+                lst[1].Children.Add(lst[0]);
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(lst[1].GetXml());
+                ModuleInfo miLoad = new ModuleInfo();
+                miLoad.LoadXml(doc.DocumentElement);
+                Assert.Equal(lst[1].GetXml(), miLoad.GetXml());
+                Assert.Equal("流程", miLoad.Children[0].Name);
             }
         }
     }
