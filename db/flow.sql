@@ -24,3 +24,8 @@ CREATE TABLE tbItemHis (
     remark VARCHAR(500),
     clientip VARCHAR(50)
 );
+-- 用户所属角色（UserDB.IsHasBitPriv：用户直接有权限位 tbUserGroupBit，或经角色 tbPrivGroupBit）
+CREATE TABLE tbUserPrivGroup (
+    usernum INTEGER,
+    privgroupID INTEGER
+);
