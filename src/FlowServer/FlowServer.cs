@@ -37,7 +37,7 @@ namespace FlowServer
             Flow flow;
             if (!dictFlow.TryGetValue(strFlow, out flow))
             {
-                flow = Flow.Load(FreeGrid.ConfigHelper.GetConfig(PDPConfig.FLOW_PATH), strFlow);
+                flow = Flow.Load(Common.GetConfig(PDPConfig.FLOW_PATH), strFlow);
                 dictFlow[strFlow] = flow;
             }
             return flow;
