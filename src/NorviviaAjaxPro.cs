@@ -11,7 +11,6 @@ using System.Data;
 using System.Net.Mail;
 using Linger.Common;
 using NorviviaClassExt;
-using NorviviaWebUIPublic;
 using DBAdapte;
 using SolteTec;
 using FreeGrid;

@@ -7,7 +7,6 @@ using System.Web.UI;
 
 
 using NorviviaClassExt;
-using Norvivia.Extensions;
 using System;
 
 namespace FreeGrid
