@@ -111,6 +111,8 @@ CREATE TABLE tbCtrlInfo (
     ctrldesc TEXT,
     jsclass TEXT
 );
+-- 母版页标签（NorviviaGridEx.RegisterAllLib 注册）；jsclass 为客户端类的脚本表达式
+INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES ('yshmasterpage', 'this', 'NorviviaMasterPage', '母版页', 'null');
 
 -- cfgname 's' 为样式行，keyname 对应 tbCtrlStyle.stylename
 CREATE TABLE tbCtrlConfig (

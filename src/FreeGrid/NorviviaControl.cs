@@ -208,6 +208,9 @@ namespace FreeGrid
             webCtrl = CreateWebSelf(p);
             if (webCtrl != null)
             {
+                // 没有自定ID的网页控件以ClientID为ID，提交的名称和DOM id因此固定
+                if (webCtrl.ID == null && Id != "")
+                    webCtrl.ID = ClientID;
                 AttachAttributes(webCtrl);
                 AttachSytles(webCtrl);
                 AttachEvents(webCtrl);

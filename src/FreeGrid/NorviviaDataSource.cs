@@ -144,7 +144,16 @@ namespace FreeGrid
                 return;
             }
             if (!HasKeyValue())
+            {
+                // 新记录：绑定条件列的控件取请求初始值，如新建下级时的上级id
+                foreach (NorviviaDBColumn col in lstResult)
+                {
+                    NorviviaDBColumn w = lstWhere.FirstOrDefault(x => x.Name == col.Name);
+                    if (w != null && !string.IsNullOrEmpty(doc.GetRequestInit().GetValue(w.Id, null)))
+                        ((NorviviaDataUnit)col.Data).LoadData(doc.GetRequestInit()[w.Id]);
+                }
                 return;
+            }
             List<object> lstArgs = new List<object>();
             string strSql = GetSelectSQL() + " WHERE " + BuildWhere(false, lstArgs);
             using (IDataReader reader = da.ExecuteReader(strSql, lstArgs.ToArray()))

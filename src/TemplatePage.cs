@@ -1,0 +1,29 @@
+using System;
+using System.Web.UI;
+
+using FreeGrid;
+
+/// <summary>
+/// p.aspx：装入 conn/gridxml 下 f 参数指定的模板，显示请求初始值（地址参数）指定的记录，
+/// 提交时保存并跳转到 NorviviaGridEx.GetRedirectUrl
+/// </summary>
+public class TemplatePage : Page
+{
+    private NorviviaDocument doc = new NorviviaDocument("doc");
+
+    protected override void OnInit(EventArgs e)
+    {
+        base.OnInit(e);
+        NorviviaGrid.LoadForDisplay(typeof(NorviviaGrid), Form, Request.QueryString["f"], doc, null, null, null);
+    }
+
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        if (!IsPostBack)
+            return;
+        doc.Save();
+        Response.Redirect(NorviviaGridEx.GetRedirectUrl(this, doc), false);
+        Context.ApplicationInstance.CompleteRequest();
+    }
+}
