@@ -67,8 +67,8 @@ public class NorviviaGrid
         if (tGrid != null)
             JqPro.Utility.RegisterTypeForAjax(tGrid);
 
-        string strBase = Path.GetFullPath(p.Server.MapPath("~/conn/gridxml/")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        string strPath = Path.GetFullPath(p.Server.MapPath("~/conn/gridxml/" + strFile + ".xml"));
+        string strBase = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "conn/gridxml/");
+        string strPath = Path.GetFullPath(strBase + strFile + ".xml");
         if (!strPath.StartsWith(strBase, StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("模板文件无效！");
 

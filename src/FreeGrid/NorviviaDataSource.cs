@@ -227,6 +227,8 @@ namespace FreeGrid
                 return;
             }
             object oId = da.ExecuteCommandReturnID(strSql, Name, lstArgs.ToArray());
+            if (oId == null)
+                throw new Exception("保存失败：" + Name);
             doc.SetRequestInit(key.Id, oId);
         }
 
