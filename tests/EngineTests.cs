@@ -132,6 +132,16 @@ namespace Norvivia.Tests
             doc.Save();
             Assert.Equal(0L, Value("SELECT ISAUDIT FROM tbuserauditlogtype WHERE LOGTYPEID=1"));
 
+            // with no web controls (the list pages' Ajax saves) a checkbox keeps the value it is given
+            doc = new NorviviaDocument(null);
+            doc.LoadFile(strGrid + "logtype.xml", false, false);
+            doc.GenerateColumns(doc.GetMainControl());
+            doc.SetRequestInit("typeid", 1);
+            doc.GetMainControl().DoSomething(c => c.Editable = false, c => true);
+            doc.GetMainControl().GetControlById("chkAudit").SetData(true);
+            doc.Save(false);
+            Assert.Equal(1L, Value("SELECT ISAUDIT FROM tbuserauditlogtype WHERE LOGTYPEID=1"));
+
             // a master page given no items drops its slots
             File.WriteAllText(strGrid + "t_master.xml", "<norvivia><div id='m'><c><yshmasterpage id=\"mp\" name=\"form\" desc=\"\"><a><xmlName><![CDATA[form]]></xmlName><title><![CDATA[空]]></title></a></yshmasterpage></c></div></norvivia>");
             strHtml = Show("t_master", "f=t_master", out doc, out p);

@@ -36,6 +36,8 @@ namespace FreeGrid
                 if (o.ToString() == "1" || o.ToString()==bool.TrueString)
                     bV = true;
             }
+            // Kept for GetData when there is no control (the Ajax save paths).
+            oData = bV ? 1 : 0;
 
             ICheckBoxControl cc = this.GetWebControl() as ICheckBoxControl;
 
