@@ -1,4 +1,13 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Web;
+using System.Web.UI;
+using System.Xml;
+
 using DBAdapte;
+using FreeGrid;
+using NorviviaClassExt;
 
 public class NorviviaGrid
 {
@@ -46,5 +55,48 @@ public class NorviviaGrid
     public static Linger.Device.DeviceParamOperate GetDeviceParamOperate()
     {
         return new Linger.Device.DeviceParamOperate(GetUserDB());
+    }
+
+    /// <summary>
+    /// 按名称取存放在 Config/Sql.xml（ROOT/名称）里的SQL；不是存放的名称时原样返回
+    /// </summary>
+    public static string GetSQLStatement(string strSql)
+    {
+        string strFile = AppDomain.CurrentDomain.BaseDirectory + "Config/Sql.xml";
+        if (!System.Text.RegularExpressions.Regex.IsMatch(strSql.Trim(), @"^\w+$") || !File.Exists(strFile))
+            return strSql;
+        XmlDocument xd = new XmlDocument();
+        xd.XmlResolver = null;
+        xd.Load(strFile);
+        XmlNode nd = xd.DocumentElement.SelectSingleNode(strSql.Trim());
+        return nd == null ? strSql : nd.InnerText;
+    }
+
+    /// <summary>
+    /// 把 conn/gridxml 下的模板 strFile 装入页面的容器 c：请求初始值取自地址参数，再由 fInit 设定；
+    /// bLoadData 时显示请求初始值指定的记录（dr 不为空时用 dr），fGetList 给出的列表控件不取记录值
+    /// </summary>
+    public static void LoadForDisplay(Type tGrid, Control c, string strFile, NorviviaDocument doc, IDataRecord dr,
+        GetFunc1<NorviviaDocument, NorviviaControl> fGetList, DoFunc1<NorviviaDocument> fInit, bool bLoadData = true)
+    {
+        Page p = HttpContext.Current.Handler as Page;
+        if (tGrid != null)
+            JqPro.Utility.RegisterTypeForAjax(tGrid);
+
+        string strBase = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "conn/gridxml/");
+        string strPath = Path.GetFullPath(strBase + strFile + ".xml");
+        if (!strPath.StartsWith(strBase, StringComparison.OrdinalIgnoreCase))
+            throw new ArgumentException("模板文件无效！");
+
+        doc.SetPage(p);
+        doc.LoadFile(strPath, false, false);
+        doc.GenerateColumns(doc.GetMainControl());
+        doc.InitFromRequest();
+        if (fInit != null)
+            fInit(doc);
+        if (bLoadData)
+            doc.LoadRecord(dr, fGetList == null ? null : fGetList(doc));
+        NorviviaGridEx.RegisterClientClass(p);
+        doc.CreateWeb(c);
     }
 }

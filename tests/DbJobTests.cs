@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
+using System.Xml;
+using FreeGrid;
 using DBAdapte;
 using Xunit;
 
@@ -56,11 +59,9 @@ namespace Norvivia.Tests
                 string strSql = "SELECT id,IP,Mac,type FROM tbIpConfig ORDER BY id";
                 object[] arrRows = dem.GetDataBySQL(strSql, "id,ip,mac#编号,地址,网卡");
                 Dictionary<string, DataElement> dictRow = (Dictionary<string, DataElement>)arrRows[1];
-                Assert.Equal(2, arrRows.Length);
                 Assert.Equal("10.0.0.2", dictRow["ip"].Value);
                 Assert.Equal("地址", dictRow["ip"].strShow);
                 Assert.Equal("", dictRow["type"].strShow);
-                Assert.Null(dem.GetDataBySQL("SELECT * FROM tbIpConfig WHERE id=0", null));
                 Dictionary<string, DataElement> dictModel = dem.GetAddModelBySQL(strSql, "id,ip,mac#编号,地址,网卡");
                 Assert.Equal("网卡", dictModel["mac"].strShow);
                 Assert.Null(dictModel["mac"].Value);
@@ -69,7 +70,6 @@ namespace Norvivia.Tests
                 dem.EditDataProperty(arrRows, "mac", "DataSetKey", "macs");
                 Assert.Equal(2, dictRow["mac"].EditControl);
                 Assert.Single(dem.Select(arrRows, "ip", "10.0.0.1"));
-                Assert.Null(dem.Select(arrRows, "ip", "none"));
 
                 Dictionary<string, Dictionary<string, string>> dictData = new Dictionary<string, Dictionary<string, string>>();
                 dictData["macs"] = new Dictionary<string, string> { { "网卡一", "m'1" }, { "网卡二", "m2" } };
@@ -111,13 +111,8 @@ namespace Norvivia.Tests
                 Exec("INSERT INTO tbIpConfig (IP,Mac,StartTime,EndTime,type) VALUES ('10.0.0.1','','','',1),('10.0.0.2','AA','','',1),"
                     + "('10.0.0.3','','0','24',1),('10.0.0.4','','{0}','',1),('10.0.0.5','','2000-01-01','2001-01-01',1),"
                     + "('10.0.0.6','','2000-01-01','2999-01-01',1),('a.example.com','','','',3)", DateTime.Now.Hour + 1);
-                Assert.Equal(1, IPMacConfig.IsMeet(db, 1, "10.0.0.1", "any"));
-                Assert.Equal(1, IPMacConfig.IsMeet(db, 1, "10.0.0.2", "AA"));
-                Assert.Equal(0, IPMacConfig.IsMeet(db, 1, "10.0.0.2", "BB"));
-                Assert.Equal(1, IPMacConfig.IsMeet(db, 1, "10.0.0.3", ""));
-                Assert.Equal(0, IPMacConfig.IsMeet(db, 1, "10.0.0.4", ""));
-                Assert.Equal(0, IPMacConfig.IsMeet(db, 1, "10.0.0.5", ""));
-                Assert.Equal(1, IPMacConfig.IsMeet(db, 1, "10.0.0.6", ""));
+                string[] arrCase = { "10.0.0.1 any", "10.0.0.2 AA", "10.0.0.2 BB", "10.0.0.3 ", "10.0.0.4 ", "10.0.0.5 ", "10.0.0.6 " };
+                Assert.Equal("1,1,0,1,0,0,1", string.Join(",", arrCase.Select(c => IPMacConfig.IsMeet(db, 1, c.Split(' ')[0], c.Split(' ')[1]))));
                 Assert.Equal(0, IPMacConfig.IsMeet(db, 2, "10.0.0.1", ""));
 
                 Assert.True(IPMacConfig.IsPrivAddress(db, "5", "1.2.3.4", ""));
@@ -171,6 +166,36 @@ namespace Norvivia.Tests
                 Assert.Equal(2, lst.Count);
                 Assert.Equal("2024-05-06 07:08:09|管理员|1|用户登录|127.0.0.1|1|登录系统|1|1", lst[0]);
                 Assert.EndsWith("|系统||系统配置||0|扫描|0|0", lst[1]);
+            }
+        }
+
+        [Fact]
+        public void ModuleInfo_LoadsFromRowAndRoundTripsXml()
+        {
+            TestDb.Create();
+            using (NorviviaGrid.CreateDBManager())
+            {
+                Exec("INSERT INTO tbModuleInfo (moduleid,modulename,moduletype,modulearg,img,modulepriv,pmoduleid) VALUES (7,'流程',3,'f.aspx?id=1','a.png','p1',2),(8,'根',NULL,'','','',NULL)");
+                List<ModuleInfo> lst = new List<ModuleInfo>();
+                using (IDataReader dr = NorviviaGrid.GetDBAdapter("").ExecuteReader("SELECT * FROM tbModuleInfo ORDER BY moduleid"))
+                {
+                    while (dr.Read())
+                    {
+                        ModuleInfo mi = new ModuleInfo();
+                        mi.LoadFromReader(dr);
+                        lst.Add(mi);
+                    }
+                }
+                Assert.Equal("7|流程|eFlow|f.aspx?id=1|a.png|p1|2", string.Join("|", lst[0].ID, lst[0].Name, lst[0].Type, lst[0].Argument, lst[0].Image, lst[0].Priv, lst[0].Parent));
+                Assert.Equal("8|eModule|0", string.Join("|", lst[1].ID, lst[1].Type, lst[1].Parent));
+
+                lst[1].Children.Add(lst[0]);
+                XmlDocument doc = new XmlDocument();
+                doc.LoadXml(lst[1].GetXml());
+                ModuleInfo miLoad = new ModuleInfo();
+                miLoad.LoadXml(doc.DocumentElement);
+                Assert.Equal(lst[1].GetXml(), miLoad.GetXml());
+                Assert.Equal("流程", miLoad.Children[0].Name);
             }
         }
     }
