@@ -38,7 +38,8 @@ namespace NorviviaClassExt
             }
             catch (Exception ex)
             {
-                if (bWrite) NorviviaGrid.GetCurrDBManager().RollbackTransaction();
+                // 写操作失败不提交：释放管理器，未提交的事务随连接关闭回滚
+                if (bWrite) NorviviaGrid.GetCurrDBManager().Dispose();
                 string strMsg = ExceptHelper.LogMsg(ex);
                 arrReturn.Add(false);
                 arrReturn.Add(string.IsNullOrEmpty(strErr) ? strMsg : strErr);
