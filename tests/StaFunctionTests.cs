@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -66,6 +67,24 @@ namespace Norvivia.Tests
                 dt = StaFunction.GetSystemUseUserList("Sel");
                 Assert.Equal(1, dt.Rows.Count);
                 Assert.Equal(new object[] { "user2", "2", "用户二" }, new[] { dt.Rows[0]["userid"], dt.Rows[0]["usernum"], dt.Rows[0]["username"] });
+            }
+        }
+
+        [Fact]
+        public void AjaxCheckUser_ThroughTheStartedSite()
+        {
+            // the site's database, made as the start command makes it when it is missing
+            string strDb = Path.Combine(TestDb.Root, "site/App_Data/norvivia.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(strDb));
+            if (!File.Exists(strDb)) File.Copy(TestDb.Create(), strDb);
+
+            using (StartedSite site = new StartedSite())
+            {
+                string strProxy = "/ajaxpro/StaFunction,Norvivia.ashx";
+                Assert.Contains("CheckUser:function(){return AjaxPro_call(\"" + strProxy + "\",\"CheckUser\"", site.Send(strProxy, null));
+                string[] arrHeaders = { "X-AjaxPro-Method: CheckUser", "Content-Type: application/json; charset=utf-8" };
+                Assert.Equal("\"true\"", site.Send(strProxy, "[\"admin\"]", arrHeaders));
+                Assert.Equal("\"false\"", site.Send(strProxy, "[\"nobody\"]", arrHeaders));
             }
         }
     }
