@@ -207,3 +207,10 @@ CREATE TABLE tbUserPrivGroup (
     usernum INTEGER,
     privgroupID INTEGER
 );
+
+-- files：用户的照片(photo)、附件(attachment，可为逗号分隔的多个)、签名(signfile)，存 tbUploadFiles.fileid；
+-- 模板 conn/gridxml/userfile.xml。downloadfile 标签由目录注册（不在 RegisterBaseControl 中）
+ALTER TABLE dbUser ADD COLUMN photo TEXT;
+ALTER TABLE dbUser ADD COLUMN attachment TEXT;
+ALTER TABLE dbUser ADD COLUMN signfile TEXT;
+INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES ('downloadfile', 'this', 'FreeGrid.NorviviaDownloadFile', '下载文件', 'null');

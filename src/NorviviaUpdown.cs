@@ -249,7 +249,7 @@ public class NorviviaUpdown
 
     public static bool OutputFile(Page p, string strFileName, string strFilePath, string strArg)
     {
-        string strFullPath = strFilePath;
+        string strFullPath = p.Server.MapPath(strFilePath);
 
         FileInfo fi = new FileInfo(strFullPath);
         if (!fi.Exists) return false;
