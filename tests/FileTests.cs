@@ -12,15 +12,21 @@ using DBAdapte;
 namespace Norvivia.Tests
 {
     /// <summary>
-    /// Upload, download and delete (NorviviaUpdown), and the file controls of conn/gridxml/userfile.xml
-    /// posted to p.aspx's page class as a browser posts them (multipart).
+    /// NorviviaUpdown, and the file controls of conn/gridxml/userfile.xml posted to p.aspx's page class
     /// </summary>
     [Collection("Db")]
     public class FileTests
     {
-        /// <summary>
-        /// A request with an optional posted body; keeps the response headers and bytes
-        /// </summary>
+        private static readonly string strUpload;
+
+        static FileTests()
+        {
+            TestSite.Init();
+            strUpload = AppDomain.CurrentDomain.BaseDirectory + "UploadFiles/";
+            Directory.CreateDirectory(strUpload);
+        }
+
+        // a request with an optional multipart body; keeps the response headers and bytes
         private class FileRequest : SimpleWorkerRequest
         {
             private byte[] arrBody;
@@ -44,17 +50,10 @@ namespace Norvivia.Tests
             public override void SendKnownResponseHeader(int index, string value) { dictHead[GetKnownResponseHeaderName(index)] = value; }
             public override void SendUnknownResponseHeader(string name, string value) { dictHead[name] = value; }
             public override void SendResponseFromMemory(byte[] data, int length) { msOut.Write(data, 0, length); }
-            public override void SendResponseFromFile(string filename, long offset, long length)
-            {
-                byte[] arr = File.ReadAllBytes(filename);
-                msOut.Write(arr, (int)offset, (int)length);
-            }
             public string Text() { return Encoding.UTF8.GetString(msOut.ToArray()); }
         }
 
-        /// <summary>
-        /// p.aspx: TemplatePage in a form, as site/Web.config sets pages
-        /// </summary>
+        // p.aspx: TemplatePage in a form, pages set as in site/Web.config
         private class FormPage : TemplatePage
         {
             public FormPage()
@@ -83,9 +82,7 @@ namespace Norvivia.Tests
             return wr;
         }
 
-        /// <summary>
-        /// Multipart body of "name=value" fields and "name:filename=content" files
-        /// </summary>
+        // multipart body of "name=value" fields and "name:filename=content" files
         private static byte[] Post(params string[] arrPart)
         {
             StringBuilder sb = new StringBuilder();
@@ -105,17 +102,10 @@ namespace Norvivia.Tests
             return NorviviaGrid.GetDBAdapter("").GetSingleValue(strSql);
         }
 
-        private static string Upload()
-        {
-            TestSite.Init();
-            return AppDomain.CurrentDomain.BaseDirectory + "UploadFiles/";
-        }
-
         [Fact]
         public void Upload_TemplateSavesDiskFileBinaryRowAndHiddenBase64()
         {
             TestDb.Create();
-            Directory.CreateDirectory(Upload());
             Run(new Page(), "");
             NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO dbUser (userid,username) VALUES ('zs','张三')");
 
@@ -128,9 +118,113 @@ namespace Norvivia.Tests
             Assert.Equal("inputfile|1|2", Value("SELECT filename||'|'||filetype||'|'||filepath FROM tbUploadFiles WHERE fileid=3"));
             Assert.Equal("GIF89a|sign", Value("SELECT group_concat(CAST(filecontent AS TEXT),'|') FROM tbBinaryFiles"));
             string strPath = (string)Value("SELECT filepath FROM tbUploadFiles WHERE fileid=2 AND filename='说明.txt' AND filetype=0");
-            Assert.StartsWith("~/UploadFiles/", strPath);
-            Assert.EndsWith(".up", strPath);
-            Assert.Equal("hello", File.ReadAllText(Upload() + strPath.Substring(14)));
+            Assert.Matches("^~/UploadFiles/.*\\.up$", strPath);
+            Assert.Equal("hello", File.ReadAllText(strUpload + strPath.Substring(14)));
+        }
+
+        [Fact]
+        public void FileControls_ShowLinksKeepOrClearIdsAndSaveZeroUploadsNothing()
+        {
+            TestDb.Create();
+            Run(new Page(), "");
+            NorviviaGridEx.RegisterAllLib(true);
+            DBAdapter db = NorviviaGrid.GetDBAdapter("");
+            Assert.Equal(1, NorviviaUpdown.UploadBinary(db, "a.gif", new byte[] { 1, 2 }));
+            Assert.Equal(2, NorviviaUpdown.UploadBinary(db, "b.txt", "AQI="));
+            db.ExecuteCommand("INSERT INTO dbUser (username,photo,attachment,signfile) VALUES ('张三','1','1,2','2')");
+
+            string strHtml = Run(new FormPage(), "f=userfile&usernum=1").Text();
+            Assert.Contains("<img id=\"doc_imgPhoto\" src=\"/GetFile.aspx?id=1\"", strHtml);
+            Assert.Contains("<img id=\"doc_imgSign\" src=\"/GetFile.aspx?id=2\"", strHtml);
+            Assert.Contains("name=\"doc_upPhoto_fileid\" value=\"1\" />a.gif<span style=\"width:10px\"></span><a href=\"/GetFile.aspx?arg=attachment;&amp;id=1\"><img src=\"", strHtml);
+            Assert.Contains("Images/download.gif\" />下载</a>", strHtml);
+            Assert.Contains("<span>a.gif<span width=5px></span><a href=\"/GetFile.aspx?id=1\">下载</a>", strHtml);
+            Assert.Contains("b.txt<span width=5px></span><a href=\"/GetFile.aspx?id=2\">下载</a>", strHtml);
+            Assert.Contains("name=\"doc_hfSign_fileid\" value=\"2\"", strHtml);
+
+            // no file chosen: the photo keeps its id, the cleared attachment (delete link) becomes NULL, the signature stays
+            string[] arrPost = { "__VIEWSTATE=", "doc_upPhoto_file:=", "doc_upPhoto_fileid=1", "doc_upFile_file:=", "doc_upFile_fileid=",
+                "doc_hfSign_filestate=0", "doc_hfSign_fileid=2", "doc_hfSign_filecontent=" };
+            Run(new FormPage(), "f=userfile&usernum=1", Post(arrPost));
+            Assert.Equal("1|NULL|2", Value("SELECT photo||'|'||ifnull(attachment,'NULL')||'|'||signfile FROM dbUser"));
+            Assert.Contains("<td>（无）</td>", Run(new FormPage(), "f=userfile&usernum=1").Text());
+
+            // save="0": a chosen photo is not uploaded and the column is not written
+            string strGrid = AppDomain.CurrentDomain.BaseDirectory + "conn/gridxml/";
+            File.WriteAllText(strGrid + "t_files.xml", File.ReadAllText(strGrid + "userfile.xml").Replace("<d col=\"photo\"/>", "<d col=\"photo\" save=\"0\"/>"));
+            arrPost[1] = "doc_upPhoto_file:c.gif=GIF";
+            arrPost[2] = "doc_upPhoto_fileid=";
+            Run(new FormPage(), "f=t_files&usernum=1", Post(arrPost));
+            Assert.Equal("2|1", Value("SELECT count(*)||'|'||(SELECT photo FROM dbUser) FROM tbUploadFiles"));
+        }
+
+        [Fact]
+        public void Download_BothKindsWithDispositionAndName_UnknownIdFalse_Buffer()
+        {
+            TestDb.Create();
+            Run(new Page(), "");
+            DBAdapter db = NorviviaGrid.GetDBAdapter("");
+            File.WriteAllText(strUpload + "t.up", "hello");
+            NorviviaUpdown.SaveFileInfo(db, "说明 书.txt", "~/UploadFiles/t.up");
+            NorviviaUpdown.UploadBinary(db, "照片.gif", Encoding.UTF8.GetBytes("GIF89a"));
+
+            foreach (string[] arr in new[] { new[] { "1", "attachment;", "说明 书.txt", "hello" }, new[] { "2", null, "照片.gif", "GIF89a" } })
+            {
+                Page p = new Page();
+                FileRequest wr = Run(p, "id=" + arr[0], null, false);
+                Assert.True(NorviviaUpdown.Download(db, p, arr[0], arr[1]));
+                p.Response.Flush();
+                Assert.Equal(arr[1] + "filename=" + HttpUtility.UrlEncode(arr[2]), wr.dictHead["Content-Disposition"]);
+                Assert.Equal(arr[3], wr.Text());
+            }
+
+            // an unknown id, a missing disk file, a missing binary row
+            db.ExecuteCommand("INSERT INTO tbUploadFiles (filename,filetype,filepath) VALUES ('x',0,'~/UploadFiles/none.up'),('y',1,'99')");
+            Page pMiss = new Page();
+            Run(pMiss, "", null, false);
+            foreach (string strId in new[] { "99", "3", "4" })
+                Assert.False(NorviviaUpdown.Download(db, pMiss, strId, ""));
+
+            Page pBuf = new Page();
+            FileRequest wrBuf = Run(pBuf, "", null, false);
+            NorviviaUpdown.DownloadBuffer(pBuf, new byte[] { 65, 66 }, "r.xls", "attachment;");
+            pBuf.Response.Flush();
+            Assert.Equal("attachment;filename=r.xls", wrBuf.dictHead["Content-Disposition"]);
+            Assert.Equal("AB", wrBuf.Text());
+        }
+
+        [Fact]
+        public void Delete_RemovesDiskFileOrBinaryRowAndTheRecord()
+        {
+            TestDb.Create();
+            Page p = new Page();
+            Run(p, "");
+            DBAdapter db = NorviviaGrid.GetDBAdapter("");
+            File.WriteAllText(strUpload + "d.up", "x");
+            NorviviaUpdown.SaveFileInfo(db, "d.txt", "~/UploadFiles/d.up");
+            NorviviaUpdown.UploadBinary(db, "b.bin", new byte[] { 1 });
+
+            Assert.True(NorviviaUpdown.Delete(db, p.Server, "1"));
+            Assert.False(File.Exists(strUpload + "d.up"));
+            Assert.True(NorviviaUpdown.Delete(db, p.Server, "2"));
+            Assert.Equal(0L, Value("SELECT (SELECT count(*) FROM tbUploadFiles)+(SELECT count(*) FROM tbBinaryFiles)"));
+            Assert.True(NorviviaUpdown.Delete(db, p.Server, "2"));
+        }
+
+        [Fact]
+        public void SaveBinaryUpdatesTheContent_CheckFileValidRejectsSemicolonAndSlash()
+        {
+            TestDb.Create();
+            Run(new Page(), "");
+            DBAdapter db = NorviviaGrid.GetDBAdapter("");
+            NorviviaUpdown.UploadBinary(db, "s.bin", "AQI=");
+            NorviviaUpdown.SaveBinary(db, 1, Convert.ToBase64String(Encoding.UTF8.GetBytes("new")));
+            Assert.Equal("new", Value("SELECT CAST(filecontent AS TEXT) FROM tbBinaryFiles WHERE fileid=1"));
+            Assert.Equal(-1, NorviviaUpdown.Upload(db, null, 2));
+
+            Assert.True(NorviviaUpdown.CheckFileValid("说明 书.txt"));
+            Assert.False(NorviviaUpdown.CheckFileValid("a;b.txt"));
+            Assert.False(NorviviaUpdown.CheckFileValid("../a/b.txt"));
         }
     }
 }
