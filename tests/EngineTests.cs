@@ -21,7 +21,7 @@ namespace Norvivia.Tests
     [Collection("Db")]
     public class EngineTests
     {
-        private static readonly string strGrid = AppDomain.CurrentDomain.BaseDirectory + "conn/gridxml/";
+        private static readonly string strGrid = TestSite.Base + "conn/gridxml/";
 
         private static Page NewRequest(string strQuery)
         {

@@ -107,13 +107,12 @@ namespace Norvivia.Tests
         {
             TestDb.Create();
             Run(new Page(), "");
-            NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO dbUser (userid,username) VALUES ('zs','张三')");
 
             FileRequest wr = Run(new FormPage(), "f=userfile&usernum=1", Post("__VIEWSTATE=", "doc_upPhoto_file:照片.gif=GIF89a", "doc_upPhoto_fileid=",
                 "doc_upFile_file:说明.txt=hello", "doc_upFile_fileid=", "doc_hfSign_filestate=1", "doc_hfSign_fileid=",
                 "doc_hfSign_filecontent=" + Convert.ToBase64String(Encoding.UTF8.GetBytes("sign"))));
             Assert.Equal("/p.aspx?f=userfile&usernum=1", wr.dictHead["Location"]);
-            Assert.Equal("1|2|3", Value("SELECT photo||'|'||attachment||'|'||signfile FROM dbUser"));
+            Assert.Equal("1|2|3", Value("SELECT photo||'|'||attachment||'|'||signfile FROM dbUser WHERE usernum=1"));
             Assert.Equal("照片.gif|1|1|-1", Value("SELECT filename||'|'||filetype||'|'||filepath||'|'||fileuser FROM tbUploadFiles WHERE fileid=1"));
             Assert.Equal("inputfile|1|2", Value("SELECT filename||'|'||filetype||'|'||filepath FROM tbUploadFiles WHERE fileid=3"));
             Assert.Equal("GIF89a|sign", Value("SELECT group_concat(CAST(filecontent AS TEXT),'|') FROM tbBinaryFiles"));
@@ -131,7 +130,7 @@ namespace Norvivia.Tests
             DBAdapter db = NorviviaGrid.GetDBAdapter("");
             Assert.Equal(1, NorviviaUpdown.UploadBinary(db, "a.gif", new byte[] { 1, 2 }));
             Assert.Equal(2, NorviviaUpdown.UploadBinary(db, "b.txt", "AQI="));
-            db.ExecuteCommand("INSERT INTO dbUser (username,photo,attachment,signfile) VALUES ('张三','1','1,2','2')");
+            db.ExecuteCommand("UPDATE dbUser SET photo='1',attachment='1,2',signfile='2' WHERE usernum=1");
 
             string strHtml = Run(new FormPage(), "f=userfile&usernum=1").Text();
             Assert.Contains("<img id=\"doc_imgPhoto\" src=\"/GetFile.aspx?id=1\"", strHtml);
@@ -146,7 +145,7 @@ namespace Norvivia.Tests
             string[] arrPost = { "__VIEWSTATE=", "doc_upPhoto_file:=", "doc_upPhoto_fileid=1", "doc_upFile_file:=", "doc_upFile_fileid=",
                 "doc_hfSign_filestate=0", "doc_hfSign_fileid=2", "doc_hfSign_filecontent=" };
             Run(new FormPage(), "f=userfile&usernum=1", Post(arrPost));
-            Assert.Equal("1|NULL|2", Value("SELECT photo||'|'||ifnull(attachment,'NULL')||'|'||signfile FROM dbUser"));
+            Assert.Equal("1|NULL|2", Value("SELECT photo||'|'||ifnull(attachment,'NULL')||'|'||signfile FROM dbUser WHERE usernum=1"));
             Assert.Contains("<td>（无）</td>", Run(new FormPage(), "f=userfile&usernum=1").Text());
 
             // save="0": a chosen photo is not uploaded and the column is not written
@@ -155,7 +154,7 @@ namespace Norvivia.Tests
             arrPost[1] = "doc_upPhoto_file:c.gif=GIF";
             arrPost[2] = "doc_upPhoto_fileid=";
             Run(new FormPage(), "f=t_files&usernum=1", Post(arrPost));
-            Assert.Equal("2|1", Value("SELECT count(*)||'|'||(SELECT photo FROM dbUser) FROM tbUploadFiles"));
+            Assert.Equal("2|1", Value("SELECT count(*)||'|'||(SELECT photo FROM dbUser WHERE usernum=1) FROM tbUploadFiles"));
         }
 
         [Fact]

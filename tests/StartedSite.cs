@@ -29,6 +29,7 @@ namespace Norvivia.Tests
                 File.Copy(s, Path.Combine(strWeb, Path.GetFileName(s)));
 
             int nPort = FreePort(), nFcgi = FreePort();
+            while (nFcgi == nPort) nFcgi = FreePort();
             File.WriteAllText(strRoot + "/nginx.conf", "master_process off; pid " + strRoot + "/nginx.pid; events { }\n" +
                 "http { access_log off; client_body_temp_path " + strRoot + "/body; fastcgi_temp_path " + strRoot + "/fcgi;\n" +
                 " server { listen 127.0.0.1:" + nPort + "; root " + strWeb + "; location / { fastcgi_pass 127.0.0.1:" + nFcgi +

@@ -16,7 +16,7 @@ namespace Norvivia.Tests
 
         private static string FindRoot()
         {
-            string strDir = AppDomain.CurrentDomain.BaseDirectory;
+            string strDir = TestSite.Base;
             while (!File.Exists(Path.Combine(strDir, "db/schema.sql"))) strDir = Path.GetDirectoryName(strDir.TrimEnd('/'));
             return strDir;
         }

@@ -20,5 +20,10 @@ namespace Norvivia.Tests
         public static void Init()
         {
         }
+
+        public static string Base
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
     }
 }
