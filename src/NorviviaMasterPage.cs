@@ -82,7 +82,7 @@ public class NKMasterFlow : System.Web.UI.MasterPage
 
     public string CellName
     {
-        get { return FreeGrid.Common.CellPath + strCell; }
+        get { return Common.CellPath + strCell; }
         set { strCell = value; }
     }
 

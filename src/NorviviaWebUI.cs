@@ -14,7 +14,6 @@ using NorviviaJWT;
 using Linger.Web;
 
 using WebUsing;
-using NorviviaModuleMethod;
 public class NorviviaWebUI
 {
     #region ???????·????
