@@ -227,3 +227,15 @@ CREATE TABLE tbItemHis (
 INSERT INTO dbDept (deptidx, pDeptIdx, deptname) VALUES (1, NULL, '总部');
 INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (1, 'admin', '管理员', '0e7517141fb53f21ee439b355b5a1d0a', 1, 1, 1);
 INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (2, 'user2', '用户二', '9da6aa796e617af6d1d2c946e93a4451', 1, 0, 1);
+
+-- 菜单（登录与菜单）：权限位 1 系统管理（授予管理员）；系统管理下为 p.aspx 模板页面，流程下为示例流程 approve
+-- （流程模块参数：flowid,检索词,选择类型,编码,状态项,流程类型）
+INSERT INTO tbprivbits (bitID, bitValue, bitDesc, ifVisible) VALUES ('SysAdmin', 1, '系统管理', 0);
+INSERT INTO tbUserGroupBit (usernum, bitValue, programNum) VALUES (1, 1, 0);
+INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES
+    (1, '系统管理', 1, '', '1', NULL, 1),
+    (2, '模块', 2, '/p.aspx?f=module', '1', 1, 1),
+    (3, '用户', 2, '/p.aspx?f=user', '1', 1, 2),
+    (4, '日志类型', 2, '/p.aspx?f=logtype', '1', 1, 3),
+    (5, '流程', 1, '', '', NULL, 2),
+    (6, '审批', 3, 'approve,,,,,', '', 5, 1);

@@ -332,11 +332,7 @@ public class NorviviaWebUI
         session["deptid"] = deptid;
         session["userdeptid"] = FlowHelper.GetDept(userid);
 
-        NorviviaJWT.UserInfo user = null;
-        if (p == null)
-        {
-            user = NorviviaWebUI.GetNorviviaJWT(userid, deptid, iUsernum, username, deptname);
-        }
+        NorviviaJWT.UserInfo user = NorviviaWebUI.GetNorviviaJWT(userid, deptid, iUsernum, username, deptname);
 
         string sDllName = Common.GetConfig("LoginDLL");
         if (!string.IsNullOrEmpty(sDllName))

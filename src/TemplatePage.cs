@@ -7,7 +7,7 @@ using FreeGrid;
 /// p.aspx：装入 conn/gridxml 下 f 参数指定的模板，显示请求初始值（地址参数）指定的记录，
 /// 提交时保存并跳转到 NorviviaGridEx.GetRedirectUrl
 /// </summary>
-public class TemplatePage : Page
+public class TemplatePage : PDPBasePage
 {
     private NorviviaDocument doc = new NorviviaDocument("doc");
 

@@ -22,9 +22,10 @@ namespace Norvivia.Tests
         }
 
         /// <summary>
-        /// Returns the path of the new database file
+        /// Returns the path of the new database file. The schema's seeded menu (tbModuleInfo) is left out
+        /// unless bMenu: tests that build their own modules start from an empty table.
         /// </summary>
-        public static string Create()
+        public static string Create(bool bMenu = false)
         {
             string strBase = AppDomain.CurrentDomain.BaseDirectory;
             Directory.CreateDirectory(Path.Combine(strBase, "App_Data"));
@@ -34,7 +35,7 @@ namespace Norvivia.Tests
                 conn.Open();
                 using (SqliteCommand cmd = conn.CreateCommand())
                 {
-                    cmd.CommandText = File.ReadAllText(Path.Combine(Root, "db/schema.sql"));
+                    cmd.CommandText = File.ReadAllText(Path.Combine(Root, "db/schema.sql")) + (bMenu ? "" : "DELETE FROM tbModuleInfo; DELETE FROM sqlite_sequence WHERE name='tbModuleInfo';");
                     cmd.ExecuteNonQuery();
                 }
             }
