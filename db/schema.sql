@@ -234,3 +234,15 @@ ALTER TABLE dbUser ADD COLUMN photo TEXT;
 ALTER TABLE dbUser ADD COLUMN attachment TEXT;
 ALTER TABLE dbUser ADD COLUMN signfile TEXT;
 INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES ('downloadfile', 'this', 'FreeGrid.NorviviaDownloadFile', '下载文件', 'null');
+
+-- 菜单（登录与菜单）：权限位 1 系统管理（授予管理员）；系统管理下为 p.aspx 模板页面，流程下为示例流程 approve
+-- （流程模块参数：flowid,检索词,选择类型,编码,状态项,流程类型）
+INSERT INTO tbprivbits (bitID, bitValue, bitDesc, ifVisible) VALUES ('SysAdmin', 1, '系统管理', 0);
+INSERT INTO tbUserGroupBit (usernum, bitValue, programNum) VALUES (1, 1, 0);
+INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES
+    (1, '系统管理', 1, '', '1', NULL, 1),
+    (2, '模块', 2, '/p.aspx?f=module', '1', 1, 1),
+    (3, '用户', 2, '/p.aspx?f=user', '1', 1, 2),
+    (4, '日志类型', 2, '/p.aspx?f=logtype', '1', 1, 3),
+    (5, '流程', 1, '', '', NULL, 2),
+    (6, '审批', 3, 'approve,,,,,', '', 5, 1);
