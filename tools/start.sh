@@ -27,6 +27,16 @@ stop
 mkdir -p "$run/nginx"
 dotnet build src/Norvivia.csproj -nologo -v q || exit 1
 
+# client libraries from npm (package.json) to the paths the C# registers
+npm ci --no-audit --no-fund -s || exit 1
+c="$top/site/conn"
+mkdir -p "$c/jsfile/jquery" "$c/cssfile/custom-theme"
+cp node_modules/jquery/dist/jquery.min.js "$c/jsfile/jquery.min.js"
+cp node_modules/jquery-ui-dist/jquery-ui.js "$c/jsfile/jquery/jquery-ui-1.10.3.custom.js"
+cp node_modules/jquery-ui-dist/jquery-ui.css "$c/cssfile/custom-theme/jquery-ui-1.10.4.custom.css"
+cp -r node_modules/jquery-ui-dist/images "$c/cssfile/custom-theme/"
+cp node_modules/blueimp-md5/js/md5.js "$c/jsfile/md5.js"
+
 db="$top/site/App_Data/norvivia.db"
 if [ ! -f "$db" ]; then
     mkdir -p "$(dirname "$db")"
