@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Web;
 using System.Web.UI;
 using System.Xml;
 
+using AjaxPro;
 using DBAdapte;
 using FreeGrid;
 using NorviviaClassExt;
@@ -82,5 +84,39 @@ public class NorviviaGrid
             doc.LoadRecord(dr, fGetList == null ? null : fGetList(doc));
         NorviviaGridEx.RegisterClientClass(p);
         doc.CreateWeb(c);
+    }
+    /// <summary>
+    /// 下拉框的相关控件改变后重取选项（客户端 UpdateOption）：strType、options 为 GetInnerDataJson 给出的选项说明，
+    /// values 为相关控件的值，键为 ClientID（文档ID_模板id），SQL 里的 $Y('模板id') 取它；返回 [值,文字] 的数组
+    /// </summary>
+    [AjaxMethod]
+    public static List<string[]> GetSelectItems(string strType, JavaScriptObject options, JavaScriptObject values)
+    {
+        XmlElement nd = new XmlDocument().CreateElement("options");
+        foreach (KeyValuePair<string, object> kv in options)
+        {
+            if (kv.Key == "sql")
+                nd.InnerText = kv.Value.ToStr();
+            else
+                nd.SetAttribute(kv.Key, kv.Value.ToStr());
+        }
+        NorviviaSelectData data = NorviviaSelectData.CreateData(strType);
+        data.ParseXml(nd);
+
+        // 没有控件的文档：引用都按请求初始值取；文档ID不知道，ClientID 各个"_"之后的部分都作为id
+        NorviviaDocument doc = new NorviviaDocument("");
+        foreach (KeyValuePair<string, object> kv in values)
+        {
+            for (string strId = kv.Key; ; strId = strId.Substring(strId.IndexOf('_') + 1))
+            {
+                doc.SetRequestInit(strId, kv.Value);
+                if (strId.IndexOf('_') < 0)
+                    break;
+            }
+        }
+        List<string[]> lstItems = new List<string[]>();
+        foreach (KeyValuePair<string, string> kv in data.GetItems(doc))
+            lstItems.Add(new string[] { kv.Key, kv.Value });
+        return lstItems;
     }
 }
