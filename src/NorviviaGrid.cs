@@ -85,6 +85,23 @@ public class NorviviaGrid
         NorviviaGridEx.RegisterClientClass(p);
         doc.CreateWeb(c);
     }
+
+    /// <summary>
+    /// 用户与权限（用户库）
+    /// </summary>
+    public static UserPrivilege.UserCtrlClass GetUserPrivilege()
+    {
+        return new UserPrivilege.UserCtrlClass(GetUserDB());
+    }
+
+    /// <summary>
+    /// 部门查询（用户库）
+    /// </summary>
+    public static Linger.Device.DeviceParamOperate GetDeviceParamOperate()
+    {
+        return new Linger.Device.DeviceParamOperate(GetUserDB());
+    }
+
     /// <summary>
     /// 下拉框的相关控件改变后重取选项（客户端 UpdateOption）：strType、options 为 GetInnerDataJson 给出的选项说明，
     /// values 为相关控件的值，键为 ClientID（文档ID_模板id），SQL 里的 $Y('模板id') 取它；返回 [值,文字] 的数组
