@@ -389,6 +389,7 @@ public class NorviviaWebUI
         string token = NorviviaJWT.JwtHelper.CreateToken(user, iLoginTimeout * 1.0, true);
         HttpCookie cook = new HttpCookie("norvivia_jwt", token);
         HttpContext.Current.Response.Cookies.Set(cook);
+        HttpContext.Current.Request.Cookies.Set(cook);
         return token;
     }
 
