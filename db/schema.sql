@@ -246,3 +246,18 @@ INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepri
     (4, '日志类型', 2, '/p.aspx?f=logtype', '1', 1, 3),
     (5, '流程', 1, '', '', NULL, 2),
     (6, '审批', 3, 'approve,,,,,', '', 5, 1);
+
+-- 用户控件（树、预检索、标签条、内表、甘特图）：目录注册标签，jsclass 为客户端类（Function 包装，类在控件脚本中，晚于目录定义）；
+-- 模板 conn/gridxml/tree|search|tabbar|innertable|gantte.xml，菜单在“系统管理”下
+INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES
+    ('dtree', 'this', 'NorviviaDynaTree', '树', 'Function("o", "return new NorviviaTree(o)")'),
+    ('search', 'this', 'NorviviaSearch', '预检索', 'null'),
+    ('tabbar', 'this', 'NorviviaTabBar', '标签条', 'Function("o", "return new NorviviaTabBarCtrl(o)")'),
+    ('innertable', 'this', 'NorviviaInnerTable', '内表', 'Function("o", "return new NorviviaInnerTableCtrl(o)")'),
+    ('gantte', 'this', 'NorviviaGantteGraph', '甘特图', 'Function("o", "return new NorviviaGantte(o)")');
+INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES
+    (141, '部门与用户（树）', 2, '/p.aspx?f=tree', '1', 1, 141),
+    (142, '登录记录查询', 2, '/p.aspx?f=search', '1', 1, 142),
+    (143, '用户标签条', 2, '/p.aspx?f=tabbar', '1', 1, 143),
+    (144, '登录记录（内表）', 2, '/p.aspx?f=innertable&userid=admin', '1', 1, 144),
+    (145, '流程历史（甘特图）', 2, '/p.aspx?f=gantte', '1', 1, 145);

@@ -198,7 +198,7 @@ public class NorviviaDynaTree : NorviviaAscxControl
 						MethodInfo teMethod = teType.GetMethod(kvp.Value);
 						if (teMethod != null)
 						{
-							t.GroupFuncs += (NorviviaTreeControl.GroupFunc)Delegate.CreateDelegate(typeof(NorviviaTreeControl.GroupFunc), this, teMethod);
+							t.GroupFuncs += (NorviviaTreeControl.GroupFunc)Delegate.CreateDelegate(typeof(NorviviaTreeControl.GroupFunc), t, teMethod);
 						}
 						// funcName is recorded even when no method of that name is found.
 						t.funcName = kvp.Value;
