@@ -5,12 +5,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Mono.Data.Sqlite;
 
 namespace Norvivia.Tests
 {
     /// <summary>
     /// The site served as the start command serves it (fastcgi-mono-server4 behind nginx, 127.0.0.1, free
-    /// ports), over a temporary web root holding links to every entry of site/ plus the pages of tests/site/.
+    /// ports), over a temporary web root holding links to every entry of site/ (App_Data aside) plus the pages of tests/site/
+    /// and a fresh database.
     /// </summary>
     public class StartedSite : IDisposable
     {
@@ -24,7 +26,12 @@ namespace Norvivia.Tests
             string strWeb = Path.Combine(strRoot, "web");
             Directory.CreateDirectory(strWeb);
             foreach (string s in Directory.GetFileSystemEntries(Path.Combine(strTop, "site")))
-                Process.Start("ln", "-s \"" + s + "\" \"" + strWeb + "\"").WaitForExit();
+                if (Path.GetFileName(s) != "App_Data")
+                    Process.Start("ln", "-s \"" + s + "\" \"" + strWeb + "\"").WaitForExit();
+            // its own database from db/schema.sql, where bin/ConnCfg.xml names it (App_Data/norvivia.db under the web root)
+            Directory.CreateDirectory(Path.Combine(strWeb, "App_Data"));
+            strDb = Path.Combine(strWeb, "App_Data/norvivia.db");
+            Exec(File.ReadAllText(Path.Combine(strTop, "db/schema.sql")));
             foreach (string s in Directory.GetFiles(Path.Combine(strTop, "tests/site")))
                 File.Copy(s, Path.Combine(strWeb, Path.GetFileName(s)));
 
@@ -39,6 +46,21 @@ namespace Norvivia.Tests
             pFcgi = Process.Start(fcgi);
             pNginx = Process.Start(Quiet("nginx", "-e " + strRoot + "/error.log -c " + strRoot + "/nginx.conf -g \"daemon off;\""));
             strUrl = "http://127.0.0.1:" + nPort;
+        }
+
+        private readonly string strDb;
+
+        public void Exec(string strSql)
+        {
+            using (SqliteConnection conn = new SqliteConnection("Data Source=" + strDb + ";Version=3"))
+            {
+                conn.Open();
+                using (SqliteCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = strSql;
+                    cmd.ExecuteNonQuery();
+                }
+            }
         }
 
         private static ProcessStartInfo Quiet(string strFile, string strArgs)

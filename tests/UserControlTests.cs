@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Hosting;
+using Xunit;
+using DBAdapte;
+using FreeGrid;
+using SolteTec;
+
+namespace Norvivia.Tests
+{
+    /// <summary>
+    /// The user controls' code behind the views: tree keys and sources, the LoadFromXml of search, inner table and
+    /// gantt, the inner table's Ajax rows, the graph base's default list
+    /// </summary>
+    [Collection("Db")]
+    public class UserControlTests
+    {
+        private static void NewRequest()
+        {
+            TestSite.Init();
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext.Current = new HttpContext(new SimpleWorkerRequest("p.aspx", "", new StringWriter()));
+        }
+
+        private static string Names(DataTable dt)
+        {
+            return string.Join(",", dt.Rows.Cast<DataRow>().Select(r => r["deptname"]));
+        }
+
+        [Fact]
+        public void DynaTree_LoadXmlToControl_MapsEveryKey()
+        {
+            NewRequest();
+            NorviviaDynaTree tree = new NorviviaDynaTree { Document = new NorviviaDocument("doc") };
+            NorviviaTreeControl t = new NorviviaTreeControl { ID = "old" };
+            tree.LoadXmlToControl(new Dictionary<string, string>
+            {
+                { "ftb", "dbDept" }, { "fsql", "q" }, { "fnc", "deptname" }, { "fvc", "deptidx" }, { "fimg", "img" }, { "fpc", "pDeptIdx" },
+                { "frc", "deptidx" }, { "fcd", "deptidx>0" }, { "ftp", "datatable" }, { "fcr", "color" }, { "fnd", "ConnMain" },
+                { "fip", "" }, { "fdb", "main" }, { "fpv", "" }, { "fuid", "sa" }, { "fpwd", "" },
+                { "stb", "dbUser" }, { "ssql", "s" }, { "snc", "username" }, { "svc", "usernum" }, { "simg", "i2" }, { "scd", "usertype=1" }, { "scr", "c2" },
+                { "rela", "deptidx" }, { "id", "" }, { "cmd", "" }, { "ae", "True" }, { "st", "" }, { "dn", "7" }, { "scb", "true" }, { "csm", "true" },
+                { "csf", "" }, { "edit", "true" }, { "ll", "true" }, { "search", "true" }, { "fou", "/f?i=" }, { "fiu", "/u?i=" }, { "frm", "frm" },
+                { "gc", "username" }, { "gf", "GetNameGroup" }, { "gi", "g.gif" }, { "showtop", "全部" }, { "unknown", "x" },
+                { "onclick", "alert(node.name%2B1)" }, { "onselect", "f(\\\"x\\\")" }, { "addf", "add('a')" }, { "addpf", "p(\"b\")" },
+            }, t);
+
+            TreeSource f = t.FSource, s = t.SSource;
+            Assert.Equal("dbDept|q|deptname|deptidx|img|pDeptIdx|deptidx|deptidx>0|DataTable|color|ConnMain",
+                string.Join("|", f.TblName, f.SQL, f.NameCol, f.ValueCol, f.ImageCol, f.SelfRela, f.SelfRelaCol, f.Condition, f.DataType, f.ColorCol, f.Node));
+            // empty ip, user and password keep the connection's values; an empty provider is default(DBType)
+            Assert.Equal("<conn><ip>127.0.0.1</ip><db>main</db><pv>SQL</pv><uid>sa</uid><pwd>abc</pwd></conn>", f.Conn.GetString());
+            Assert.Equal("dbUser|s|username|usernum|i2|usertype=1|c2|", string.Join("|", s.TblName, s.SQL, s.NameCol, s.ValueCol, s.ImageCol, s.Condition, s.ColorCol, s.Conn.Database));
+            Assert.Equal("deptidx|old|1|True|1|True|True|True|True|True|True|/f?i=|/u?i=|frm|username|g.gif|全部",
+                string.Join("|", t.RelaColName, t.ID, t.ClickMode, t.AutoExpand, t.Style, t.ShowCheckBox, t.CanSelectMult, t.CanSelFolder, t.NeedModify,
+                    t.LazyLoad, t.NeedSearch, t.FolderUrl, t.FileUrl, t.FrameId, t.GroupCol, t.GroupIcon, t.ShowTopFold));
+            Assert.Equal("测试|其他|GetNameGroup", t.GroupFuncs("测试用户") + "|" + t.GroupFuncs(3) + "|" + t.funcName);
+            Assert.Equal("this.onclick.add(function(node){alert(node.name+1)});this.onselect.add(function(node){f(\"x\")});", t.strEvent);
+            Assert.Equal("add(\\'a\\')|p(\"b\")", t.AddFunction + "|" + t.AddPFunction);
+
+            // not loading: handlers are passed as quoted text, double quotes escaped too; an unknown group method adds no function
+            tree._bLoad = false;
+            NorviviaTreeControl t2 = new NorviviaTreeControl();
+            tree.LoadXmlToControl(new Dictionary<string, string> { { "onclick", "a('x')" }, { "addf", "p(\"b\")" }, { "gf", "NoSuch" }, { "csf", "FALSE" }, { "cmd", "2" } }, t2);
+            Assert.Equal("this.onclick.add('a(\\'x\\')');|p(\\\"b\\\")|NoSuch|True|False|2",
+                string.Join("|", t2.strEvent, t2.AddFunction, t2.funcName, t2.GroupFuncs == null, t2.CanSelFolder, t2.ClickMode));
+        }
+
+        [Fact]
+        public void TreeSource_GetDataTable_FromTableSqlAndParent()
+        {
+            TestDb.Create();
+            NewRequest();
+            using (NorviviaGrid.CreateDBManager())
+            {
+                NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO dbDept (deptidx,pDeptIdx,deptname) VALUES (2,1,'分部'),(3,1,'三部')");
+                TreeSource src = new TreeSource("dbDept", "deptname", "deptidx");
+                Assert.Equal("总部,分部,三部", Names(src.GetDataTable()));
+                Assert.Equal("分部,三部", Names(src.GetDataTable("pDeptIdx", "1")));
+                src.Condition = "deptidx<>2";
+                Assert.Equal("三部", Names(src.GetDataTable("pDeptIdx", "1")));
+
+                // SQL (through GetSQLStatement) and a condition naming a request-init value, parsed for the document
+                NorviviaDocument doc = new NorviviaDocument("doc");
+                doc.SetRequestInit("p", "1");
+                src = new TreeSource { SQL = "(select deptidx,deptname,pDeptIdx from dbDept) d", Condition = "pDeptIdx=$Y('p')", Document = doc };
+                Assert.Equal("分部,三部", Names(src.GetDataTable()));
+
+                src.Node = "NoSuchNode";
+                Assert.Equal("连接数据库失败", Assert.Throws<Exception>(() => src.GetDataTable()).Message);
+            }
+        }
+
+        [Fact]
+        public void Search_LoadFromXml_FillsPropertiesAndConditions()
+        {
+            NewRequest();
+            SearchControl c = new SearchControl();
+            string strConds = HttpUtility.UrlEncode("<c><ConditionName>登录 名</ConditionName><ConditionType>select</ConditionType><ConditionId>sUser</ConditionId>"
+                + "<ConditionSourceType>sql</ConditionSourceType><ConditionSourceContent>select a,b from t</ConditionSourceContent></c><c><ConditionType>datetime</ConditionType></c>");
+            c.LoadFromXml("<search><TableID>s1</TableID><Onclick>go()</Onclick><ConnbNode>ConnMain</ConnbNode><ConnjColumn>a:b:c,d:e:f</ConnjColumn>"
+                + "<Conditions>" + strConds + "</Conditions><Other>x</Other></search>");
+            Assert.Equal("s1|go()|ConnMain|a:b:c,d:e:f", string.Join("|", c.TableID, c.Onclick, c.ConnbNode, c.ConnjColumn));
+            Assert.Equal(2, c.ArrConditions.Count);
+            SearchControl.SearchCondition s = c.ArrConditions[0];
+            Assert.Equal("登录 名|select|sUser|sql|select a,b from t", string.Join("|", s.ConditionName, s.ConditionType, s.ConditionId, s.ConditionSourceType, s.ConditionSourceContent));
+            Assert.Equal("datetime", c.ArrConditions[1].ConditionType);
+        }
+
+        [Fact]
+        public void InnerTable_LoadFromXmlAndAjaxRows()
+        {
+            TestDb.Create();
+            NewRequest();
+            InnerTableControl c = new InnerTableControl();
+            c.LoadFromXml("<innertable><TableID>it</TableID><ShowNum>false</ShowNum><ConnjColumn>a,b</ConnjColumn><DataIdentity>id</DataIdentity>"
+                + "<Cols>" + HttpUtility.UrlEncode("<c><ColName>时间</ColName><ColWidth>80px</ColWidth><ColType>datetime</ColType></c>") + "</Cols></innertable>");
+            Assert.Equal("it|False|a,b|id|时间|80px|datetime|center", string.Join("|", c.TableID, c.ShowNum, c.ConnjColumn, c.ConnIdentity,
+                c.ArrCols[0].ColName, c.ArrCols[0].ColWidth, c.ArrCols[0].ColType, c.ArrCols[0].ColAlign));
+
+            using (NorviviaGrid.CreateDBManager())
+                NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES "
+                    + "('2024-05-06 07:08:09','1.2.3.4','o''k',0),('2024-05-07 07:08:09','1.2.3.4','b',1),('2024-05-08 07:08:09','5.6.7.8','c',0)");
+            NorviviaInnerTableBase it = new NorviviaInnerTableBase();
+            string[] arrTypes = { "datetime", "text" }, arrStyles = { "1", "0" };
+            string strRows = "var arrNewContent=new Array();arrNewContent.push('2024年05月06日');arrNewContent.push('o#$#$k');arrNewContent.push('1');this.addRow(arrNewContent);";
+            Assert.Equal(strRows, it.RefreshByNode(arrTypes, arrStyles, "logintime,loginid", "id", "select * from tbLoginInfo where loginip={0}", "errorcount=0", "", new[] { "1.2.3.4" }));
+            // by connection info (name,ip,type,catalog,schema): the default database; an unknown identity column gives ''
+            Assert.Equal(strRows.Replace("push('1')", "push('')"),
+                it.RefreshByInfo(arrTypes, arrStyles, "logintime,loginid", "nosuch", "select * from tbLoginInfo", "loginid like 'o%'", "main,127.0.0.1,sqlite,cat,sch", new string[0]));
+        }
+
+        [Fact]
+        public void Gantte_LoadFromXml_PropertiesColsMenusAndDecodedDblFunction()
+        {
+            NewRequest();
+            GantteGraphControl g = new GantteGraphControl();
+            g.LoadFromXml("<gantte><GantteID>g1</GantteID><GraphType>1</GraphType><CanEditData>false</CanEditData><GantteDataField>a,b</GantteDataField>"
+                + "<GantteDataTimeField>s,e</GantteDataTimeField><DblFunction>" + HttpUtility.UrlEncode("alert('a b'+x)") + " \r\n</DblFunction>"
+                + "<Cols>" + HttpUtility.UrlEncode("<c><ColName>项目</ColName><AllowSort>true</AllowSort><ColType>8</ColType></c>") + "</Cols>"
+                + "<Menus>" + HttpUtility.UrlEncode("<m><MenuName>看</MenuName><MenuFunction>f(groupID)</MenuFunction></m>") + "</Menus></gantte>");
+            Assert.Equal("g1|1|False|a,b|s,e|alert('a b'+x)", string.Join("|", g.GantteID, g.GraphType, g.CanEditData, g.GantteDataField, g.GantteDataTimeField, g.DblFunction));
+            Assert.Equal("项目|True|8|看|f(groupID)", string.Join("|", g.arrCols[0].ColName, g.arrCols[0].AllowSort, g.arrCols[0].ColType, g.arrMenus[0].MenuName, g.arrMenus[0].MenuFunction));
+        }
+
+        private class Graph : NorviviaGraphControl
+        {
+            public override void SetData(object o)
+            {
+            }
+
+            public override object GetData()
+            {
+                return null;
+            }
+        }
+
+        [Fact]
+        public void GraphControl_DefaultGraphList_FromAttributeConfigOrNone()
+        {
+            NewRequest();
+            Graph g = new Graph();
+            g.Attributes["defaultgraphlist"] = " Pie, Bar";
+            g.DoShow();
+            Assert.Equal(new object[] { "pie", " bar" }, g.DefaultGraphView.ToArray());
+
+            g = new Graph();
+            g.Attributes["defaultgraphlist"] = "NONE";
+            g.DoShow();
+            Assert.Empty(g.DefaultGraphView);
+
+            Common.SetConfig("defaultGraph", " Line ");
+            try
+            {
+                g = new Graph();
+                g.DoShow();
+                Assert.Equal(new object[] { "line" }, g.DefaultGraphView.ToArray());
+            }
+            finally
+            {
+                Common.SetConfig("defaultGraph", "");
+            }
+        }
+    }
+}
