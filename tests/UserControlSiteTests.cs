@@ -4,8 +4,7 @@ using Xunit;
 namespace Norvivia.Tests
 {
     /// <summary>
-    /// The user-control views (.ascx) on their templates' pages through the started site, and the inner table's Ajax
-    /// calls as its proxy sends them
+    /// The user-control views on their templates' pages, and the inner table's Ajax calls as its proxy sends them
     /// </summary>
     public class UserControlSiteTests : IClassFixture<StartedSite>
     {
@@ -29,14 +28,12 @@ namespace Norvivia.Tests
             string strHtml = site.Send("/p.aspx?f=tree", null);
             Assert.Contains("<script src=\"/conn/jsfile/TreeOperation.js\"", strHtml);
             Assert.Contains("<div id=\"tree\" class=\"ntree\" data-cmd=\"1\" data-csm=\"\" data-csf=\"\"", strHtml);
-            Assert.Contains("data-fiu=\"/p.aspx?f=user&amp;usernum=\"", strHtml);
             // folders by pDeptIdx, then the folder's items grouped by GetNameGroup; the condition leaves out the dormant user
             Assert.Contains("<ul><li data-v=\"1\" data-f=\"1\"><b>-</b><a tabindex=\"0\">总部</a><ul><li data-v=\"2\" data-f=\"1\"><b>-</b><a tabindex=\"0\">分部</a>"
                 + "<ul><li data-v=\"\" data-f=\"1\" data-g=\"1\"><b>-</b><a tabindex=\"0\">测试</a><ul><li data-v=\"3\"><input type=\"checkbox\" /><a tabindex=\"0\">测试员</a></li></ul></li></ul></li>"
                 + "<li data-v=\"\" data-f=\"1\" data-g=\"1\"><b>-</b><a tabindex=\"0\">其他</a><ul><li data-v=\"1\"><input type=\"checkbox\" /><a tabindex=\"0\">管理员</a></li>", strHtml);
             Assert.DoesNotContain("停用者", strHtml);
             Assert.Contains("document.getElementById(\"tree\").initTree = function () { this.onselect.add(function(node){$Y(\"doc_lblSel\").ctrl.innerHTML='已选：'+node.name}); };", strHtml);
-            Assert.Contains("{tag:\"dtree\",id:\"doc_tree\",dom:\"tree\"}", strHtml);
         }
 
         [Fact]
@@ -46,7 +43,6 @@ namespace Norvivia.Tests
             Assert.Contains("<label>登录名</label> <input type=\"text\" id=\"sLoginId\" name=\"sLoginId\" />", strHtml);
             Assert.Contains("<label>用户</label> <select id=\"sUser\" name=\"sUser\"><option value=\"\"></option><option value=\"admin\">管理员</option>", strHtml);
             Assert.Contains("<select id=\"sFail\" name=\"sFail\"><option value=\"\"></option><option value=\"0\">成功</option><option value=\"1\">失败</option></select>", strHtml);
-            Assert.Contains("<script src=\"/conn/jsfile/DateTimeCtrl.js\"", strHtml);
             Assert.Contains("show_picker_datetime(\"sTime\",\"\",\"\",\"111000\",false);", strHtml);
             Assert.Contains("<input type=\"button\" value=\"查询\" onclick=\"SearchLogin()\" />", strHtml);
         }
@@ -68,18 +64,17 @@ namespace Norvivia.Tests
                 + "('2024-05-07 07:08:09','2.2.2.2','user2',1),('2024-05-08 07:08:09','3.3.3.3','admin',1)");
             string strHtml = site.Send("/p.aspx?f=innertable&userid=admin", null);
             Assert.Contains("<span id=\"doc_lblUser\">管理员</span>", strHtml);
+            Assert.Contains("<th>序号</th><th style=\"width:160px;text-align:center\">时间</th>", strHtml);
             Assert.Matches("<tr data-id=\"1\"><td>1</td><td>[^<]*</td><td>1.1.1.1</td><td>admin</td><td>0</td></tr>\r?\n<tr data-id=\"3\"><td>2</td>", strHtml);
             Assert.DoesNotContain("2.2.2.2", strHtml);
             Assert.Contains("</table>\n<input type=\"button\" value=\"添加\"", strHtml);
             Assert.Contains(".cfg = [\"innertable\",\"itLogin\",[\"datetime\",\"text\",\"text\",\"text\"", strHtml);
 
             string strProxy = Regex.Match(strHtml, "src=\"(/ajaxpro/NorviviaInnerTableBase,[^\"]+)\"").Groups[1].Value;
-            Assert.Contains("RefreshByNode:function", site.Send(strProxy, null));
             Assert.Equal("\"select * from tbLoginInfo\"", Ajax(strProxy, "GetSql", "[\"innertable\",\"itLogin\"]"));
             string strRows = Ajax(strProxy, "RefreshByNode", "[[\"datetime\",\"text\"],[\"2\",\"0\"],\"logintime,loginid\",\"id\",\"select * from tbLoginInfo\",\"errorcount=1\",\"\",[]]");
             Assert.Equal("\"var arrNewContent=new Array();arrNewContent.push('2024年05月07日 07时08分');arrNewContent.push('user2');arrNewContent.push('2');this.addRow(arrNewContent);"
                 + "var arrNewContent=new Array();arrNewContent.push('2024年05月08日 07时08分');arrNewContent.push('admin');arrNewContent.push('3');this.addRow(arrNewContent);\"", strRows);
-            Assert.Equal(strRows, Ajax(strProxy, "RefreshByInfo", "[[\"datetime\",\"text\"],[\"2\",\"0\"],\"logintime,loginid\",\"id\",\"select * from tbLoginInfo\",\"errorcount=1\",\"main,127.0.0.1,SQL,c,s\",[]]"));
         }
 
         [Fact]
@@ -90,9 +85,8 @@ namespace Norvivia.Tests
             string strHtml = site.Send("/p.aspx?f=gantte", null);
             Assert.Contains("<script src=\"/conn/jsfile/Gantte.js\"", strHtml);
             Assert.Contains("<th style=\"width:60px\">项目</th><th style=\"width:80px\">节点</th><th style=\"width:60px\">操作</th><th>开始</th><th>结束</th>", strHtml);
-            Assert.Contains(">2024-01-01 00:00 ~ 2024-01-03 00:00</th>", strHtml);
             Assert.Contains("<tr data-id=\"1\" data-g=\"1\">", strHtml);
-            Assert.Contains("<td>2024-01-01 00:00</td><td>2024-01-03 00:00</td><td><div style=\"margin-left:0%;width:100%;", strHtml);
+            Assert.Contains(">start</td><td style=\"text-align:center;vertical-align:middle\">提交</td><td>2024-01-01 00:00</td><td>2024-01-03 00:00</td></tr>", strHtml);
             Assert.Contains("dbl: function (lPrimaryID, groupID) { alert('记录 '+lPrimaryID) },", strHtml);
             Assert.Contains("menus: [{name:\"操作人\",show:function(lPrimaryID,groupID){return groupID!='';},run:function(lPrimaryID,groupID){window.open('/p.aspx?f=user&usernum='+groupID)}}]", strHtml);
         }

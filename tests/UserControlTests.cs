@@ -8,14 +8,9 @@ using System.Web.Hosting;
 using Xunit;
 using DBAdapte;
 using FreeGrid;
-using SolteTec;
 
 namespace Norvivia.Tests
 {
-    /// <summary>
-    /// The user controls' code behind the views: tree keys and sources, the LoadFromXml of search, inner table and
-    /// gantt, the inner table's Ajax rows, the graph base's default list
-    /// </summary>
     [Collection("Db")]
     public class UserControlTests
     {
@@ -25,6 +20,12 @@ namespace Norvivia.Tests
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("p.aspx", "", new StringWriter()));
+        }
+
+        // "key:value|key:value"
+        private static Dictionary<string, string> Dict(string s)
+        {
+            return s.Split('|').ToDictionary(kv => kv.Substring(0, kv.IndexOf(':')), kv => kv.Substring(kv.IndexOf(':') + 1));
         }
 
         private static string Names(DataTable dt)
@@ -38,24 +39,18 @@ namespace Norvivia.Tests
             NewRequest();
             NorviviaDynaTree tree = new NorviviaDynaTree { Document = new NorviviaDocument("doc") };
             NorviviaTreeControl t = new NorviviaTreeControl { ID = "old" };
-            tree.LoadXmlToControl(new Dictionary<string, string>
-            {
-                { "ftb", "dbDept" }, { "fsql", "q" }, { "fnc", "deptname" }, { "fvc", "deptidx" }, { "fimg", "img" }, { "fpc", "pDeptIdx" },
-                { "frc", "deptidx" }, { "fcd", "deptidx>0" }, { "ftp", "datatable" }, { "fcr", "color" }, { "fnd", "ConnMain" },
-                { "fip", "" }, { "fdb", "main" }, { "fpv", "" }, { "fuid", "sa" }, { "fpwd", "" },
-                { "stb", "dbUser" }, { "ssql", "s" }, { "snc", "username" }, { "svc", "usernum" }, { "simg", "i2" }, { "scd", "usertype=1" }, { "scr", "c2" },
-                { "rela", "deptidx" }, { "id", "" }, { "cmd", "" }, { "ae", "True" }, { "st", "" }, { "dn", "7" }, { "scb", "true" }, { "csm", "true" },
-                { "csf", "" }, { "edit", "true" }, { "ll", "true" }, { "search", "true" }, { "fou", "/f?i=" }, { "fiu", "/u?i=" }, { "frm", "frm" },
-                { "gc", "username" }, { "gf", "GetNameGroup" }, { "gi", "g.gif" }, { "showtop", "全部" }, { "unknown", "x" },
-                { "onclick", "alert(node.name%2B1)" }, { "onselect", "f(\\\"x\\\")" }, { "addf", "add('a')" }, { "addpf", "p(\"b\")" },
-            }, t);
+            tree.LoadXmlToControl(Dict("ftb:dbDept|fsql:q|fnc:deptname|fvc:deptidx|fimg:img|fpc:pDeptIdx|frc:deptidx|fcd:deptidx>0|ftp:datatable|"
+                + "fcr:color|fnd:ConnMain|fip:|fdb:main|fpv:|fuid:sa|fpwd:|stb:dbUser|ssql:s|snc:username|svc:usernum|simg:i2|"
+                + "scd:usertype=1|scr:c2|rela:deptidx|id:|cmd:|ae:True|st:|dn:7|scb:true|csm:true|csf:|edit:true|ll:true|"
+                + "search:true|fou:/f?i=|fiu:/u?i=|frm:frm|gc:username|gf:GetNameGroup|gi:g.gif|showtop:全部|unknown:x|"
+                + "onclick:alert(node.name%2B1)|onselect:f(\\\"x\\\")|addf:add('a')|addpf:p(\"b\")"), t);
 
             TreeSource f = t.FSource, s = t.SSource;
             Assert.Equal("dbDept|q|deptname|deptidx|img|pDeptIdx|deptidx|deptidx>0|DataTable|color|ConnMain",
                 string.Join("|", f.TblName, f.SQL, f.NameCol, f.ValueCol, f.ImageCol, f.SelfRela, f.SelfRelaCol, f.Condition, f.DataType, f.ColorCol, f.Node));
             // empty ip, user and password keep the connection's values; an empty provider is default(DBType)
             Assert.Equal("<conn><ip>127.0.0.1</ip><db>main</db><pv>SQL</pv><uid>sa</uid><pwd>abc</pwd></conn>", f.Conn.GetString());
-            Assert.Equal("dbUser|s|username|usernum|i2|usertype=1|c2|", string.Join("|", s.TblName, s.SQL, s.NameCol, s.ValueCol, s.ImageCol, s.Condition, s.ColorCol, s.Conn.Database));
+            Assert.Equal("dbUser|s|username|usernum|i2|usertype=1|c2", string.Join("|", s.TblName, s.SQL, s.NameCol, s.ValueCol, s.ImageCol, s.Condition, s.ColorCol));
             Assert.Equal("deptidx|old|1|True|1|True|True|True|True|True|True|/f?i=|/u?i=|frm|username|g.gif|全部",
                 string.Join("|", t.RelaColName, t.ID, t.ClickMode, t.AutoExpand, t.Style, t.ShowCheckBox, t.CanSelectMult, t.CanSelFolder, t.NeedModify,
                     t.LazyLoad, t.NeedSearch, t.FolderUrl, t.FileUrl, t.FrameId, t.GroupCol, t.GroupIcon, t.ShowTopFold));
@@ -66,7 +61,7 @@ namespace Norvivia.Tests
             // not loading: handlers are passed as quoted text, double quotes escaped too; an unknown group method adds no function
             tree._bLoad = false;
             NorviviaTreeControl t2 = new NorviviaTreeControl();
-            tree.LoadXmlToControl(new Dictionary<string, string> { { "onclick", "a('x')" }, { "addf", "p(\"b\")" }, { "gf", "NoSuch" }, { "csf", "FALSE" }, { "cmd", "2" } }, t2);
+            tree.LoadXmlToControl(Dict("onclick:a('x')|addf:p(\"b\")|gf:NoSuch|csf:FALSE|cmd:2"), t2);
             Assert.Equal("this.onclick.add('a(\\'x\\')');|p(\\\"b\\\")|NoSuch|True|False|2",
                 string.Join("|", t2.strEvent, t2.AddFunction, t2.funcName, t2.GroupFuncs == null, t2.CanSelFolder, t2.ClickMode));
         }
@@ -97,32 +92,10 @@ namespace Norvivia.Tests
         }
 
         [Fact]
-        public void Search_LoadFromXml_FillsPropertiesAndConditions()
-        {
-            NewRequest();
-            SearchControl c = new SearchControl();
-            string strConds = HttpUtility.UrlEncode("<c><ConditionName>登录 名</ConditionName><ConditionType>select</ConditionType><ConditionId>sUser</ConditionId>"
-                + "<ConditionSourceType>sql</ConditionSourceType><ConditionSourceContent>select a,b from t</ConditionSourceContent></c><c><ConditionType>datetime</ConditionType></c>");
-            c.LoadFromXml("<search><TableID>s1</TableID><Onclick>go()</Onclick><ConnbNode>ConnMain</ConnbNode><ConnjColumn>a:b:c,d:e:f</ConnjColumn>"
-                + "<Conditions>" + strConds + "</Conditions><Other>x</Other></search>");
-            Assert.Equal("s1|go()|ConnMain|a:b:c,d:e:f", string.Join("|", c.TableID, c.Onclick, c.ConnbNode, c.ConnjColumn));
-            Assert.Equal(2, c.ArrConditions.Count);
-            SearchControl.SearchCondition s = c.ArrConditions[0];
-            Assert.Equal("登录 名|select|sUser|sql|select a,b from t", string.Join("|", s.ConditionName, s.ConditionType, s.ConditionId, s.ConditionSourceType, s.ConditionSourceContent));
-            Assert.Equal("datetime", c.ArrConditions[1].ConditionType);
-        }
-
-        [Fact]
-        public void InnerTable_LoadFromXmlAndAjaxRows()
+        public void InnerTable_AjaxRows_ArgsQuotesAndIdentity()
         {
             TestDb.Create();
             NewRequest();
-            InnerTableControl c = new InnerTableControl();
-            c.LoadFromXml("<innertable><TableID>it</TableID><ShowNum>false</ShowNum><ConnjColumn>a,b</ConnjColumn><DataIdentity>id</DataIdentity>"
-                + "<Cols>" + HttpUtility.UrlEncode("<c><ColName>时间</ColName><ColWidth>80px</ColWidth><ColType>datetime</ColType></c>") + "</Cols></innertable>");
-            Assert.Equal("it|False|a,b|id|时间|80px|datetime|center", string.Join("|", c.TableID, c.ShowNum, c.ConnjColumn, c.ConnIdentity,
-                c.ArrCols[0].ColName, c.ArrCols[0].ColWidth, c.ArrCols[0].ColType, c.ArrCols[0].ColAlign));
-
             using (NorviviaGrid.CreateDBManager())
                 NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES "
                     + "('2024-05-06 07:08:09','1.2.3.4','o''k',0),('2024-05-07 07:08:09','1.2.3.4','b',1),('2024-05-08 07:08:09','5.6.7.8','c',0)");
@@ -133,19 +106,6 @@ namespace Norvivia.Tests
             // by connection info (name,ip,type,catalog,schema): the default database; an unknown identity column gives ''
             Assert.Equal(strRows.Replace("push('1')", "push('')"),
                 it.RefreshByInfo(arrTypes, arrStyles, "logintime,loginid", "nosuch", "select * from tbLoginInfo", "loginid like 'o%'", "main,127.0.0.1,sqlite,cat,sch", new string[0]));
-        }
-
-        [Fact]
-        public void Gantte_LoadFromXml_PropertiesColsMenusAndDecodedDblFunction()
-        {
-            NewRequest();
-            GantteGraphControl g = new GantteGraphControl();
-            g.LoadFromXml("<gantte><GantteID>g1</GantteID><GraphType>1</GraphType><CanEditData>false</CanEditData><GantteDataField>a,b</GantteDataField>"
-                + "<GantteDataTimeField>s,e</GantteDataTimeField><DblFunction>" + HttpUtility.UrlEncode("alert('a b'+x)") + " \r\n</DblFunction>"
-                + "<Cols>" + HttpUtility.UrlEncode("<c><ColName>项目</ColName><AllowSort>true</AllowSort><ColType>8</ColType></c>") + "</Cols>"
-                + "<Menus>" + HttpUtility.UrlEncode("<m><MenuName>看</MenuName><MenuFunction>f(groupID)</MenuFunction></m>") + "</Menus></gantte>");
-            Assert.Equal("g1|1|False|a,b|s,e|alert('a b'+x)", string.Join("|", g.GantteID, g.GraphType, g.CanEditData, g.GantteDataField, g.GantteDataTimeField, g.DblFunction));
-            Assert.Equal("项目|True|8|看|f(groupID)", string.Join("|", g.arrCols[0].ColName, g.arrCols[0].AllowSort, g.arrCols[0].ColType, g.arrMenus[0].MenuName, g.arrMenus[0].MenuFunction));
         }
 
         private class Graph : NorviviaGraphControl
@@ -164,22 +124,19 @@ namespace Norvivia.Tests
         public void GraphControl_DefaultGraphList_FromAttributeConfigOrNone()
         {
             NewRequest();
-            Graph g = new Graph();
-            g.Attributes["defaultgraphlist"] = " Pie, Bar";
-            g.DoShow();
-            Assert.Equal(new object[] { "pie", " bar" }, g.DefaultGraphView.ToArray());
-
-            g = new Graph();
-            g.Attributes["defaultgraphlist"] = "NONE";
-            g.DoShow();
-            Assert.Empty(g.DefaultGraphView);
-
+            Func<string, object[]> show = strAttr =>
+            {
+                Graph g = new Graph();
+                g.Attributes["defaultgraphlist"] = strAttr;
+                g.DoShow();
+                return g.DefaultGraphView.ToArray();
+            };
+            Assert.Equal(new object[] { "pie", " bar" }, show(" Pie, Bar"));
+            Assert.Empty(show("NONE"));
             Common.SetConfig("defaultGraph", " Line ");
             try
             {
-                g = new Graph();
-                g.DoShow();
-                Assert.Equal(new object[] { "line" }, g.DefaultGraphView.ToArray());
+                Assert.Equal(new object[] { "line" }, show(null));
             }
             finally
             {

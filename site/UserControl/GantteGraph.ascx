@@ -2,39 +2,20 @@
 <%@ Import Namespace="System.Data" %>
 <%-- 替身：甘特图的 ActiveX 控件（CodeBase /conn/cabfile/activet.cab）不重建。这里把控件的行（ConniDataSql 的结果，
      列为 GantteDataField，列头取 Cols）和时间字段（GantteDataTimeField，列头 GantteETimeFieldName）列成表，
-     GraphType 不为 -1 时加一列时间条（第一对时间字段）；双击行执行 DblFunction，右键列出 Menus，参数 lPrimaryID（NoteField）、groupID（GroupField） --%>
+     双击行执行 DblFunction，右键列出 Menus，参数 lPrimaryID（NoteField）、groupID（GroupField） --%>
 <script runat="server">
     protected DataTable dtRows = new DataTable();
-    protected DateTime tMin = DateTime.MaxValue, tMax = DateTime.MinValue;
 
     protected override void OnLoad(EventArgs e)
     {
         using (IDataReader dr = new TreeSource.TreeConn().GetDBAdapter(ConnbNode).ExecuteReader(NorviviaGrid.GetSQLStatement(ConniDataSql)))
             dtRows.Load(dr);
-        foreach (DataRow r in dtRows.Rows)
-            foreach (string s in arrTimeField)
-                if (s != "" && r[s] != DBNull.Value)
-                {
-                    DateTime t = Convert.ToDateTime(r[s]);
-                    tMin = t < tMin ? t : tMin;
-                    tMax = t > tMax ? t : tMax;
-                }
     }
 
     protected string Cell(DataRow r, string strField, bool bTime = false)
     {
         object o = strField == "" ? null : r[strField];
         return HttpUtility.HtmlEncode(bTime && o != DBNull.Value ? Convert.ToDateTime(o).ToString("yyyy-MM-dd HH:mm") : Convert.ToString(o));
-    }
-
-    // 时间条：占全部时间范围的位置
-    protected string Bar(DataRow r)
-    {
-        if (r[arrTimeField[0]] == DBNull.Value || r[arrTimeField[1]] == DBNull.Value || tMax <= tMin)
-            return "";
-        double dAll = (tMax - tMin).TotalSeconds;
-        double dStart = (Convert.ToDateTime(r[arrTimeField[0]]) - tMin).TotalSeconds, dEnd = (Convert.ToDateTime(r[arrTimeField[1]]) - tMin).TotalSeconds;
-        return string.Format("<div style=\"margin-left:{0:0.#}%;width:{1:0.#}%;min-width:2px;height:10px;background:#48c\"></div>", dStart * 100 / dAll, (dEnd - dStart) * 100 / dAll);
     }
 
     protected string GetMenus()
@@ -49,13 +30,11 @@
 <div id="<%= ClientID %>" class="ngantte" style="width:<%= Width %>;height:<%= Height %>;overflow:auto">
 <table border="1" cellspacing="0" cellpadding="3" style="width:100%"><tr><% if (ShowNum) { %><th>序号</th><% } %>
 <% for (int i = 0; arrField != null && i < arrField.Length; i++) { GantteCol c = i < arrCols.Count ? arrCols[i] : new GantteCol(); %><th style="width:<%= c.ColWidth %>"><%= HttpUtility.HtmlEncode(c.ColName == "" ? arrField[i] : c.ColName) %></th><% } %>
-<% for (int i = 0; i < arrTimeField.Length; i++) { %><th><%= HttpUtility.HtmlEncode(i < timeName.Length ? timeName[i] : arrTimeField[i]) %></th><% } %>
-<% if (GraphType != -1) { %><th style="width:40%"><%= tMin > tMax ? "" : tMin.ToString("yyyy-MM-dd HH:mm") + " ~ " + tMax.ToString("yyyy-MM-dd HH:mm") %></th><% } %></tr>
+<% for (int i = 0; i < arrTimeField.Length; i++) { %><th><%= HttpUtility.HtmlEncode(i < timeName.Length ? timeName[i] : arrTimeField[i]) %></th><% } %></tr>
 <% for (int n = 0; n < dtRows.Rows.Count; n++) { DataRow r = dtRows.Rows[n]; %><tr data-id="<%= Cell(r, NoteField) %>" data-g="<%= Cell(r, GroupField) %>"<%= ColorField == "" ? "" : " style=\"color:" + Cell(r, ColorField) + "\"" %>>
 <% if (ShowNum) { %><td><%= n + 1 %></td><% } %>
 <% for (int i = 0; arrField != null && i < arrField.Length; i++) { GantteCol c = i < arrCols.Count ? arrCols[i] : new GantteCol(); %><td style="text-align:<%= c.StyleAlign %>;vertical-align:<%= c.StyleVAlign %>"><%= Cell(r, arrField[i]) %></td><% } %>
-<% foreach (string s in arrTimeField) { %><td><%= Cell(r, s, s != "") %></td><% } %>
-<% if (GraphType != -1) { %><td><%= Bar(r) %></td><% } %></tr>
+<% foreach (string s in arrTimeField) { %><td><%= Cell(r, s, s != "") %></td><% } %></tr>
 <% } %></table>
 </div>
 <script type="text/javascript">
