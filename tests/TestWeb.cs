@@ -35,6 +35,7 @@ namespace Norvivia.Tests
         {
             Output = sw;
             client = c;
+            Headers["Host"] = "127.0.0.1";
             if (strForm != null)
             {
                 arrBody = Encoding.UTF8.GetBytes(strForm);
