@@ -10,9 +10,8 @@ using System.Web.UI;
 namespace Norvivia.Tests
 {
     /// <summary>
-    /// A request of the site as the server hands it over: client address, headers (cookies among them),
-    /// an optional form post, and an in-process session kept across requests of one Client.
-    /// Run() makes it current and processes a Page on it; response headers are recorded on flush.
+    /// A current request of the site: client address, headers (cookies among them), an optional form post,
+    /// and a session kept across the requests of one Client; response headers are recorded on flush.
     /// </summary>
     public class TestWeb : SimpleWorkerRequest
     {
@@ -24,16 +23,16 @@ namespace Norvivia.Tests
             public Dictionary<string, string> Cookies = new Dictionary<string, string>();
         }
 
-        public readonly StringWriter Output;
         public readonly Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public readonly Dictionary<string, string> SentHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Client client;
+        private readonly StringWriter output;
         private readonly byte[] arrBody;
 
         private TestWeb(string strPage, string strQuery, Client c, string strForm, StringWriter sw)
             : base(strPage, strQuery, sw)
         {
-            Output = sw;
+            output = sw;
             client = c;
             Headers["Host"] = "127.0.0.1";
             if (strForm != null)
@@ -47,9 +46,7 @@ namespace Norvivia.Tests
             if (lst.Count > 0) Headers["Cookie"] = string.Join("; ", lst);
         }
 
-        /// <summary>
-        /// A new current request; headers are "Name: value" strings
-        /// </summary>
+        // headers are "Name: value" strings
         public static HttpContext Open(Client c, string strPage, string strQuery = "", string strForm = null, params string[] arrHeader)
         {
             TestSite.Init();
@@ -65,9 +62,7 @@ namespace Norvivia.Tests
             return ctx;
         }
 
-        /// <summary>
-        /// Processes p on a new current request (its lifecycle runs; a page without markup renders nothing)
-        /// </summary>
+        // processes p on a new current request
         public static T Run<T>(T p, Client c, string strPage, string strQuery = "", string strForm = null, params string[] arrHeader) where T : Page
         {
             HttpContext ctx = Open(c, strPage, strQuery, strForm, arrHeader);
@@ -76,16 +71,14 @@ namespace Norvivia.Tests
             return p;
         }
 
-        /// <summary>
-        /// Flushes the current response: keeps its cookies in the client, returns the body written so far
-        /// </summary>
+        // flushes the current response, keeps its cookies in the client and returns its body so far
         public static string Flush(Client c)
         {
             HttpContext ctx = HttpContext.Current;
             HttpCookieCollection cookies = ctx.Response.Cookies;
             foreach (string strName in cookies.AllKeys) c.Cookies[strName] = cookies[strName].Value;
             ctx.Response.Flush();
-            return ((TestWeb)ctx.Items["TestWeb"]).Output.ToString();
+            return ((TestWeb)ctx.Items["TestWeb"]).output.ToString();
         }
 
         public static Dictionary<string, string> Sent
