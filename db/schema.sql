@@ -195,6 +195,11 @@ CREATE TABLE tbUserGroupBit (
     programNum INTEGER
 );
 
+-- 最少数据：部门 1；管理员 admin / Admin@123（序号1，超级用户），用户 user2 / User2@123（序号2）
+INSERT INTO dbDept (deptidx, pDeptIdx, deptname) VALUES (1, NULL, '总部');
+INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (1, 'admin', '管理员', '0e7517141fb53f21ee439b355b5a1d0a', 1, 1, 1);
+INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (2, 'user2', '用户二', '9da6aa796e617af6d1d2c946e93a4451', 1, 0, 1);
+
 -- flow engine
 -- 项目停留的节点：done=0 当前停留，done=1 已离开（取回时恢复）；fromnode/fromuser 为送来的节点和用户
 CREATE TABLE tbItemNode (
@@ -223,10 +228,12 @@ CREATE TABLE tbItemHis (
     clientip VARCHAR(50)
 );
 
--- 最少数据：部门 1；管理员 admin / Admin@123（序号1，超级用户），用户 user2 / User2@123（序号2）
-INSERT INTO dbDept (deptidx, pDeptIdx, deptname) VALUES (1, NULL, '总部');
-INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (1, 'admin', '管理员', '0e7517141fb53f21ee439b355b5a1d0a', 1, 1, 1);
-INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (2, 'user2', '用户二', '9da6aa796e617af6d1d2c946e93a4451', 1, 0, 1);
+-- files：用户的照片(photo)、附件(attachment，可为逗号分隔的多个)、签名(signfile)，存 tbUploadFiles.fileid；
+-- 模板 conn/gridxml/userfile.xml。downloadfile 标签由目录注册（不在 RegisterBaseControl 中）
+ALTER TABLE dbUser ADD COLUMN photo TEXT;
+ALTER TABLE dbUser ADD COLUMN attachment TEXT;
+ALTER TABLE dbUser ADD COLUMN signfile TEXT;
+INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES ('downloadfile', 'this', 'FreeGrid.NorviviaDownloadFile', '下载文件', 'null');
 
 -- 菜单（登录与菜单）：权限位 1 系统管理（授予管理员）；系统管理下为 p.aspx 模板页面，流程下为示例流程 approve
 -- （流程模块参数：flowid,检索词,选择类型,编码,状态项,流程类型）

@@ -42,6 +42,22 @@ public class NorviviaGrid
     }
 
     /// <summary>
+    /// 用户与权限（用户库）
+    /// </summary>
+    public static UserPrivilege.UserCtrlClass GetUserPrivilege()
+    {
+        return new UserPrivilege.UserCtrlClass(GetUserDB());
+    }
+
+    /// <summary>
+    /// 部门查询（用户库）
+    /// </summary>
+    public static Linger.Device.DeviceParamOperate GetDeviceParamOperate()
+    {
+        return new Linger.Device.DeviceParamOperate(GetUserDB());
+    }
+
+    /// <summary>
     /// 按名称取存放在 Config/Sql.xml（ROOT/名称）里的SQL；不是存放的名称时原样返回
     /// </summary>
     public static string GetSQLStatement(string strSql)
@@ -82,21 +98,5 @@ public class NorviviaGrid
             doc.LoadRecord(dr, fGetList == null ? null : fGetList(doc));
         NorviviaGridEx.RegisterClientClass(p);
         doc.CreateWeb(c);
-    }
-
-    /// <summary>
-    /// 用户与权限（用户库）
-    /// </summary>
-    public static UserPrivilege.UserCtrlClass GetUserPrivilege()
-    {
-        return new UserPrivilege.UserCtrlClass(GetUserDB());
-    }
-
-    /// <summary>
-    /// 部门查询（用户库）
-    /// </summary>
-    public static Linger.Device.DeviceParamOperate GetDeviceParamOperate()
-    {
-        return new Linger.Device.DeviceParamOperate(GetUserDB());
     }
 }
