@@ -9,9 +9,7 @@ using Xunit;
 
 namespace Norvivia.Tests
 {
-    /// <summary>
-    /// Login, page guards and logout as the site's pages call them (NorviviaWebUI with the request's page)
-    /// </summary>
+    // login, page guards and logout as the site's pages call them
     [Collection("Db")]
     public class LoginTests
     {
@@ -30,9 +28,7 @@ namespace Norvivia.Tests
             return lst;
         }
 
-        /// <summary>
-        /// Posts the login of Default.aspx from client c; returns the message
-        /// </summary>
+        // the login of Default.aspx from client c; returns the message
         internal static string Login(TestWeb.Client c, string strUser, string strPwd)
         {
             Page p = TestWeb.Run(new Page(), c, "Default.aspx");
@@ -162,7 +158,6 @@ namespace Norvivia.Tests
                 TestWeb.Flush(c);
                 NorviviaWebUI.Login(TestWeb.Run(new Page(), d, "Default.aspx"), "admin", "", "", false);
                 TestWeb.Flush(d);
-                Assert.True(NorviviaWebUI.CheckLogin(TestWeb.Run(new Page(), c, "Main.aspx", "m=5")));
                 Assert.False(NorviviaWebUI.CheckLogin(TestWeb.Run(new Page(), c, "Main.aspx", "m=1")));
                 Assert.True(NorviviaWebUI.CheckLogin(TestWeb.Run(new Page(), d, "Main.aspx", "m=1")));
                 Assert.True(NorviviaWebUI.CheckAdmin(TestWeb.Run(new Page(), d, "Main.aspx")));

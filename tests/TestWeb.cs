@@ -98,12 +98,6 @@ namespace Norvivia.Tests
             return Headers.TryGetValue(GetKnownRequestHeaderName(index), out s) ? s : null;
         }
 
-        public override string GetUnknownRequestHeader(string name)
-        {
-            string s;
-            return Headers.TryGetValue(name, out s) ? s : null;
-        }
-
         public override string[][] GetUnknownRequestHeaders()
         {
             List<string[]> lst = new List<string[]>();
