@@ -207,7 +207,7 @@ public partial class FullEditPage : System.Web.UI.Page
 
     protected virtual object GetSingleItem(JavaScriptArray arrArgs)
     {
-        JavaScriptArray arr = GetAllList(arrArgs) as JavaScriptArray;
+        List<JavaScriptArray> arr = GetAllList(arrArgs) as List<JavaScriptArray>;
         if (arr.Count == 0) throw new Exception("获取信息失败：记录不存在！");
         return arr[0];
     }

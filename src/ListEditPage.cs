@@ -206,7 +206,7 @@ public class ListEditPage:ShowPage
 
         protected override object GetSingleItem(JavaScriptArray arrArgs)
         {
-            JavaScriptArray arrList = GetAllList(arrArgs) as JavaScriptArray;
+            List<JavaScriptArray> arrList = GetAllList(arrArgs) as List<JavaScriptArray>;
             if (arrList.Count == 0)
                 throw new Exception("获取信息失败：记录不存在！");
             return arrList[0];
