@@ -227,3 +227,10 @@ CREATE TABLE tbItemHis (
 INSERT INTO dbDept (deptidx, pDeptIdx, deptname) VALUES (1, NULL, '总部');
 INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (1, 'admin', '管理员', '0e7517141fb53f21ee439b355b5a1d0a', 1, 1, 1);
 INSERT INTO dbUser (usernum, userid, username, userpwd, usertype, issuper, deptidx) VALUES (2, 'user2', '用户二', '9da6aa796e617af6d1d2c946e93a4451', 1, 0, 1);
+
+-- files：用户的照片(photo)、附件(attachment，可为逗号分隔的多个)、签名(signfile)，存 tbUploadFiles.fileid；
+-- 模板 conn/gridxml/userfile.xml。downloadfile 标签由目录注册（不在 RegisterBaseControl 中）
+ALTER TABLE dbUser ADD COLUMN photo TEXT;
+ALTER TABLE dbUser ADD COLUMN attachment TEXT;
+ALTER TABLE dbUser ADD COLUMN signfile TEXT;
+INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES ('downloadfile', 'this', 'FreeGrid.NorviviaDownloadFile', '下载文件', 'null');
