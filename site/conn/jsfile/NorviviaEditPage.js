@@ -1,14 +1,4 @@
-// FullEditPage.LoadList 的客户端（页面要同时引入 ShowPage.js、EditPage.js）
-var Norvivia = window.Norvivia || {};
-Norvivia.Web = Norvivia.Web || {};
-
-// 最近的标签为 strTag 的上级元素
-Norvivia.Web.getParent = Norvivia.Web.getParent || function (o, strTag)
-{
-    while (o && o.tagName != strTag) o = o.parentNode;
-    return o;
-};
-
+// FullEditPage.LoadList 的客户端（页面要同时引入 ShowPage.js、EditPage.js；Norvivia.Web.getParent 在 pdp.core.js）
 // 表格到编辑对象：排序单元格的 onclick 用它找到对象
 var FullEditPageObj = {
     arrObjs: [],
