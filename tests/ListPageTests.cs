@@ -20,7 +20,6 @@ namespace Norvivia.Tests
     {
         private static void NewRequest()
         {
-            TestSite.Init();
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             HttpContext.Current = new HttpContext(new SimpleWorkerRequest("x.aspx", "pmoduleid=1", new StringWriter()));
