@@ -1,13 +1,11 @@
 using DBAdapte;
-using FreeReport;
-using SolteTec.Utility.AdFunction;
+using FreeReportEx;
 using NPOI.HSSF.UserModel;
 using System;
 using System.Collections.Generic;
 using System.Web;
 using System.Web.UI;
 using SolteTec.Fill;
-using SolteTec.Resource;
 
 #region old
 public class _FreeReportUsing
