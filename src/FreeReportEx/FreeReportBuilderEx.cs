@@ -163,7 +163,7 @@ namespace FreeReportEx
     public class FRHelper
     {
         /// <summary>
-        /// 先执行各初始化，再为每个有 title 的条件生成一个输入框（name 为条件名，值为当前内容）
+        /// 先执行各初始化，再为每个有 title 的条件生成输入框（name 为条件名，值为当前内容；日期为起、止两个）
         /// </summary>
         public string GetConditionHTML(DBAdapter db, IFRDoc doc, InitConditionFunc[] arrInit)
         {
@@ -174,8 +174,10 @@ namespace FreeReportEx
             {
                 string strTitle = c.Title;
                 if (strTitle == "") continue;
-                sb.AppendFormat("<span>{0}</span><input type=\"text\" name=\"{1}\" value=\"{2}\" />", HttpUtility.HtmlEncode(strTitle), c.Name,
-                    HttpUtility.HtmlAttributeEncode(Convert.ToString(c.GetConditionContent(0))));
+                sb.AppendFormat("<span>{0}</span>", HttpUtility.HtmlEncode(strTitle));
+                int n = c.GetFilterType() == FRCondition.eFilterType.Date ? 2 : 1;
+                for (int i = 0; i < n; i++)
+                    sb.AppendFormat("<input type=\"text\" name=\"{0}\" value=\"{1}\" />", c.Name, HttpUtility.HtmlAttributeEncode(Convert.ToString(c.GetConditionContent(i))));
             }
             return sb.ToString();
         }
