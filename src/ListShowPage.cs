@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Web;
-using System.Web.UI;
 using AjaxPro;
 using FreeReportEx;
 using SolteTec;
@@ -11,7 +10,7 @@ using SolteTec;
 /// ListShow.aspx?x=报表名[&amp;flowid=流程]：conn/xmlfile 下报表的条件列表，行由 Ajax 方法 GetAllListObject 取；
 /// excel=1 时用同名 .xls 模板下载整个报表
 /// </summary>
-public class ListShowPage : Page
+public class ListShowPage : FreeGrid.PDPBasePage
 {
     protected string strCondHtml = string.Empty;
     protected string strHeadHtml = string.Empty;
@@ -32,7 +31,7 @@ public class ListShowPage : Page
             {
                 if (!doc.LoadFile(Server.MapPath("~/conn/xmlfile/" + str + ".xml"))) throw new Exception(string.Format("文件{0}不存在或者格式不正确！", str));
             }
-            strCondHtml = new FRHelper().GetConditionHTML(NorviviaGrid.GetDBAdapter(""), doc, new InitConditionFunc[] { });
+            strCondHtml = new FRHelper().GetConditionHTML(m.GetDBAdapter(""), doc, new InitConditionFunc[] { });
             StringBuilder sb = new StringBuilder();
             foreach (FRField f in doc.GetObjectList("field"))
                 sb.AppendFormat("<th data-id=\"{0}\">{1}</th>", f.ID, HttpUtility.HtmlEncode(f.Descrptn));

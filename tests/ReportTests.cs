@@ -188,6 +188,12 @@ namespace Norvivia.Tests
                 Exception ex = Assert.ThrowsAny<Exception>(() => FreeReportUsing.LoadPageReport(ctx.Server, m, null, null, "base", "nosuch"));
                 Assert.Equal("文件" + ctx.Server.MapPath("~/conn/xmlfile/nosuch.xml") + "不存在或者格式不正确！", ex.Message);
 
+                // 条件初始化在前，输入初始化在后
+                FreeReportUsing.InitReportFunc fSet2 = (doc, fb0) => ((FRCondition)doc.GetObject("condition", "n")).SetConditionContent(2);
+                FreeReportUsing.InitReportFunc fSet1 = (doc, fb0) => ((FRCondition)doc.GetObject("condition", "n")).SetConditionContent(1);
+                fb = FreeReportUsing.LoadReport(new FRHelper(), m, new List<FreeReportUsing.InitReportFunc> { fSet2 }, new List<FreeReportUsing.InitReportFunc> { fSet1 }, null, strXmlDir + "t_rep.xml");
+                Assert.Equal(new List<string> { "admin" }, fb.GetContent("uid"));
+
                 // 旧接口：同一引擎，不解密
                 fb = _FreeReportUsing.LoadReport(m.GetDBAdapter(""), null, null, strXmlDir + "base.xml", strXmlDir + "t_rep.xml");
                 Assert.Equal(new List<string> { "admin" }, fb.GetContent("uid"));
