@@ -332,11 +332,7 @@ public class NorviviaWebUI
         session["deptid"] = deptid;
         session["userdeptid"] = FlowHelper.GetDept(userid);
 
-        NorviviaJWT.UserInfo user = null;
-        if (p == null)
-        {
-            user = NorviviaWebUI.GetNorviviaJWT(userid, deptid, iUsernum, username, deptname);
-        }
+        NorviviaJWT.UserInfo user = NorviviaWebUI.GetNorviviaJWT(userid, deptid, iUsernum, username, deptname);
 
         string sDllName = Common.GetConfig("LoginDLL");
         if (!string.IsNullOrEmpty(sDllName))
@@ -393,6 +389,7 @@ public class NorviviaWebUI
         string token = NorviviaJWT.JwtHelper.CreateToken(user, iLoginTimeout * 1.0, true);
         HttpCookie cook = new HttpCookie("norvivia_jwt", token);
         HttpContext.Current.Response.Cookies.Set(cook);
+        HttpContext.Current.Request.Cookies.Set(cook);
         return token;
     }
 
