@@ -246,3 +246,6 @@ INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepri
     (4, '日志类型', 2, '/p.aspx?f=logtype', '1', 1, 3),
     (5, '流程', 1, '', '', NULL, 2),
     (6, '审批', 3, 'approve,,,,,', '', 5, 1);
+
+-- reports：示例流程 approve 的条件列表（conn/xmlfile/approvelist.xml），在“流程”下
+INSERT INTO tbModuleInfo (modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES ('审批列表', 2, '/ListShow.aspx?x=approvelist&flowid=approve', '', 5, 2);
