@@ -246,3 +246,10 @@ INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepri
     (4, '日志类型', 2, '/p.aspx?f=logtype', '1', 1, 3),
     (5, '流程', 1, '', '', NULL, 2),
     (6, '审批', 3, 'approve,,,,,', '', 5, 1);
+
+-- 流程项目页（f.aspx）：示例流程 approve 的业务记录，itemid 即流程项目号；列 title/content 按节点的权限字段编辑
+CREATE TABLE tbApprove (
+    itemid INTEGER PRIMARY KEY AUTOINCREMENT,
+    title VARCHAR(200),
+    content TEXT
+);
