@@ -11,6 +11,7 @@ namespace Norvivia.Tests
     /// <summary>
     /// The site served as the start command serves it (fastcgi-mono-server4 behind nginx, 127.0.0.1, free
     /// ports), over a temporary web root holding links to every entry of site/ plus the pages of tests/site/.
+    /// Given strDb, the site runs on that database file and on the tests' own Config/ (the tests may change it).
     /// </summary>
     public class StartedSite : IDisposable
     {
@@ -18,13 +19,22 @@ namespace Norvivia.Tests
         private readonly Process pFcgi, pNginx;
         private readonly string strUrl;
 
-        public StartedSite()
+        public StartedSite(string strDb = null)
         {
             string strTop = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
             string strWeb = Path.Combine(strRoot, "web");
             Directory.CreateDirectory(strWeb);
             foreach (string s in Directory.GetFileSystemEntries(Path.Combine(strTop, "site")))
-                Process.Start("ln", "-s \"" + s + "\" \"" + strWeb + "\"").WaitForExit();
+            {
+                if (strDb == null || Path.GetFileName(s) != "App_Data" && Path.GetFileName(s) != "Config")
+                    Process.Start("ln", "-s \"" + s + "\" \"" + strWeb + "\"").WaitForExit();
+            }
+            if (strDb != null)
+            {
+                Directory.CreateDirectory(strWeb + "/App_Data");
+                Process.Start("ln", "-s \"" + strDb + "\" \"" + strWeb + "/App_Data/norvivia.db\"").WaitForExit();
+                Process.Start("ln", "-s \"" + AppDomain.CurrentDomain.BaseDirectory + "Config\" \"" + strWeb + "\"").WaitForExit();
+            }
             foreach (string s in Directory.GetFiles(Path.Combine(strTop, "tests/site")))
                 File.Copy(s, Path.Combine(strWeb, Path.GetFileName(s)));
 
@@ -39,6 +49,11 @@ namespace Norvivia.Tests
             pFcgi = Process.Start(fcgi);
             pNginx = Process.Start(Quiet("nginx", "-e " + strRoot + "/error.log -c " + strRoot + "/nginx.conf -g \"daemon off;\""));
             strUrl = "http://127.0.0.1:" + nPort;
+        }
+
+        public string Url
+        {
+            get { return strUrl; }
         }
 
         private static ProcessStartInfo Quiet(string strFile, string strArgs)

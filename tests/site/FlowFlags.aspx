@@ -1,0 +1,2 @@
+<%@ Page Language="C#" MasterPageFile="~/FlowFlags.master" Inherits="FlowItemPage" %>
+<asp:Content ContentPlaceHolderID="main" runat="server" />
