@@ -107,12 +107,10 @@ namespace Norvivia.Tests
             }
         }
 
-        private readonly FlowSite site;
         private readonly Browser a, b;
 
         public FlowPageTests(FlowSite site)
         {
-            this.site = site;
             a = new Browser(site.Site, "admin", "Admin@123");
             b = new Browser(site.Site, "user2", "User2@123");
         }
@@ -259,9 +257,8 @@ namespace Norvivia.Tests
             Assert.DoesNotContain("btnDefault", b.Html);
             b.Submit("flow_type=2", "save_itemid=" + strItem, "save_nodeid=check");
             Assert.StartsWith("有人已经处理或权限已经改变", b.Error);
-            try
+            using (new TestConfig("FlowDataManageBit_approve", "9"))
             {
-                Common.SetConfig("FlowDataManageBit_approve", "9");
                 Value("INSERT INTO tbUserGroupBit (usernum,bitValue,programNum) VALUES (2,9,0)");
                 b.Open("/f.aspx?flowid=approve&itemid=" + strItem);
                 b.Submit("flow_type=2");
@@ -270,25 +267,16 @@ namespace Norvivia.Tests
                 b.Submit("flow_type=4");
                 Assert.Equal("0", Value("SELECT count(*) FROM tbApprove WHERE itemid={0}", strItem));
             }
-            finally
-            {
-                Common.SetConfig("FlowDataManageBit_approve", "");
-            }
         }
 
         [Fact]
         public void Master_NodeAlertAndFlagsFromTheNodeFields()
         {
-            try
+            using (new TestConfig("WorkFlowPath", "/"))
             {
-                Common.SetConfig("WorkFlowPath", "/");
                 // 开始节点的新项目：节点的标志（Opinion,Export,SeeAccess）；没有权限的用户：只有默认的 SeeHis
                 Assert.Contains("<p id=\"flags\">开始|True|False|True|False|False|True</p>", a.Open("/FlowFlags.aspx?flowid=flags"));
                 Assert.Contains("<p id=\"flags\">|False|False|False|False|True|False</p>", b.Open("/FlowFlags.aspx?flowid=flags"));
-            }
-            finally
-            {
-                Common.SetConfig("WorkFlowPath", "/WorkFlow/");
             }
         }
     }
