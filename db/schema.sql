@@ -249,3 +249,10 @@ INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepri
 
 -- reports：示例流程 approve 的条件列表（conn/xmlfile/approvelist.xml），在“流程”下
 INSERT INTO tbModuleInfo (modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES ('审批列表', 2, '/ListShow.aspx?x=approvelist&flowid=approve', '', 5, 2);
+
+-- 流程项目页（f.aspx）：示例流程 approve 的业务记录，itemid 即流程项目号；列 title/content 按节点的权限字段编辑
+CREATE TABLE tbApprove (
+    itemid INTEGER PRIMARY KEY AUTOINCREMENT,
+    title VARCHAR(200),
+    content TEXT
+);
