@@ -245,10 +245,11 @@ INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepri
     (3, '用户', 2, '/p.aspx?f=user', '1', 1, 2),
     (4, '日志类型', 2, '/p.aspx?f=logtype', '1', 1, 3),
     (5, '流程', 1, '', '', NULL, 2),
-    (6, '审批', 3, 'approve,,,,,', '', 5, 1);
-
--- reports：示例流程 approve 的条件列表（conn/xmlfile/approvelist.xml），在“流程”下
-INSERT INTO tbModuleInfo (modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES ('审批列表', 2, '/ListShow.aspx?x=approvelist&flowid=approve', '', 5, 2);
+    (6, '审批', 3, 'approve,,,,,', '', 5, 1),
+    (7, '审批列表', 2, '/ListShow.aspx?x=approvelist&flowid=approve', '', 5, 2),
+    (8, '模块列表', 2, '/list.aspx', '1', 1, 4),
+    (9, '模块表格', 2, '/grid.aspx', '1', 1, 5),
+    (10, '用户附件', 2, '/p.aspx?f=userfile&usernum=1', '1', 1, 6);
 
 -- 流程项目页（f.aspx）：示例流程 approve 的业务记录，itemid 即流程项目号；列 title/content 按节点的权限字段编辑
 CREATE TABLE tbApprove (

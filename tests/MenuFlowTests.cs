@@ -39,6 +39,7 @@ namespace Norvivia.Tests
             using (NorviviaGrid.CreateDBManager())
             {
                 DBAdapter db = NorviviaGrid.GetDBAdapter("");
+                LoginTests.Exec("DELETE FROM tbModuleInfo WHERE moduleid BETWEEN 7 AND 19");
                 LoginTests.Exec("INSERT INTO tbModuleInfo (moduleid,modulename,moduletype,modulearg,pmoduleid,moduleidx) VALUES (20,'Norvivia.Tests/Norvivia.Tests.MenuFlowTests/PageList',4,'/p.aspx?f=user&usernum={0}',5,2),"
                     + "(21,'Norvivia.Tests/Nope/X',4,'',5,3),(22,'孤',2,'/x',99,1)");
                 FlowUsing.GetFlowServer("approve").ItemCreate(new FlowDealInfo("1", "A1", "approve", "start", ""));
