@@ -5,14 +5,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Mono.Data.Sqlite;
 
 namespace Norvivia.Tests
 {
     /// <summary>
     /// The site served as the start command serves it (fastcgi-mono-server4 behind nginx, 127.0.0.1, free
-    /// ports), over a temporary web root holding links to every entry of site/ (App_Data aside) plus the pages of tests/site/
-    /// and a fresh database.
+    /// ports), over a temporary web root holding links to every entry of site/ plus the pages of tests/site/.
+    /// Given strDb, the site runs on that database file and on the tests' own Config/ (the tests may change it).
     /// </summary>
     public class StartedSite : IDisposable
     {
@@ -20,18 +19,22 @@ namespace Norvivia.Tests
         private readonly Process pFcgi, pNginx;
         private readonly string strUrl;
 
-        public StartedSite()
+        public StartedSite(string strDb = null)
         {
             string strTop = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
             string strWeb = Path.Combine(strRoot, "web");
             Directory.CreateDirectory(strWeb);
             foreach (string s in Directory.GetFileSystemEntries(Path.Combine(strTop, "site")))
-                if (Path.GetFileName(s) != "App_Data")
+            {
+                if (strDb == null || Path.GetFileName(s) != "App_Data" && Path.GetFileName(s) != "Config")
                     Process.Start("ln", "-s \"" + s + "\" \"" + strWeb + "\"").WaitForExit();
-            // its own database from db/schema.sql, where bin/ConnCfg.xml names it (App_Data/norvivia.db under the web root)
-            Directory.CreateDirectory(Path.Combine(strWeb, "App_Data"));
-            strDb = Path.Combine(strWeb, "App_Data/norvivia.db");
-            Exec(File.ReadAllText(Path.Combine(strTop, "db/schema.sql")));
+            }
+            if (strDb != null)
+            {
+                Directory.CreateDirectory(strWeb + "/App_Data");
+                Process.Start("ln", "-s \"" + strDb + "\" \"" + strWeb + "/App_Data/norvivia.db\"").WaitForExit();
+                Process.Start("ln", "-s \"" + AppDomain.CurrentDomain.BaseDirectory + "Config\" \"" + strWeb + "\"").WaitForExit();
+            }
             foreach (string s in Directory.GetFiles(Path.Combine(strTop, "tests/site")))
                 File.Copy(s, Path.Combine(strWeb, Path.GetFileName(s)));
 
@@ -48,19 +51,9 @@ namespace Norvivia.Tests
             strUrl = "http://127.0.0.1:" + nPort;
         }
 
-        private readonly string strDb;
-
-        public void Exec(string strSql)
+        public string Url
         {
-            using (SqliteConnection conn = new SqliteConnection("Data Source=" + strDb + ";Version=3"))
-            {
-                conn.Open();
-                using (SqliteCommand cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = strSql;
-                    cmd.ExecuteNonQuery();
-                }
-            }
+            get { return strUrl; }
         }
 
         private static ProcessStartInfo Quiet(string strFile, string strArgs)

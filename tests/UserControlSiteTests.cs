@@ -1,18 +1,57 @@
+using System;
 using System.Text.RegularExpressions;
+using Mono.Data.Sqlite;
 using Xunit;
 
 namespace Norvivia.Tests
 {
     /// <summary>
+    /// The site on a fresh database, with SQL run on that database
+    /// </summary>
+    public class UserControlSite : IDisposable
+    {
+        public readonly StartedSite Site;
+        private readonly string strDb;
+
+        public UserControlSite()
+        {
+            TestSite.Init();
+            strDb = TestDb.Create(true);
+            Site = new StartedSite(strDb);
+        }
+
+        public void Exec(string strSql)
+        {
+            using (SqliteConnection conn = new SqliteConnection("Data Source=" + strDb + ";Version=3"))
+            {
+                conn.Open();
+                using (SqliteCommand cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = strSql;
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            Site.Dispose();
+        }
+    }
+
+    /// <summary>
     /// The user-control views on their templates' pages, and the inner table's Ajax calls as its proxy sends them
     /// </summary>
-    public class UserControlSiteTests : IClassFixture<StartedSite>
+    [Collection("Db")]
+    public class UserControlSiteTests : IClassFixture<UserControlSite>
     {
+        private readonly UserControlSite fixture;
         private readonly StartedSite site;
 
-        public UserControlSiteTests(StartedSite s)
+        public UserControlSiteTests(UserControlSite f)
         {
-            site = s;
+            fixture = f;
+            site = f.Site;
         }
 
         private string Ajax(string strUrl, string strMethod, string strArgs)
@@ -23,7 +62,7 @@ namespace Norvivia.Tests
         [Fact]
         public void Tree_ShowsFoldersItemsGroupsAndHandlers()
         {
-            site.Exec("INSERT INTO dbDept (deptidx,pDeptIdx,deptname) VALUES (2,1,'分部');"
+            fixture.Exec("INSERT INTO dbDept (deptidx,pDeptIdx,deptname) VALUES (2,1,'分部');"
                 + "INSERT INTO dbUser (usernum,userid,username,usertype,deptidx) VALUES (3,'t3','测试员',1,2),(4,'t4','停用者',2,2)");
             string strHtml = site.Send("/p.aspx?f=tree", null);
             Assert.Contains("<script src=\"/conn/jsfile/TreeOperation.js\"", strHtml);
@@ -60,7 +99,7 @@ namespace Norvivia.Tests
         [Fact]
         public void InnerTable_RowsOfTheMainRecordAndAjaxRows()
         {
-            site.Exec("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES ('2024-05-06 07:08:09','1.1.1.1','admin',0),"
+            fixture.Exec("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES ('2024-05-06 07:08:09','1.1.1.1','admin',0),"
                 + "('2024-05-07 07:08:09','2.2.2.2','user2',1),('2024-05-08 07:08:09','3.3.3.3','admin',1)");
             string strHtml = site.Send("/p.aspx?f=innertable&userid=admin", null);
             Assert.Contains("<span id=\"doc_lblUser\">管理员</span>", strHtml);
@@ -80,7 +119,7 @@ namespace Norvivia.Tests
         [Fact]
         public void Gantte_StandInShowsRowsAndTimeFields()
         {
-            site.Exec("INSERT INTO tbItemHis (flowid,itemid,nodeid,usernum,opttime,opt) VALUES ('f','1','start',1,'2024-01-01 00:00:00','提交'),"
+            fixture.Exec("INSERT INTO tbItemHis (flowid,itemid,nodeid,usernum,opttime,opt) VALUES ('f','1','start',1,'2024-01-01 00:00:00','提交'),"
                 + "('f','1','check',2,'2024-01-03 00:00:00','提交'),('f','2','start',2,'2024-01-02 00:00:00','提交')");
             string strHtml = site.Send("/p.aspx?f=gantte", null);
             Assert.Contains("<script src=\"/conn/jsfile/Gantte.js\"", strHtml);
