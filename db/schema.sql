@@ -267,8 +267,8 @@ INSERT INTO tbCtrlInfo (ctrltag, ctrldll, ctrlname, ctrldesc, jsclass) VALUES
     ('innertable', 'this', 'NorviviaInnerTable', '内表', 'Function("o", "return new NorviviaInnerTableCtrl(o)")'),
     ('gantte', 'this', 'NorviviaGantteGraph', '甘特图', 'Function("o", "return new NorviviaGantte(o)")');
 INSERT INTO tbModuleInfo (moduleid, modulename, moduletype, modulearg, modulepriv, pmoduleid, moduleidx) VALUES
-    (141, '部门与用户（树）', 2, '/p.aspx?f=tree', '1', 1, 141),
-    (142, '登录记录查询', 2, '/p.aspx?f=search', '1', 1, 142),
-    (143, '用户标签条', 2, '/p.aspx?f=tabbar', '1', 1, 143),
-    (144, '登录记录（内表）', 2, '/p.aspx?f=innertable&userid=admin', '1', 1, 144),
-    (145, '流程历史（甘特图）', 2, '/p.aspx?f=gantte', '1', 1, 145);
+    (15, '部门与用户（树）', 2, '/p.aspx?f=tree', '1', 1, 11),
+    (16, '登录记录查询', 2, '/p.aspx?f=search', '1', 1, 12),
+    (17, '用户标签条', 2, '/p.aspx?f=tabbar', '1', 1, 13),
+    (18, '登录记录（内表）', 2, '/p.aspx?f=innertable&userid=admin', '1', 1, 14),
+    (19, '流程历史（甘特图）', 2, '/p.aspx?f=gantte', '1', 1, 15);
