@@ -43,6 +43,10 @@ function load() {
     }
     el('rows').innerHTML = h;
 }
+if (flow) {
+    el('state').value = '<%= HttpUtility.JavaScriptStringEncode(Request.QueryString["state"]) %>';
+    el('arg').value = '<%= HttpUtility.JavaScriptStringEncode(Request.QueryString["arg"]) %>';
+}
 load();
 </script>
 </body>

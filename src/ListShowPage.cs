@@ -7,7 +7,7 @@ using FreeReportEx;
 using SolteTec;
 
 /// <summary>
-/// ListShow.aspx?x=报表名[&amp;flowid=流程]：conn/xmlfile 下报表的条件列表，行由 Ajax 方法 GetAllListObject 取；
+/// ListShow.aspx?x=报表名[&amp;flowid=流程[&amp;state=状态过滤&amp;arg=参数]]：conn/xmlfile 下报表的条件列表，行由 Ajax 方法 GetAllListObject 取；
 /// excel=1 时用同名 .xls 模板下载整个报表
 /// </summary>
 public class ListShowPage : FreeGrid.PDPBasePage

@@ -14,6 +14,9 @@ public class TemplatePage : PDPBasePage
     protected override void OnInit(EventArgs e)
     {
         base.OnInit(e);
+        // 待处理的流程项目：会话用户的、流程的列表报表，模板表达不了（见 FlowListPage）
+        if (Request.QueryString["f"] == "flowlist")
+            Response.Redirect(FlowListPage.GetListUrl(Request.QueryString["flowid"], null, "my", ""));
         NorviviaGrid.LoadForDisplay(typeof(NorviviaGrid), Form, Request.QueryString["f"], doc, null, null, null);
     }
 

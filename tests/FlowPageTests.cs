@@ -52,10 +52,11 @@ namespace Norvivia.Tests
                 Submit("userid=" + strUser, "userpwd=" + strMd5);
             }
 
-            public string Open(string strPath, string strBody = null)
+            public string Open(string strPath, string strBody = null, string strAjaxMethod = null)
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(strUrl + strPath);
                 req.CookieContainer = jar;
+                if (strAjaxMethod != null) req.Headers["X-AjaxPro-Method"] = strAjaxMethod;
                 if (strBody != null)
                 {
                     req.Method = "POST";
@@ -266,6 +267,24 @@ namespace Norvivia.Tests
                 Assert.Equal("/f.aspx?flowid=approve&itemid=" + strItem, b.Path);
                 b.Submit("flow_type=4");
                 Assert.Equal("0", Value("SELECT count(*) FROM tbApprove WHERE itemid={0}", strItem));
+            }
+        }
+
+        [Fact]
+        public void FlowLists_MenuEntriesOpenTheFlowListAtTheirStateFilter()
+        {
+            // 菜单的节点项、处理项、查找项（状态项 state，参数 check）：转到流程列表，预选状态过滤；行由页面脚本的 Ajax 调用取
+            string strItem = Create("列表", true);
+            foreach (string[] s in new[] { new[] { "/fil.aspx?flowid=approve&nodeid=check", "mynode" },
+                new[] { "/p.aspx?f=flowlist&flowid=approve", "my" }, new[] { "/fis.aspx?flowid=approve&sx=state&slx=check&slc=check", "state" } })
+            {
+                string strArg = s[1] == "my" ? "" : "check";
+                b.Open(s[0]);
+                Assert.Equal("/ListShow.aspx?x=approvelist&flowid=approve&state=" + s[1] + "&arg=" + strArg, b.Path);
+                Assert.Contains("el('state').value = '" + s[1] + "';", b.Html);
+                string strState = "[{\"type\":\"flowid\",\"arg\":\"approve\"},{\"type\":\"" + s[1] + "\",\"arg\":\"" + strArg + "\"}]";
+                Assert.Contains("\"OperatingCol1\":\"处理,f.aspx?flowid=approve&itemid=" + strItem + ",\"",
+                    b.Open("/ajaxpro/ListShowPage,Norvivia.ashx", "[\"approvelist\",[],[]," + strState + ",\"\",\"\",\"true\"]", "GetAllListObject"));
             }
         }
 

@@ -114,7 +114,7 @@ namespace Norvivia.Tests
                 ((NorviviaDataUnit)doc.GetMainControl().GetControlById("txtUserId")).SetData("2");
                 LoginTests.Exec("INSERT INTO tbUserGroupBit (usernum,bitValue,programNum) VALUES (2,152,0)");
                 using (new TestConfig("NeedOverSQL_approve", "SELECT 'A3'"))
-                    Assert.Equal("approve,check,,2=审核(2);approve,end,,2=归档(0);approve,[NeedOver],,A3=终结(1)",
+                    Assert.Equal("approve,check,approvelist,2=审核(2);approve,end,approvelist,2=归档(0);approve,[NeedOver],approvelist,A3=终结(1)",
                         string.Join(";", FlowUsing.GetUserNodesBar(doc, "flowid", "txtUserId").Select(kv => kv.Key + "=" + kv.Value)));
 
                 Assert.True(FlowUsing.ItemsBatchPass("approve", "check", new[] { "A1", "A5" }, "end"));
