@@ -73,12 +73,7 @@ namespace Norvivia.Tests
         [Fact]
         public void AjaxCheckUser_ThroughTheStartedSite()
         {
-            // the site's database, made as the start command makes it when it is missing
-            string strDb = Path.Combine(TestDb.Root, "site/App_Data/norvivia.db");
-            Directory.CreateDirectory(Path.GetDirectoryName(strDb));
-            if (!File.Exists(strDb)) File.Copy(TestDb.Create(), strDb);
-
-            using (StartedSite site = new StartedSite())
+            using (StartedSite site = new StartedSite(TestDb.Create()))
             {
                 string strProxy = "/ajaxpro/StaFunction,Norvivia.ashx";
                 Assert.Contains("CheckUser:function(){return AjaxPro_call(\"" + strProxy + "\",\"CheckUser\"", site.Send(strProxy, null));
