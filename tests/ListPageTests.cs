@@ -66,19 +66,6 @@ namespace Norvivia.Tests
             return NorviviaGrid.GetDBAdapter("").GetSingleValue("SELECT group_concat(modulename||moduleidx,' ') FROM (SELECT * FROM tbModuleInfo ORDER BY pmoduleid,moduleidx)").ToString();
         }
 
-        // what the call writes to the site log
-        private static string Logged(Func<string> fCall)
-        {
-            string strLog = AppDomain.CurrentDomain.BaseDirectory + "Log/" + DateTime.Now.ToString("yyyyMMdd") + ".log";
-            long n = File.Exists(strLog) ? new FileInfo(strLog).Length : 0;
-            Assert.StartsWith("[false,", fCall());
-            using (FileStream fs = File.OpenRead(strLog))
-            {
-                fs.Seek(n, SeekOrigin.Begin);
-                return new StreamReader(fs).ReadToEnd();
-            }
-        }
-
         [Theory]
         [InlineData(typeof(ListEditPage))]
         [InlineData(typeof(FullEditPage))]
@@ -149,7 +136,7 @@ namespace Norvivia.Tests
             // without one, by the sort column
             Assert.Contains("[\"C\",", Call(t, "GetList", A("modulesort", arrParent, A(O("c", "modulename", "s", "1"))), 1, 1));
             Assert.Contains("[\"A\",", Call(t, "GetList", A("modulesort", arrParent, A(O("c", "modulename"))), 1, 1));
-            Assert.Contains(strBadSort, Logged(() => Call(t, "GetList", A("modulesort", arrParent, A(O("c", "modulename;drop table x"))), 1, 1)));
+            Assert.Equal("[false,\"" + strBadSort + "\"]", Call(t, "GetList", A("modulesort", arrParent, A(O("c", "modulename;drop table x"))), 1, 1));
             // request init operators on where columns
             string[] arrOper = { "g", "2", "ge", "3", "l", "1", "le", "2", "n", "3", "", "1" };
             for (int i = 0; i < arrOper.Length; i += 2)
@@ -187,7 +174,7 @@ namespace Norvivia.Tests
         public void FullEditPage_RefusesTemplatesOutsideGridxml_BaseWritesNeedATemplate()
         {
             Seed();
-            Assert.Contains("模板文件无效！", Logged(() => Call(typeof(FullEditPage), "GetList", A("../../Web", null, null), 1, 1)));
+            Assert.Equal("[false,\"模板文件无效！\"]", Call(typeof(FullEditPage), "GetList", A("../../Web", null, null), 1, 1));
             // ShowPage's InsertItem/UpdateItem/DeleteItem name no template: the pages have no document for them
             foreach (Type t in new[] { typeof(ListEditPage), typeof(FullEditPage) })
             {

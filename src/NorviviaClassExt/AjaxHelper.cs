@@ -40,9 +40,9 @@ namespace NorviviaClassExt
             {
                 // 写操作失败不提交：释放管理器，未提交的事务随连接关闭回滚
                 if (bWrite) NorviviaGrid.GetCurrDBManager().Dispose();
-                string strMsg = ExceptHelper.LogMsg(ex);
+                ExceptHelper.Log(ex);
                 arrReturn.Add(false);
-                arrReturn.Add(string.IsNullOrEmpty(strErr) ? strMsg : strErr);
+                arrReturn.Add(string.IsNullOrEmpty(strErr) ? ex.Message : strErr);
             }
             return arrReturn;
         }
