@@ -223,7 +223,7 @@ namespace FlowServer
             foreach (string strItem in info.items)
             {
                 if (!IsItemHasPriv(info.user, strItem, info.flow, info.node))
-                    throw new Exception("有人已经处理或权限已经改变，您不能从此节点提交！");
+                    throw new SolteTec.CanSeeExcept("有人已经处理或权限已经改变，您不能从此节点提交！");
             }
             foreach (string strItem in info.items)
                 PassNext(info, strItem, strFlowData);
@@ -234,7 +234,7 @@ namespace FlowServer
         {
             GeneralNode n = GetNode(info.flow, info.node);
             if (n == null || !chart.IsStay(info.flow, strItem, info.node))
-                throw new Exception("项目已不在此节点，不能提交！");
+                throw new SolteTec.CanSeeExcept("项目已不在此节点，不能提交！");
             List<string> lstNext = n.GetNext();
             List<string> lstTo = new List<string>();
             foreach (string s in ("" + strFlowData).Split(','))
@@ -243,7 +243,7 @@ namespace FlowServer
                     lstTo.Add(s);
             }
             if (lstTo.Count == 0)
-                throw new Exception("请选择下一节点！");
+                throw new SolteTec.CanSeeExcept("请选择下一节点！");
 
             bool bEnd = lstTo.Exists(s => IsEndingNode(info.flow, s));
             chart.LeaveStay(info.flow, strItem, bEnd ? null : info.node);
@@ -269,7 +269,7 @@ namespace FlowServer
             else if (type == FlowExceptEnum.KickToStart)
                 strTo = chart.GetCreateNode(info.flow, strItem);
             if (GetNode(info.flow, strTo) == null)
-                throw new Exception("没有可打回的节点！");
+                throw new SolteTec.CanSeeExcept("没有可打回的节点！");
 
             chart.LeaveStay(info.flow, strItem, info.node);
             chart.AddStay(info.flow, strItem, strTo, info.node, info.user);
