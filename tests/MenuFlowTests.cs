@@ -90,7 +90,7 @@ namespace Norvivia.Tests
                 fs.ItemInvalid(new FlowDealInfo("2", "A3", "approve", "check", ""), "否");
                 LoginTests.Exec("INSERT INTO dbDept (deptidx,pDeptIdx,deptname) VALUES (2,1,'二部')");
 
-                Assert.Equal("check,审核,2;end,归档,0", string.Join(";", FlowHelper.GetUserNode("approve", "2", fs).Select(n => n.nodeid + "," + n.nodename + "," + n.nodeitems)));
+                Assert.Equal("check,审核,2;end,归档,1", string.Join(";", FlowHelper.GetUserNode("approve", "2", fs).Select(n => n.nodeid + "," + n.nodename + "," + n.nodeitems)));
                 Assert.Equal(new[] { true, false }, new[] { "1", "2" }.Select(u => FlowHelper.HasWritePriv(fs, u, "approve")));
                 Assert.Equal("n_check='审核(2)'", string.Join(";", FlowHelper.GetNodeCount("approve", "2", "n", fs).Select(kv => kv.Key + "=" + kv.Value)));
                 Assert.Equal(new[] { "审核", "已作废", "已作废" }, new[] { "check", "Invaild", "" }.Select(n => FlowHelper.GetNodeName("approve", n)));
@@ -114,12 +114,12 @@ namespace Norvivia.Tests
                 ((NorviviaDataUnit)doc.GetMainControl().GetControlById("txtUserId")).SetData("2");
                 LoginTests.Exec("INSERT INTO tbUserGroupBit (usernum,bitValue,programNum) VALUES (2,152,0)");
                 using (new TestConfig("NeedOverSQL_approve", "SELECT 'A3'"))
-                    Assert.Equal("approve,check,approvelist,2=审核(2);approve,end,approvelist,2=归档(0);approve,[NeedOver],approvelist,A3=终结(1)",
+                    Assert.Equal("approve,check,approvelist,2=审核(2);approve,end,approvelist,2=归档(1);approve,[NeedOver],approvelist,A3=终结(1)",
                         string.Join(";", FlowUsing.GetUserNodesBar(doc, "flowid", "txtUserId").Select(kv => kv.Key + "=" + kv.Value)));
 
                 Assert.True(FlowUsing.ItemsBatchPass("approve", "check", new[] { "A1", "A5" }, "end"));
                 Assert.Equal(new[] { "已归档", "已归档" }, new[] { "A1", "A5" }.Select(i => FlowHelper.GetFlowState(fs, flow, i, true)));
-                Assert.Throws<Exception>(() => FlowUsing.ItemsBatchPass("approve", "check", new[] { "A1" }, "end"));
+                Assert.ThrowsAny<Exception>(() => FlowUsing.ItemsBatchPass("approve", "check", new[] { "A1" }, "end"));
             }
         }
 

@@ -44,6 +44,12 @@ namespace FlowServer
             return ReadList("SELECT DISTINCT itemid FROM tbItemNode WHERE flowid={0} AND nodeid={1} AND done=0", strFlow, strNode);
         }
 
+        // 送到结束节点（归档）的项目
+        internal List<string> GetFinishItems(string strFlow, string strNode)
+        {
+            return ReadList("SELECT DISTINCT itemid FROM tbItemHis WHERE flowid={0} AND tonode={1} AND flowstate={2}", strFlow, strNode, (int)ItemHistoryRecord.OptType.Finish);
+        }
+
         internal bool HasState(string strFlow, string strItem, ItemHistoryRecord.OptType type)
         {
             return ReadList("SELECT hisid FROM tbItemHis WHERE flowid={0} AND itemid={1} AND flowstate={2}", strFlow, strItem, (int)type).Count > 0;

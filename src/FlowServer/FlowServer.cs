@@ -185,10 +185,12 @@ namespace FlowServer
             return arr;
         }
 
-        // 停留在节点、等待此用户处理的项目
+        // 停留在节点、等待此用户处理的项目；结束节点为已归档的项目
         public List<string> GetCurrentItems(string strFlow, string strNode, string strUser)
         {
-            return IsHasPriv(strUser, strFlow, strNode) ? chart.GetItems(strFlow, strNode) : new List<string>();
+            if (!IsHasPriv(strUser, strFlow, strNode))
+                return new List<string>();
+            return IsEndingNode(strFlow, strNode) ? chart.GetFinishItems(strFlow, strNode) : chart.GetItems(strFlow, strNode);
         }
 
         // 等待此用户处理的所有项目
