@@ -182,6 +182,7 @@ public class FlowUsing
 
 
 
+    [AjaxPro.AjaxMethod(AjaxPro.HttpSessionStateRequirement.Read)]
     [WebMethod(EnableSession = true, Description = "通过项目所处节点审核权限检测(item/flow)")]
     public static bool ItemsBatchPass(string strFlow, string strNode, string[] arrItem,string strFlowData)
     {
