@@ -246,7 +246,7 @@ namespace Norvivia.Tests
             // 提交失败（没有下一节点）：已写的标题回滚
             strItem = Create("t1", false);
             a.Submit("flow_type=3", "title=t2", "flow_data=");
-            Assert.Equal("系统错误，请与管理员联系", a.Error);
+            Assert.Equal("请选择下一节点！", a.Error);
             Assert.Equal("t1", Value("SELECT title FROM tbApprove WHERE itemid={0}", strItem));
         }
 
@@ -286,6 +286,29 @@ namespace Norvivia.Tests
                 Assert.Contains("\"OperatingCol1\":\"处理,f.aspx?flowid=approve&itemid=" + strItem + ",\"",
                     b.Open("/ajaxpro/ListShowPage,Norvivia.ashx", "[\"approvelist\",[],[]," + strState + ",\"\",\"\",\"true\"]", "GetAllListObject"));
             }
+        }
+
+        [Fact]
+        public void Archived_CountedAndListedAtTheEndNode()
+        {
+            string strItem = Create("归档", true);
+            b.Open("/f.aspx?flowid=approve&itemid=" + strItem);
+            b.Submit("flow_type=3", "flow_data=end");
+            string strCount = Value("SELECT count(DISTINCT itemid) FROM tbItemHis WHERE flowstate=3");
+            Assert.Contains("addMenuItem('归档(" + strCount + ")'", b.Open("/Main.aspx?m=5"));
+            string strState = "[{\"type\":\"flowid\",\"arg\":\"approve\"},{\"type\":\"mynode\",\"arg\":\"end\"}]";
+            Assert.Contains("f.aspx?flowid=approve&itemid=" + strItem + ",\"",
+                b.Open("/ajaxpro/ListShowPage,Norvivia.ashx", "[\"approvelist\",[],[]," + strState + ",\"\",\"\",\"true\"]", "GetAllListObject"));
+        }
+
+        [Fact]
+        public void BatchPass_ItemsAtANodeByOneAjaxCall()
+        {
+            string strItem1 = Create("b1", false), strItem2 = Create("b2", false);
+            string strBody = "[\"approve\",\"start\",[\"" + strItem1 + "\",\"" + strItem2 + "\"],\"check\"]";
+            Assert.Equal("true", a.Open("/ajaxpro/FlowUsing,Norvivia.ashx", strBody, "ItemsBatchPass"));
+            Assert.Equal("check,check", Stay(strItem1) + "," + Stay(strItem2));
+            Assert.Equal("有人已经处理或权限已经改变，您不能从此节点提交！", a.Open("/ajaxpro/FlowUsing,Norvivia.ashx", strBody, "ItemsBatchPass"));
         }
 
         [Fact]
