@@ -214,11 +214,11 @@ public class FreeReportUsing
     {
         var fb = LoadPageReport(s, m,
             delegate (FreeReportEx.IFRDoc doc0, FreeReportEx.FreeReportBuilderEx fb0) {
-                // Text, number and special values are shown with plain ToString, so a null value
-                // of these kinds throws here. Time values are formatted as dates, and null becomes
-                // an empty string.
+                // Text, number and special values are shown with plain ToString. Time values are
+                // formatted as dates. A null value of any kind becomes an empty string.
                 fb0.ShowSpecialFunc = fb0.ShowDoubleFunc = fb0.ShowStringFunc = o =>
                 {
+                    if (o == null) return string.Empty;
                     return o.ToString();
                 };
                 fb0.ShowTimeFunc = o =>

@@ -225,5 +225,23 @@ namespace Norvivia.Tests
             Assert.Equal("2020-01-01 10:00:00", sheet.GetRow(5).GetCell(2).StringCellValue);
             Assert.Null(sheet.GetRow(6));
         }
+
+        [Fact]
+        public void ExportExcel_NullCellIsEmpty()
+        {
+            TestDb.Create();
+            string strOut = Path.GetTempFileName();
+            using (DBAdapterManager m = NorviviaGrid.CreateDBManager())
+            {
+                HttpContext ctx = NewRequest(1);
+                CreateItems();
+                m.GetDBAdapter("").ExecuteCommand("UPDATE dbUser SET username=NULL WHERE usernum=2");
+                FreeReportUsing.ExportExcel(ctx.Server, m, strXmlDir + "approvelist.xls", strOut, null, null, "base", "approvelist");
+            }
+            using (FileStream fs = File.OpenRead(strOut))
+            {
+                Assert.Equal("", new HSSFWorkbook(fs).GetSheetAt(0).GetRow(5).GetCell(1).StringCellValue);
+            }
+        }
     }
 }
