@@ -114,12 +114,14 @@ public abstract class ShowPage : Page
 					{
                         // Jumps to the page holding the first matching record: with 10 per page,
                         // record 23 (zero-based 22) is on page 3. If nothing matches, nIndex is
-                        // left as passed and is not range-checked.
+                        // range-checked as above.
                         nIndex =  nIndexL / nItems + 1;
 						break;
 					}
 					nIndexL++;
 				}
+				if (nIndex > nPageCount || !(nIndex > 0))
+					nIndex = nPageCount;
 			}
 			arrReturn.Add(nIndex);
 
@@ -198,6 +200,8 @@ public abstract class ShowPage : Page
 					}
 					nIndexL++;
 				}
+				if (nIndex > nPageCount || !(nIndex > 0))
+					nIndex = nPageCount;
 			}
 			arrReturn.Add(nIndex);
 
