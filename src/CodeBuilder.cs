@@ -232,6 +232,8 @@ public class CodeBuilder
 
                         strOriginalCode = strOriginalCode.Substring(source.Prev.Length);
                     }
+                    // 只取编号部分：编号在前取前 iLength 位，在后取后 iLength 位
+                    strOriginalCode = codeAlign == AlignEnum.left ? strOriginalCode.Substring(0, Math.Min(iLength, strOriginalCode.Length)) : strOriginalCode.Substring(Math.Max(0, strOriginalCode.Length - iLength));
                     ulong.TryParse(strOriginalCode, out ucode);
                     return ucode;
                 });

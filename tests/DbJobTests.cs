@@ -41,6 +41,22 @@ namespace Norvivia.Tests
         }
 
         [Fact]
+        public void CodeBuilder_NumberFirstCodesCountUp()
+        {
+            TestDb.Create();
+            using (NorviviaGrid.CreateDBManager())
+            {
+                CodeBuilder.CodeBuildSource src = new CodeBuilder.CodeBuildSource { Table = "tbUploadFiles", Col = "filename", Field = "filetime", Prev = "QL" };
+                foreach (string strSeq in new[] { "001", "002", "003" })
+                {
+                    string strCode = CodeBuilder.GetCode("2024-05-06 08:00", FormatEnum.日, 3, '0', AlignEnum.left, AlignEnum.left, src, "");
+                    Assert.Equal("QL" + strSeq + "20240506", strCode);
+                    Exec("INSERT INTO tbUploadFiles (filename,filetime) VALUES ({0},'2024-05-06 09:00:00')", strCode);
+                }
+            }
+        }
+
+        [Fact]
         public void DataElementManage_ReadsEditsAndWritesRows()
         {
             TestDb.Create();
