@@ -40,6 +40,7 @@ namespace FreeGrid
                     asyncResult.CopyMsg(oldResult);
                 //id 重复，可能页面还没来得及发送断开请求，但已刷新页面，因此，需要断开原有请求，重新建立连接
                 lstClient.Remove(oldResult);
+                oldResult.Send(null);
             }
             lstClient.Add(asyncResult);
         }
