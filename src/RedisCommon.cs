@@ -68,8 +68,6 @@ using Newtonsoft.Json;
             }
             try
             {
-                // SetConn only reloads when the current node path does not already contain this
-                // name; see InitConnectNode for why a later switch may have no effect.
                 RedisCommonOpe.Instance.SetConn(strConn);
                 string strResult = RedisCommonOpe.Instance.GetHashData(userAuditLogType, strKey);
                 // An empty string means both "key not in the hash" and "the read failed", because
@@ -184,11 +182,10 @@ using Newtonsoft.Json;
         {
             if (!string.IsNullOrEmpty(strConn))
             {
-                // This is a substring test on the whole path, so a name contained in the current
-                // node path, such as "REDIS" in "ROOT/SGREDISREAL", leaves the path unchanged.
-                if(strConnNode.IndexOf(strConn) < 0)
+                if(strConnNode != "ROOT/" + strConn)
                 {
                     strConnNode = "ROOT/" + strConn;
+                    strNode = null;
                     InitConnectNode();
                 }
             }
@@ -196,8 +193,7 @@ using Newtonsoft.Json;
         private string strConnNode { get; set; } = "ROOT/SGREDISREAL";
         private XmlNode InitConnectNode()//加载连接点
         {
-            // The node is loaded once and then cached statically; after the first load, later
-            // changes to strConnNode do not reach it.
+            // The node is cached statically; SetConn clears it when the node path changes.
             if (strNode == null)
             {
                 System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
@@ -214,11 +210,9 @@ using Newtonsoft.Json;
         /// <param name="dicInfo"></param>
         public void AddHashData(string name, Dictionary<string, string> dicInfo)
         {
-            // The helper is built before the try, so a failure loading the config file reaches the
-            // caller instead of being logged.
-            RedisHelper em = new RedisHelper(InitConnectNode());
             try
             {
+                RedisHelper em = new RedisHelper(InitConnectNode());
                 using (em.Connect())
                 {
                     if (dicInfo != null && dicInfo.Count > 0)
@@ -252,9 +246,9 @@ using Newtonsoft.Json;
         /// <param name="arrKeys"></param>
         public void RemoveHashData(string name, List<string> arrKeys)
         {
-            RedisHelper em = new RedisHelper(InitConnectNode());
             try
             {
+                RedisHelper em = new RedisHelper(InitConnectNode());
                 using (em.Connect())
                 {
                     if (arrKeys != null && arrKeys.Count > 0)
