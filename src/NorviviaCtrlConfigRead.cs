@@ -91,8 +91,8 @@ public class NorviviaCtrlConfigRead
 	{
 		try
 		{
-			// Any exception ends reading without notice. Rows read before it stay in lstData, and
-			// the method still returns true.
+			// Any exception ends reading. Rows read before it stay in lstData, and the method
+			// returns false.
 			using (IDataReader dr = db.ExecuteReader(strSQL))
 			{
 				while (dr.Read())
@@ -110,6 +110,7 @@ public class NorviviaCtrlConfigRead
 		}
 		catch (Exception)
 		{
+			return false;
 		}
 		return true;
 	}
