@@ -622,6 +622,12 @@ public partial class FullEditPage : System.Web.UI.Page
             int goalIndex = DBHelper.GetIntFromDB(adapter.GetSingleValue(adapter.Format(strSql,idGoal)),-1);
             int idIndex = DBHelper.GetIntFromDB(adapter.GetSingleValue(adapter.Format(strSql, id)), -1);
             if (goalIndex<0 || idIndex<0) return;
+            if (idIndex < goalIndex)
+            {
+                // 下移：两处之间的行前移一位
+                adapter.ExecuteCommand(string.Format("UPDATE {0} SET {1}={1}-1 WHERE {2} AND {1}>{3} AND {1}<{4}", tbl.Name, indexCol, ctrlKeyWhere, idIndex, bUp ? goalIndex : goalIndex + 1));
+                goalIndex--;
+            }
             if (bUp)
             {
                 adapter.ExecuteCommand(string.Format("UPDATE {0} SET {1}={1}+1 WHERE {2} AND {1}>={3} AND {1}<{4}", tbl.Name, indexCol, ctrlKeyWhere, goalIndex, idIndex));

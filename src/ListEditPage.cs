@@ -582,6 +582,13 @@ public class ListEditPage:ShowPage
                 int nOldIndex = DBHelper.GetIntFromDB(adapter0.GetSingleValue(adapter0.Format(strIndex, id)), -1);
 
                 if (nNewIndex < 0 || nOldIndex<0) return;
+                if (nOldIndex < nNewIndex)
+                {
+                    // 下移：两处之间的行前移一位
+                    adapter0.ExecuteCommand(string.Format("UPDATE {0} SET {1}={1}-1 WHERE {2} AND {1}>{3} AND {1}<{4}",
+                        table.Name, strIndexCol, strWhere, nOldIndex, bUp ? nNewIndex : nNewIndex + 1));
+                    nNewIndex--;
+                }
                 if(bUp)
                 {
                     adapter0.ExecuteCommand(string.Format("UPDATE {0} SET {1}={1}+1 WHERE {2} AND {1}>={3} AND {1}<{4}",
