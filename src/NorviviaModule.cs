@@ -113,21 +113,27 @@ public class NorviviaModule
             }
             else
             {
-                extraInfo = "tree.getNodeByData('" + _parent + "')";
+                extraInfo = "tree.getNodeByData('" + Js(_parent) + "')";
             }
 
             if (_type == eNodeType.eFold)
             {
                 if (!_jump)
-                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}');", _text, extraInfo, _id, _linkurl);
+                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}');", Js(_text), extraInfo, Js(_id), Js(_linkurl));
                 else
-                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}').isLoaded = true;", _text, extraInfo, _id, _linkurl);
+                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}').isLoaded = true;", Js(_text), extraInfo, Js(_id), Js(_linkurl));
             }
             else
             {
                 if (_text == "欢迎") return "";
-                return String.Format("addMenuItem('{0}',{1},'{2}','{3}');", _text, extraInfo, _linkurl, _data);
+                return String.Format("addMenuItem('{0}',{1},'{2}','{3}');", Js(_text), extraInfo, Js(_linkurl), Js(_data));
             }
+        }
+
+        // 脚本中单引号串的内容
+        private static string Js(string str)
+        {
+            return System.Web.HttpUtility.JavaScriptStringEncode(str);
         }
     }
 

@@ -105,7 +105,7 @@ namespace FreeGrid
             }
             set
             {
-                lstSub = value;
+                lstSub = value ?? new List<ModuleInfo>();
             }
         }
 
@@ -126,12 +126,11 @@ namespace FreeGrid
 
         /// <summary>
         /// Emits one m element per node with its children nested inside, in the order they appear
-        /// in Children. Attribute values are written without escaping, so LoadXml reads back only
-        /// what GetXml wrote.
+        /// in Children. Attribute values are escaped.
         /// </summary>
         public string GetXml()
         {
-            string str=string.Format("<m id=\"{0}\" t=\"{1}\" n=\"{2}\" a=\"{3}\" i=\"{4}\" pv=\"{5}\" p=\"{6}\">", ID, (int)Type, Name, Argument,Image, Priv, Parent);
+            string str=string.Format("<m id=\"{0}\" t=\"{1}\" n=\"{2}\" a=\"{3}\" i=\"{4}\" pv=\"{5}\" p=\"{6}\">", ID, (int)Type, Esc(Name), Esc(Argument),Esc(Image), Esc(Priv), Parent);
 
             if (lstSub.Count == 0)
                 return str + "</m>";
@@ -150,10 +149,15 @@ namespace FreeGrid
             }
         }
 
+        private static string Esc(string str)
+        {
+            return System.Security.SecurityElement.Escape(str);
+        }
+
         /// <summary>
         /// Reads the attributes that GetXml writes. id, t and p go through int.Parse, so a missing
-        /// or non-numeric value throws. Every child node is loaded as a ModuleInfo and appended to
-        /// the existing Children, so loading twice doubles them.
+        /// or non-numeric value throws. The child nodes are loaded as a ModuleInfo each and replace
+        /// the existing Children.
         /// </summary>
         public void LoadXml(XmlNode nd)
         {
@@ -164,6 +168,7 @@ namespace FreeGrid
             Image = XMLHelper.GetAttribute(nd, "i");
             Priv = XMLHelper.GetAttribute(nd, "pv");
             Parent = int.Parse(XMLHelper.GetAttribute(nd, "p"));
+            lstSub = new List<ModuleInfo>();
 
             foreach (XmlNode cnd in nd.ChildNodes)
             {
@@ -182,8 +187,7 @@ namespace FreeGrid
         private int _pid = 0;
 
         /// <summary>
-        /// Never null by default, which lets GetXml test Count directly. Assigning null through
-        /// Children makes GetXml throw.
+        /// Never null (Children keeps a list when given null), which lets GetXml test Count directly.
         /// </summary>
         private List<ModuleInfo> lstSub = new List<ModuleInfo>();
     }

@@ -190,36 +190,36 @@ namespace FreeGrid
             }
             else
             {
-                strParentNode = "tree.getNodeByData('" + _parent + "')";
+                strParentNode = "tree.getNodeByData('" + Js(_parent) + "')";
             }
 
             if (_type == eNodeType.eFold)
-                return string.Format("addMenuFolderItem('{0}',{1},'{2}');", _text, strParentNode, _id);
+                return string.Format("addMenuFolderItem('{0}',{1},'{2}');", Js(_text), strParentNode, Js(_id));
             else
-                return string.Format("addMenuItem('{0}',{1},'{2}','{3}');",_text, strParentNode, _linkurl,_data);            
+                return string.Format("addMenuItem('{0}',{1},'{2}','{3}');",Js(_text), strParentNode, Js(_linkurl),Js(_data));            
+        }
+
+        // 脚本中单引号串的内容
+        private static string Js(string str)
+        {
+            return System.Web.HttpUtility.JavaScriptStringEncode(str);
         }
 
         private static string Encode(string str)
         {
-            return str.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
-        }
-
-        private static string Decode(string str)
-        {
-            return str.Replace("&amp;", "&").Replace("&lt;", "<").Replace("&gt;", ">");
+            return str.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
         }
 
         /// <summary>
-        /// f="1" marks a fold, and LoadDataFromXml switches on it. Only the page link is
-        /// entity-encoded, and other values are written as they are.
+        /// f="1" marks a fold, and LoadDataFromXml switches on it. Every value is entity-encoded.
         /// </summary>
         protected override string GetDataXml()
         {
             if (Type == eNodeType.eFold)
-                return string.Format("f=\"1\" t=\"{0}\" p=\"{1}\" i=\"{2}\"", Text, ParentID, ID);
+                return string.Format("f=\"1\" t=\"{0}\" p=\"{1}\" i=\"{2}\"", Encode(Text), Encode(ParentID), Encode(ID));
             else
                 return string.Format("t=\"{0}\" p=\"{1}\" u=\"{2}\" d=\"{3}\"",
-                    Text, ParentID, Encode( LinkURL), Data);
+                    Encode(Text), Encode(ParentID), Encode( LinkURL), Encode(Data));
         }
 
         protected override ShowInfo GetEmptyObejct()
@@ -238,9 +238,7 @@ namespace FreeGrid
                 _type = eNodeType.ePage;
                 _text = strText;
                 _parent = strParent;                
-                // Decode reverses Encode. &amp; is replaced first here, so encoded text that
-                // itself contains "&amp;lt;" comes back as "<" instead of "&lt;".
-                _linkurl = Decode(XMLHelper.GetAttribute(nd, "u"));
+                _linkurl = XMLHelper.GetAttribute(nd, "u");
                 _data = XMLHelper.GetAttribute(nd, "d");
             }
             else
@@ -305,8 +303,8 @@ namespace FreeGrid
             }
             else
             {
-                // This is a plain suffix test, so "B" also matches "/A/XB".
-                if(this.GetPath().EndsWith(path))
+                // 末尾的整段路径相同（"B" 不匹配 "/A/XB"）
+                if(this.GetPath().EndsWith("/" + path.TrimStart('/')))
                     return this;
             }
 
