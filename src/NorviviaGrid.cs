@@ -117,7 +117,7 @@ public class NorviviaGrid
             else
                 nd.SetAttribute(kv.Key, kv.Value.ToStr());
         }
-        NorviviaSelectData data = NorviviaSelectData.CreateData(strType);
+        NorviviaSelectData data = NorviviaSelectData.CreateData(strType) ?? new NorviviaSelectData();
         data.ParseXml(nd);
 
         // 没有控件的文档：引用都按请求初始值取；文档ID不知道，ClientID 各个"_"之后的部分都作为id

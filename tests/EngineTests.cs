@@ -205,7 +205,7 @@ namespace Norvivia.Tests
             NorviviaSelectData sql = fParse("<options type='sql'>select 1 from tbModuleInfo where moduleid=$Y('lbl')#@#select moduleid, modulename from tbModuleInfo where moduletype=$Y('txtType') order by moduleid</options>");
             Assert.Equal("1:甲,3:丙", string.Join(",", ToPairs(sql.GetItems(doc))));
             Assert.Equal("lbl", string.Join(",", sql.GetRelateControl(doc).ConvertAll(c => c.Id)));
-            Assert.Equal("type:\"xmlsql\",options:{ db:\"\",sql :\"select 1 from tbModuleInfo where moduleid=$Y('lbl')#@#select moduleid, modulename from tbModuleInfo where moduletype=$Y('txtType') order by moduleid\"}", sql.GetJson());
+            Assert.Equal("type:\"xmlsql\",options:{ db:\"\",sql :\"select 1 from tbModuleInfo where moduleid=$Y(\\u0027lbl\\u0027)#@#select moduleid, modulename from tbModuleInfo where moduletype=$Y(\\u0027txtType\\u0027) order by moduleid\"}", sql.GetJson());
 
             // a dll method returning an array of dictionaries gives its second one; its arguments are value-parsed
             NorviviaSelectData dll = fParse("<options type='dll' m=\"Norvivia.Tests/Norvivia.Tests.EngineTests/OptionItems($Y('txtType'),one)\"/>");

@@ -22,21 +22,11 @@ namespace Norvivia.Tests
         public void RelatedSelect_ReloadsItemsForTheRelatedValue()
         {
             TestDb.Create();
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            HttpContext ctx = new HttpContext(new SimpleWorkerRequest("p.aspx", "f=module&moduleid=3", new StringWriter()));
-            HttpContext.Current = ctx;
-            Page p = new Page();
-            p.ProcessRequest(ctx);
-            ctx.Handler = p;
+            NewRequest("f=module&moduleid=3");
             NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO tbModuleInfo (modulename,moduletype,moduleidx) VALUES ('甲',1,2),('丙',1,1),('页',2,3)");
 
             NorviviaDocument doc = new NorviviaDocument("my_doc");
-            PlaceHolder ph = new PlaceHolder();
-            NorviviaGrid.LoadForDisplay(typeof(NorviviaGrid), ph, "module", doc, null, null, null);
-            StringWriter sw = new StringWriter();
-            ph.RenderControl(new HtmlTextWriter(sw));
-            Assert.Contains("<option value=\"2\" title=\"丙\">", sw.ToString());
+            Assert.Contains("<option value=\"2\" title=\"丙\">", Render(doc, "module", null));
             NorviviaControl sel = doc.GetMainControl().GetControlById("selParent");
             Assert.Contains("data:{type:\"xmlsql\",options:{ db:\"\",sql :\"ModuleParents\"}}", sel.GetJSON(false));
             Assert.Contains("$Y(\"my_doc_selParent\").AddRelate($Y(\"my_doc_selType\"));", sel.GetShowScript());
@@ -46,6 +36,44 @@ namespace Norvivia.Tests
             Assert.Equal("2:丙,1:甲", Items(NorviviaGrid.GetSelectItems("xmlsql", options, new JavaScriptObject { { "my_doc_selType", "2" } })));
             Assert.Equal("", Items(NorviviaGrid.GetSelectItems("xmlsql", options, new JavaScriptObject { { "my_doc_selType", "5" } })));
             Assert.Equal("2:丙,1:甲", Items(NorviviaGrid.GetSelectItems("xmlsql", options, new JavaScriptObject { { "my_doc_selType", "" } })));
+        }
+
+        [Fact]
+        public void TemplateControls_SelectWithoutOptionsQuotedSqlLowerCaseCheck()
+        {
+            TestDb.Create();
+            File.WriteAllText(TestSite.Base + "conn/gridxml/t_ctrls.xml", @"<n><div id='m'><c>
+<select id='selNone'/><select id='selBad'><d><options type='bogus'/></d></select>
+<select id='selSql'><d><options type='sql'>select 1 as ""k"",
+'x' as ""v""</options></d></select><checkbox id='chk'/></c></div></n>");
+            NewRequest("f=t_ctrls");
+            NorviviaDocument doc = new NorviviaDocument("doc");
+            string strHtml = Render(doc, "t_ctrls", d => d.GetMainControl().GetControlById("chk").SetData("true"));
+            Assert.Contains("<select id=\"doc_selNone\" name=\"doc_selNone\"></select><select id=\"doc_selBad\" name=\"doc_selBad\"></select>", strHtml);
+            Assert.Contains("<option value=\"1\" title=\"x\">x</option>", strHtml);
+            Assert.Contains("options:{ db:\"\",sql :\"select 1 as \\\"k\\\",\\n\\u0027x\\u0027 as \\\"v\\\"\"}", doc.GetMainControl().GetControlById("selSql").GetJSON(false));
+            Assert.Contains("name=\"doc_chk\" checked=\"checked\"", strHtml);
+            Assert.Equal("", Items(NorviviaGrid.GetSelectItems("bogus", new JavaScriptObject(), new JavaScriptObject())));
+        }
+
+        private static void NewRequest(string strQuery)
+        {
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            HttpContext ctx = new HttpContext(new SimpleWorkerRequest("p.aspx", strQuery, new StringWriter()));
+            HttpContext.Current = ctx;
+            Page p = new Page();
+            p.ProcessRequest(ctx);
+            ctx.Handler = p;
+        }
+
+        private static string Render(NorviviaDocument doc, string strFile, NorviviaClassExt.DoFunc1<NorviviaDocument> fInit)
+        {
+            PlaceHolder ph = new PlaceHolder();
+            NorviviaGrid.LoadForDisplay(typeof(NorviviaGrid), ph, strFile, doc, null, null, fInit);
+            StringWriter sw = new StringWriter();
+            ph.RenderControl(new HtmlTextWriter(sw));
+            return sw.ToString();
         }
 
         private static string Items(System.Collections.Generic.List<string[]> lst)

@@ -31,9 +31,9 @@ namespace FreeGrid
             bool bV = false;
             if (o != null)
             {
-                // Only "1" or "True" check the box; null, "0", "true" in lower case and any other
-                // text leave it unchecked.
-                if (o.ToString() == "1" || o.ToString()==bool.TrueString)
+                // Only "1" or "true" (any case) check the box; null, "0" and any other text leave
+                // it unchecked.
+                if (IsCfgTrue(o.ToString()))
                     bV = true;
             }
             // Kept for GetData when there is no control (the Ajax save paths).
@@ -48,8 +48,8 @@ namespace FreeGrid
         protected override void AttachAttributes(Control c)
         {
             base.AttachAttributes(c);
-            // Only the exact lower-case text "true" forces the box on here.
-            if (this.dictAttribute.GetValue("checked", "") == "true")
+            // "1" or "true" (any case) forces the box on here.
+            if (IsCfgTrue(this.dictAttribute.GetValue("checked", "")))
                 (GetWebControl() as ICheckBoxControl).Checked = true;
         }
 

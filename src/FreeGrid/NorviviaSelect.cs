@@ -19,11 +19,11 @@ namespace FreeGrid
     public class NorviviaSelect : NorviviaSingleDataControl
     {
         protected Dictionary<string, string> dictItems= new Dictionary<string, string>();
-        internal NorviviaSelectData data=null;
+        internal NorviviaSelectData data=new NorviviaSelectData();
 
         /// <summary>
-        /// Options are parsed only when the first child element is named options. Otherwise data
-        /// stays null, and RefreshItems, GetShowScript and GetInnerDataJson then dereference it.
+        /// Options are parsed only when the first child element is named options. Otherwise (or for
+        /// an unknown type) data stays the empty NorviviaSelectData, and the select has no items.
         /// </summary>
         protected override void ParseData(XmlNode nd)
         {
@@ -37,7 +37,7 @@ namespace FreeGrid
         private void ParseOptions(XmlNode nd)
         {
             String strType = XMLHelper.GetAttribute(nd, "type");
-            data = NorviviaSelectData.CreateData(strType);
+            data = NorviviaSelectData.CreateData(strType) ?? data;
             if (data != null)
                 data.ParseXml(nd);           
         }

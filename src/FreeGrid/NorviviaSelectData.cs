@@ -110,9 +110,8 @@ namespace FreeGrid
 
         public override string GetJson()
         {
-            // The db and sql values are placed between quotes without escaping, so a double quote
-            // inside them breaks this fragment.
-            string strReturn = "type:\"sql\",options:{ db:\"" + this.strDB + "\",sql :\"" + this.strSQL + "\"}";
+            // The db and sql values are written as JavaScript strings.
+            string strReturn = "type:\"sql\",options:{ db:" + NorviviaControl.Quote(this.strDB) + ",sql :" + NorviviaControl.Quote(this.strSQL) + "}";
             return strReturn;
         }
         public override List<NorviviaControl> GetRelateControl(NorviviaDocument doc)
@@ -131,7 +130,7 @@ namespace FreeGrid
         }
         public override string GetJson()
         {
-            string strReturn = "type:\"xmlsql\",options:{ db:\"" + this.strDB + "\",sql :\"" + this.strSQL + "\"}";
+            string strReturn = "type:\"xmlsql\",options:{ db:" + NorviviaControl.Quote(this.strDB) + ",sql :" + NorviviaControl.Quote(this.strSQL) + "}";
             return strReturn;
         }
         public override List<NorviviaControl> GetRelateControl(NorviviaDocument doc)
@@ -226,12 +225,11 @@ namespace FreeGrid
             if (o == null)
                 return new Dictionary<string, string>();
             Dictionary<string, string>[] d = o as Dictionary<string, string>[];
-            // When an array of dictionaries is returned, the second element is used, so the array
-            // must hold at least two entries.
-            if (d != null)
+            // When an array of dictionaries is returned, the second element is used; a shorter
+            // array or any other return type gives no items.
+            if (d != null && d.Length > 1)
                 return d[1];
-            // Any other return type gives null from this cast.
-            return (o as Dictionary<string, string>);
+            return (o as Dictionary<string, string>) ?? new Dictionary<string, string>();
         }
 
         public override string GetJson()
