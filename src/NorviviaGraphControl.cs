@@ -22,10 +22,10 @@ public abstract class NorviviaGraphControl : NorviviaUserControl
     /// <returns></returns>
     protected string GetDefaultGraphList()
     {
-        // A missing or empty attribute falls back to the "defaultGraph" config value. "none" turns
-        // the default graphs off.
+        // A missing or empty attribute falls back to the "defaultGraph" config value. "none" (in
+        // either) turns the default graphs off.
         string strGraphList = Attributes["defaultgraphlist"];
-        if (string.IsNullOrEmpty(strGraphList)) return Common.GetConfig("defaultGraph").Trim().ToLower();
+        if (string.IsNullOrEmpty(strGraphList)) strGraphList = Common.GetConfig("defaultGraph");
         strGraphList = strGraphList.Trim().ToLower();
         if (strGraphList == "none") return "";
         else return strGraphList;
@@ -36,10 +36,10 @@ public abstract class NorviviaGraphControl : NorviviaUserControl
         string strCondition = GetDefaultGraphList();
         if (!string.IsNullOrEmpty(strCondition))
         {
-            // Items are split on commas without trimming, e.g. "pie,bar" adds "pie" and "bar".
+            // Items are split on commas and trimmed, e.g. "pie, bar" adds "pie" and "bar".
             string[] arrGraph = strCondition.Split(',');
             foreach (string teStr in arrGraph)
-                DefaultGraphView.Add(teStr);
+                DefaultGraphView.Add(teStr.Trim());
         }
     }
 }

@@ -40,8 +40,8 @@ public class NorviviaTabBarControl : NorviviaUserControl
         set
         {
             // Single quotes are escaped before double quotes, so a value like a('x') is stored as
-            // a(\'x\'). Setting null throws, because Replace is called on the value.
-            clickFunc = value.Replace("'", "\\'").Replace("\"", "\\\"");
+            // a(\'x\'). Null is taken as empty.
+            clickFunc = (value ?? "").Replace("'", "\\'").Replace("\"", "\\\"");
         }
     }
     public string BeforeClickFunc
@@ -52,7 +52,7 @@ public class NorviviaTabBarControl : NorviviaUserControl
         }
         set
         {
-            beforeClickFunc = value.Replace("'", "\\'").Replace("\"", "\\\"");
+            beforeClickFunc = (value ?? "").Replace("'", "\\'").Replace("\"", "\\\"");
         }
     }
     public string Border

@@ -131,7 +131,7 @@ namespace Norvivia.Tests
                 g.DoShow();
                 return g.DefaultGraphView.ToArray();
             };
-            Assert.Equal(new object[] { "pie", " bar" }, show(" Pie, Bar"));
+            Assert.Equal(new object[] { "pie", "bar" }, show(" Pie, Bar"));
             Assert.Empty(show("NONE"));
             Common.SetConfig("defaultGraph", " Line ");
             try

@@ -29,8 +29,8 @@ namespace FreeGrid
         }
 
         /// <summary>
-        /// Puts a guard in front of any existing onclick so the script returns early when the link
-        /// is disabled. Links without a click handler get no guard.
+        /// Puts a guard in front of any existing onclick (or alone) so a disabled link neither runs
+        /// the script nor navigates.
         /// </summary>
         protected override void AttachEvents(Control c)
         {
@@ -41,10 +41,8 @@ namespace FreeGrid
                 return;
 
             string strClick = h.Attributes["onclick"];
-            if(string.IsNullOrEmpty(strClick))
-                return;
 
-            h.Attributes["onclick"] = "if (this.disabled) return false;" + strClick;
+            h.Attributes["onclick"] = "if (this.hasAttribute('disabled')) return false;" + strClick;
         }
 
         /// <summary>

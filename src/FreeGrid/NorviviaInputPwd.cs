@@ -19,9 +19,12 @@ namespace FreeGrid
         protected override Control CreateEditWebCtrl(Page p)
         {
             TextBox tb = new TextBox();
-            // Only the edit control is masked; the read-only control comes from the base class.
+            // The edit control is masked; the read-only control shows nothing.
             tb.TextMode = TextBoxMode.Password;
             return tb;
+        }
+        protected override void SetReadonlyWebCtrlData(NorviviaDocument doc, object o)
+        {
         }
 
     }

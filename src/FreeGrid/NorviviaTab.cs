@@ -53,7 +53,7 @@ namespace FreeGrid
                 foreach (var item in li.dictItems)
                 {
                     Panel tabDiv = new Panel();
-                    tabDiv.ID = this.Id + item.Key.ToString();
+                    tabDiv.ID = this.Id + index + "_" + item.Key.ToString();
                     tabDiv.Attributes.Add("tabType", "li-create");
 
                     Label lbl = new Label();
@@ -68,8 +68,8 @@ namespace FreeGrid
                     NorviviaTabContentDIv ycDiv = yc.Children[index] as NorviviaTabContentDIv;
 
                     Panel 选项板div = new Panel();
-                    // Item panel IDs combine the template id and the item key; duplicate keys
-                    // across lis would give duplicate IDs.
+                    // Item panel IDs combine the content div's id and the item key, as the headers
+                    // above combine the li's index and the key, so equal keys in two lis do not clash.
                     选项板div.ID = ycDiv.Id + "_" + item.Key;
                     选项板div.Attributes.Add("tid", item.Key);
                     选项板div.Attributes.Add("tabType", "div-create");

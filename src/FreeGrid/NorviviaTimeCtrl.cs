@@ -182,10 +182,10 @@ namespace FreeGrid
         {
             DateTime tmRef = DateTime.Now;
             string strRef = dictSelfAttr.GetValue("ref", string.Empty);
-            if (!string.IsNullOrEmpty(strRef))//"当前数据参考数据控件里的一个控件"目前只支持数据为日期类型的控件
+            if (!string.IsNullOrEmpty(strRef))//"当前数据参考数据控件里的一个控件"，数据不是日期的控件不作参考
             {
                 object oRefData = ((NorviviaDataUnit)Document.GetMainControl().GetControlById(strRef)).GetData();
-                if (oRefData != null) tmRef = (DateTime)oRefData;
+                if (oRefData is DateTime) tmRef = (DateTime)oRefData;
             }
             //参考时间的取值优先级高于当前时间，但value字段指定的绝对值优先级高于和参考时间的相对时间
             if (dictAttribute.ContainsKey("value"))
