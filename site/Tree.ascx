@@ -4,6 +4,7 @@
 <script runat="server">
     // 树（dtree）：文件夹取自第一数据源，fpc 为上级值的列，frc 为上级所指的列（缺省为值列）；项目取自第二数据源，
     // rela 为所属文件夹值的列；gc 分组列的值（有 gf 分组函数时换算后）在文件夹下再分一层。客户端见 TreeOperation.js
+    // ll 懒加载：只出顶层，文件夹不展开、标 data-l，第一次展开时由 NorviviaWebUI.GetLazyScript 按本控件（存于会话）取下层
     private List<string> lstFolders = new List<string>();
 
     public override void DoDocumentReadyLoad(FreeGrid.NorviviaDocument doc)
@@ -26,10 +27,11 @@
 
     private string Node(DataRow dr, TreeSource src, bool bFolder, bool bGroup, string strName, string strImg, string strSub)
     {
+        bool bLazy = bFolder && !bGroup && _lazyLoad;
         string strHtml = "<li data-v=\"" + HttpUtility.HtmlAttributeEncode(dr == null ? "" : Col(dr, src.ValueCol)) + "\""
-            + (bFolder ? " data-f=\"1\"" : "") + (bGroup ? " data-g=\"1\"" : "") + ">";
+            + (bFolder ? " data-f=\"1\"" : "") + (bGroup ? " data-g=\"1\"" : "") + (bLazy ? " data-l=\"1\"" : "") + ">";
         if (bFolder)
-            strHtml += "<b>" + (_autoExpand ? "-" : "+") + "</b>";
+            strHtml += "<b>" + (_autoExpand && !bLazy ? "-" : "+") + "</b>";
         if (ShowCheckBox && (!bFolder || _canSelFolder && !bGroup))
             strHtml += "<input type=\"checkbox\" />";
         if (strImg != "")
@@ -38,7 +40,7 @@
         strHtml += "<a tabindex=\"0\"" + (strColor == "" ? "" : " style=\"color:" + HttpUtility.HtmlAttributeEncode(strColor) + "\"") + ">"
             + HttpUtility.HtmlEncode(strName) + "</a>";
         if (bFolder)
-            strHtml += "<ul" + (_autoExpand ? "" : " style=\"display:none\"") + ">" + strSub + "</ul>";
+            strHtml += "<ul" + (_autoExpand && !bLazy ? "" : " style=\"display:none\"") + ">" + strSub + "</ul>";
         return strHtml + "</li>";
     }
 
@@ -53,7 +55,7 @@
             if (strParent == null ? lstFolders.Contains(strUp) : strUp != strParent)
                 continue;
             strHtml += Node(dr, _fdt, true, false, Col(dr, _fdt.NameCol), Col(dr, _fdt.ImageCol),
-                Folders(Col(dr, strRefCol)) + Items(Col(dr, _fdt.ValueCol)));
+                _lazyLoad ? "" : Folders(Col(dr, strRefCol)) + Items(Col(dr, _fdt.ValueCol)));
         }
         return strHtml;
     }
@@ -96,8 +98,11 @@
             strHtml = Folders(null);
         }
         strHtml += Items(null);
+        // showtop：只展开顶层文件夹
         if (_showTopFold != "")
-            strHtml = Node(null, _fdt, true, true, _showTopFold, "", strHtml).Replace("<ul style=\"display:none\">", "<ul>");
+            strHtml = System.Text.RegularExpressions.Regex.Replace(Node(null, _fdt, true, true, _showTopFold, "", strHtml), "^(<li[^>]*><b>)\\+(.*?<ul) style=\"display:none\"", "$1-$2");
+        if (_lazyLoad)
+            Session[ClientID + "Tree"] = this;
         return "<ul>" + strHtml + "</ul>";
     }
 </script>
@@ -110,5 +115,5 @@
 </style>
 <div id="<%= ClientID %>" class="ntree" data-cmd="<%= _clickMode %>" data-csm="<%= CanSelectMult ? "1" : "" %>" data-csf="<%= _canSelFolder ? "1" : "" %>"
     data-fou="<%= HttpUtility.HtmlAttributeEncode(_folderUrl) %>" data-fiu="<%= HttpUtility.HtmlAttributeEncode(_fileUrl) %>"
-    data-frm="<%= HttpUtility.HtmlAttributeEncode(_frameId) %>" data-dn="<%= HttpUtility.HtmlAttributeEncode(defaultnode) %>"><%= GetTreeHtml() %></div>
+    data-frm="<%= HttpUtility.HtmlAttributeEncode(_frameId) %>" data-dn="<%= HttpUtility.HtmlAttributeEncode(defaultnode) %>" data-scb="<%= ShowCheckBox ? "1" : "" %>"><%= GetTreeHtml() %></div>
 <script type="text/javascript">document.getElementById("<%= ClientID %>").initTree = function () { <%= strEvent %> };</script>

@@ -49,6 +49,8 @@ public class NorviviaDynaTree : NorviviaAscxControl
 	{
 		NorviviaTreeControl t = GetInnerControl();
 		LoadXmlToControl(dictSelfAttr, t);
+		if (t.LazyLoad)
+			JqPro.Utility.RegisterTypeForAjax(typeof(NorviviaWebUI));
 	}
 
 	/// <summary>

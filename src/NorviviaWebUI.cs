@@ -790,16 +790,33 @@ public class NorviviaWebUI
     [AjaxPro.AjaxMethod(HttpSessionStateRequirement.Read)]
     public JavaScriptArray GetLazyScript(object nodekey)
     {
+        // nodekey 为“树的ClientID,文件夹值”：答该文件夹的下级文件夹（仍懒加载）和项目，取自页面存于会话的树（Tree.ascx）
         JavaScriptArray arr = new JavaScriptArray();
-        arr.Add(new 
+        string strKey = nodekey.ToString();
+        NorviviaTreeControl t = (NorviviaTreeControl)HttpContext.Current.Session[strKey.Remove(strKey.IndexOf(',')) + "Tree"];
+        strKey = strKey.Substring(strKey.IndexOf(',') + 1);
+        string strRef = t.FSource.SelfRelaCol == "" ? strKey : t.FSource.GetDataTable(t.FSource.ValueCol, strKey).Rows[0][t.FSource.SelfRelaCol].ToString();
+        for (int i = 0; i < 2; i++)
         {
-            nodekey = "a" + Environment.TickCount.ToString(),
-            allowrepeat = true,
-            name = "key" + Environment.TickCount.ToString(),
-            icon = true,
-            lazy = true,
-            url = "test"
-        });
+            TreeSource src = i == 0 ? t.FSource : t.SSource;
+            string strCol = i == 0 ? src.SelfRela : t.RelaColName;
+            string strUrl = i == 0 ? t.FolderUrl : t.FileUrl;
+            if (strCol == "")
+                continue;
+            foreach (DataRow dr in src.GetDataTable(strCol, i == 0 ? strRef : strKey).Rows)
+            {
+                string strValue = dr[src.ValueCol].ToString();
+                arr.Add(new
+                {
+                    nodekey = strValue,
+                    allowrepeat = true,
+                    name = dr[src.NameCol].ToString(),
+                    icon = src.ImageCol == "" ? "" : dr[src.ImageCol].ToString(),
+                    lazy = i == 0,
+                    url = strUrl == "" ? "" : strUrl + Uri.EscapeDataString(strValue)
+                });
+            }
+        }
         return arr;
     }
     #endregion

@@ -84,9 +84,35 @@ NorviviaTree.prototype.expand = function (node)
 {
     var ul = node.li.querySelector(":scope > ul");
     var bOpen = ul.style.display == "none";
+    if (bOpen && node.li.hasAttribute("data-l"))
+        this.load(node, ul);
     ul.style.display = bOpen ? "" : "none";
     node.li.querySelector(":scope > b").innerHTML = bOpen ? "-" : "+";
     this.onexpand.fire(this, node);
+};
+
+// 懒加载（data-l）的文件夹第一次展开：向服务器取下级文件夹和项目，建成与服务器输出相同的节点
+NorviviaTree.prototype.load = function (node, ul)
+{
+    var el = this.ctrl, arr = NorviviaWebUI.GetLazyScript(el.id + "," + node.value);
+    node.li.removeAttribute("data-l");
+    for (var i = 0; i < arr.length; i++)
+    {
+        var n = arr[i], li = document.createElement("li");
+        li.setAttribute("data-v", n.nodekey);
+        if (n.lazy)
+        {
+            li.setAttribute("data-f", "1");
+            li.setAttribute("data-l", "1");
+        }
+        li.innerHTML = (n.lazy ? "<b>+</b>" : "") + (el.getAttribute("data-scb") && (!n.lazy || el.getAttribute("data-csf")) ? "<input type=\"checkbox\" />" : "")
+            + (n.icon ? "<img />" : "") + "<a tabindex=\"0\"></a>" + (n.lazy ? "<ul style=\"display:none\"></ul>" : "");
+        if (n.icon)
+            li.querySelector("img").src = n.icon;
+        li.querySelector("a").textContent = n.name;
+        ul.appendChild(li);
+        this.oncreate.fire(this, this.getNode(li));
+    }
 };
 
 // 激活：文件夹展开收起，项目和可选的文件夹（csf）选中，有地址（fou/fiu 加节点值）时在 frm 框架中打开
