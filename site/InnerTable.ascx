@@ -2,8 +2,8 @@
 <%@ Import Namespace="System.Data" %>
 <script runat="server">
     // 内表：OnInit 取出的数据（ConniDataSql 表中 ConnkKey 列为主记录值的行）按 ConnjColumn 列显示；
-    // 添加按钮（Location 为 top/bottom）以 GetSql、RefreshByNode 取对接数据（ConnlUnitData）中符合 DataItemSql 的行，
-    // 列为 ConnlColumn（缺省 ConnjColumn），类型 ConnlColumnType（datetime 按 ConnlColumnTimeStyle 格式），连接节点 ConnlNode
+    // 添加按钮（Location 为 top/bottom）以 RefreshByNode 取对接数据（ConnlUnitData，页面填好 $Y 值的）中符合 DataItemSql 的行，
+    // 列为 ConnlColumn（缺省 ConnjColumn），类型 ConnlColumnType（datetime 按 ConnlColumnTimeStyle 格式，显示的行也是），连接节点 ConnlNode
     private string strConnlColumn = "", strColumnType = "", strTimeStyle = "", strItemSql = "", strConnlNode = "";
     public string ConnlColumn { get { return strConnlColumn; } set { strConnlColumn = value; } }
     public string ConnlColumnType { get { return strColumnType; } set { strColumnType = value; } }
@@ -18,7 +18,14 @@
         string[] arrTypes = (strColumnType + new string(',', n)).Split(',');
         string[] arrStyles = (strTimeStyle + new string(',', n)).Split(',');
         System.Web.Script.Serialization.JavaScriptSerializer js = new System.Web.Script.Serialization.JavaScriptSerializer();
-        return js.Serialize(new object[] { Request.QueryString["f"], TableID, arrTypes, arrStyles, strCols, DataIdentity, strItemSql, strConnlNode, bShowNum });
+        return js.Serialize(new object[] { Request.QueryString["f"], TableID, arrTypes, arrStyles, strCols, DataIdentity, strItemSql, strConnlNode, bShowNum, ConnlUnitData });
+    }
+
+    protected string Cell(object o, int j)
+    {
+        string[] arrTypes = (strColumnType + new string(',', j + 1)).Split(',');
+        string[] arrStyles = (strTimeStyle + new string(',', j + 1)).Split(',');
+        return arrTypes[j] == "datetime" && o != DBNull.Value ? NorviviaClassExt.Timer.getCNDateTime(Convert.ToDateTime(o), Convert.ToInt32(arrStyles[j])) : o.ToString();
     }
 
     protected string GetButton()
@@ -33,7 +40,7 @@
 <% foreach (InnerTableCol c in ArrCols) { %><th style="width:<%= c.ColWidth %>;text-align:<%= c.ColAlign %>"><%= HttpUtility.HtmlEncode(c.ColName) %></th><% } %>
 </tr></thead><tbody>
 <% for (int i = 0; DataSource != null && i < DataSource.Rows.Count; i++) { %><tr data-id="<%= HttpUtility.HtmlAttributeEncode(DataSource.Rows[i][DataIdentity].ToString()) %>"><% if (bShowNum) { %><td><%= i + 1 %></td><% } %>
-<% foreach (string strCol in connColumn) { %><td><%= HttpUtility.HtmlEncode(DataSource.Rows[i][strCol].ToString()) %></td><% } %></tr>
+<% for (int j = 0; j < connColumn.Length; j++) { %><td><%= HttpUtility.HtmlEncode(Cell(DataSource.Rows[i][connColumn[j]], j)) %></td><% } %></tr>
 <% } %></tbody></table>
 <% if (strLocation == "bottom") { %><%= GetButton() %><% } %>
 </div>
@@ -56,8 +63,8 @@
     };
     NorviviaInnerTableCtrl.prototype.Add = function (strItem)
     {
-        var c = this.ctrl.cfg, strSql = NorviviaInnerTableBase.GetSql(c[0], c[1]);
-        new Function(NorviviaInnerTableBase.RefreshByNode(c[2], c[3], c[4], c[5], strSql, strItem == null ? c[6] : strItem, c[7], [])).call(this);
+        var c = this.ctrl.cfg;
+        new Function(NorviviaInnerTableBase.RefreshByNode(c[2], c[3], c[4], c[5], c[9], strItem == null ? c[6] : strItem, c[7], [])).call(this);
     };
     NorviviaInnerTableCtrl.prototype.Clear = function ()
     {
