@@ -194,7 +194,6 @@ namespace Norvivia.Tests
                 Assert.Contains("<div id=\"divWaitForBusy\">", TestWeb.Flush(d));
             }
             Assert.Equal("10.0.0.1|127.0.0.1", NorviviaWebUI.GetClientIP() + "|" + NorviviaWebUI.GetServerIP());
-            Assert.Contains("\"lazy\":true", JsonConvert.SerializeObject(new NorviviaWebUI().GetLazyScript("k")));
         }
     }
 }

@@ -110,7 +110,7 @@ namespace Norvivia.Tests
             Assert.Contains(".cfg = [\"innertable\",\"itLogin\",[\"datetime\",\"text\",\"text\",\"text\"", strHtml);
 
             string strProxy = Regex.Match(strHtml, "src=\"(/ajaxpro/NorviviaInnerTableBase,[^\"]+)\"").Groups[1].Value;
-            Assert.Equal("\"select * from tbLoginInfo\"", Ajax(strProxy, "GetSql", "[\"innertable\",\"itLogin\"]"));
+            Assert.Equal("\"select * from tbLoginInfo where loginid='$Y('userid')'\"", Ajax(strProxy, "GetSql", "[\"innertable\",\"itLogin\"]"));
             string strRows = Ajax(strProxy, "RefreshByNode", "[[\"datetime\",\"text\"],[\"2\",\"0\"],\"logintime,loginid\",\"id\",\"select * from tbLoginInfo\",\"errorcount=1\",\"\",[]]");
             Assert.Equal("\"var arrNewContent=new Array();arrNewContent.push('2024年05月07日 07时08分');arrNewContent.push('user2');arrNewContent.push('2');this.addRow(arrNewContent);"
                 + "var arrNewContent=new Array();arrNewContent.push('2024年05月08日 07时08分');arrNewContent.push('admin');arrNewContent.push('3');this.addRow(arrNewContent);\"", strRows);

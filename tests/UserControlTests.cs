@@ -8,6 +8,7 @@ using System.Web.Hosting;
 using Xunit;
 using DBAdapte;
 using FreeGrid;
+using Newtonsoft.Json.Linq;
 
 namespace Norvivia.Tests
 {
@@ -106,6 +107,51 @@ namespace Norvivia.Tests
             // by connection info (name,ip,type,catalog,schema): the default database; an unknown identity column gives ''
             Assert.Equal(strRows.Replace("push('1')", "push('')"),
                 it.RefreshByInfo(arrTypes, arrStyles, "logintime,loginid", "nosuch", "select * from tbLoginInfo", "loginid like 'o%'", "main,127.0.0.1,sqlite,cat,sch", new string[0]));
+        }
+
+        // a fresh database with strSql run on it
+        private static string Exec(string strSql)
+        {
+            string strDb = TestDb.Create(true);
+            NewRequest();
+            using (NorviviaGrid.CreateDBManager())
+                NorviviaGrid.GetDBAdapter("").ExecuteCommand(strSql);
+            return strDb;
+        }
+
+        [Fact]
+        public void Tree_LazyLoad_ShowsTopClosedAndGetLazyScriptAnswersSubDepartmentsAndUsers()
+        {
+            using (StartedSite site = new StartedSite(Exec("INSERT INTO dbDept (deptidx,pDeptIdx,deptname) VALUES (2,1,'分部'),(3,2,'小组');"
+                + "INSERT INTO dbUser (usernum,userid,username,usertype,deptidx) VALUES (3,'t3','测试员',1,2),(4,'t4','停用者',2,2)")))
+            {
+                site.Send("/Default.aspx", null);
+                FlowPageTests.Browser b = new FlowPageTests.Browser(site, "admin", "Admin@123");
+                Assert.Contains("<ul><li data-v=\"\" data-f=\"1\" data-g=\"1\"><b>-</b><a tabindex=\"0\">全部</a><ul><li data-v=\"1\" data-f=\"1\" data-l=\"1\"><b>+</b>"
+                    + "<input type=\"checkbox\" /><a tabindex=\"0\">总部</a><ul style=\"display:none\"></ul></li></ul></li></ul>", b.Open("/p.aspx?f=treelazy"));
+                Assert.Equal("[{\"nodekey\":\"3\",\"allowrepeat\":true,\"name\":\"小组\",\"icon\":\"\",\"lazy\":true,\"url\":\"\"},"
+                    + "{\"nodekey\":\"3\",\"allowrepeat\":true,\"name\":\"测试员\",\"icon\":\"\",\"lazy\":false,\"url\":\"/p.aspx?f=user&usernum=3\"}]",
+                    b.Open("/ajaxpro/NorviviaWebUI,Norvivia.ashx", "[\"tree,2\"]", "GetLazyScript"));
+            }
+        }
+
+        [Fact]
+        public void InnerTable_AddRunsTheRenderedSqlWithTheControlValue()
+        {
+            using (StartedSite site = new StartedSite(Exec("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES "
+                + "('2024-05-07 07:08:09','2.2.2.2','user2',1),('2024-05-08 07:08:09','3.3.3.3','admin',1)")))
+            {
+                site.Send("/Default.aspx", null);
+                FlowPageTests.Browser b = new FlowPageTests.Browser(site, "admin", "Admin@123");
+                string strHtml = b.Open("/p.aspx?f=innertable&userid=admin");
+                Assert.Contains("<tr data-id=\"2\"><td>1</td><td>2024年05月08日 07时08分</td>", strHtml);
+                // 添加：页面 cfg 里填好 $Y('userid') 的 SQL 交给 RefreshByNode，如 InnerTable.ascx 的 Add
+                JArray c = JArray.Parse(System.Text.RegularExpressions.Regex.Match(strHtml, "\\.cfg = (.*);").Groups[1].Value);
+                Assert.Equal("select * from tbLoginInfo where loginid='admin'", (string)c[9]);
+                Assert.Equal("\"var arrNewContent=new Array();arrNewContent.push('2024年05月08日 07时08分');arrNewContent.push('3.3.3.3');arrNewContent.push('admin');"
+                    + "arrNewContent.push('1');arrNewContent.push('2');this.addRow(arrNewContent);\"",
+                    b.Open("/ajaxpro/NorviviaInnerTableBase,Norvivia.ashx", new JArray(c[2], c[3], c[4], c[5], c[9], c[6], c[7], new JArray()).ToString(), "RefreshByNode"));
+            }
         }
 
         private class Graph : NorviviaGraphControl
