@@ -12,6 +12,8 @@ public class FlowListPage : System.Web.UI.Page
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
+        if (!NorviviaWebUI.PreLogin(this) || !NorviviaWebUI.CheckLogin(this))
+            return;
         string strFlow = Request.QueryString["flowid"];
         string strNode = Request.QueryString["nodeid"];
         if (strNode != null)

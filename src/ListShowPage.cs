@@ -18,6 +18,8 @@ public class ListShowPage : FreeGrid.PDPBasePage
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
+        if (!NorviviaWebUI.PreLogin(this) || !NorviviaWebUI.CheckLogin(this))
+            return;
         string strXml = Request.QueryString["x"];
         if (Request.QueryString["excel"] == "1")
         {
@@ -43,6 +45,8 @@ public class ListShowPage : FreeGrid.PDPBasePage
     [AjaxMethod(HttpSessionStateRequirement.Read)]
     public static List<MyAjaxObject> GetAllListObject(string strXml, JavaScriptArray arrCondition, JavaScriptArray arrPage, JavaScriptArray arrState, string strExtraSQL, string strDB, string IsUserHTML)
     {
+        if (!NorviviaWebUI.CheckLogin(null))
+            return null;
         return ListShowHelper.GetAllListObject(strXml, arrCondition, arrPage, arrState, strExtraSQL, strDB, IsUserHTML);
     }
 }
