@@ -40,6 +40,8 @@ CREATE TABLE tbIpConfig (
     EndTime TEXT,
     type INTEGER
 );
+-- 本机（127.0.0.1）允许登录（CHECKVERSION 1 时登录检查此表）
+INSERT INTO tbIpConfig (IP, Mac, StartTime, EndTime, type) VALUES ('127.0.0.1', '', '', '', 1);
 
 -- 用户允许的登录地址；某用户没有行即不限制
 CREATE TABLE unify_priv_address (
