@@ -49,11 +49,12 @@ namespace UserPrivilege
         }
 
         /// <summary>
-        /// 口令检查：dbUser.userpwd 存的是口令的 md5（32位小写十六进制），客户端用 md5.js 计算后提交
+        /// 口令检查：dbUser.userpwd 存的是口令的 md5（32位小写十六进制），客户端用 md5.js 计算后提交；
+        /// 只有 usertype 为 1（在用）的用户通过，休眠、停用（2）的不能登录
         /// </summary>
         public bool CheckUser(string strUserID, string strPassword)
         {
-            object obj = GetValue("SELECT userpwd FROM dbUser WHERE userid={0}", strUserID);
+            object obj = GetValue("SELECT userpwd FROM dbUser WHERE userid={0} AND usertype=1", strUserID);
             return obj != null && strPassword != null && string.Equals(obj.ToString(), strPassword, StringComparison.OrdinalIgnoreCase);
         }
 
