@@ -96,6 +96,12 @@ namespace DBAdapte
     {
         public void Init(HttpApplication app)
         {
+            app.BeginRequest += (sender, e) =>
+            {
+                // 带 Origin 头的请求做跨域检查
+                HttpContext ctx = ((HttpApplication)sender).Context;
+                if (ctx.Request.Headers["Origin"] != null) NorviviaWebUI.CheckAcrossOrigin(ctx.Request, ctx.Response);
+            };
             app.EndRequest += (sender, e) =>
             {
                 DBAdapterManager m;
