@@ -46,6 +46,7 @@ namespace Norvivia.Tests
             TestDb.Create();
             using (NorviviaGrid.CreateDBManager())
             {
+                LoginTests.Exec("DELETE FROM tbIpConfig; DELETE FROM sqlite_sequence WHERE name='tbIpConfig'");
                 DataElementManage dem = new DataElementManage("ConnMain");
                 Dictionary<string, DataElement> dictNew = new Dictionary<string, DataElement>();
                 dictNew["IP"] = new DataElement { Title = "IP", Value = "10.0.0.1" };

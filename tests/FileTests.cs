@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
+using System.Web.SessionState;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 using Xunit;
@@ -18,6 +21,7 @@ namespace Norvivia.Tests
     public class FileTests
     {
         private static readonly string strUpload;
+        private static TestWeb.Client c = new TestWeb.Client { IP = "127.0.0.1" };
 
         static FileTests()
         {
@@ -32,6 +36,7 @@ namespace Norvivia.Tests
             private byte[] arrBody;
             public Dictionary<string, string> dictHead = new Dictionary<string, string>();
             public MemoryStream msOut = new MemoryStream();
+            public string strCookie = string.Join("; ", c.Cookies.Select(kv => kv.Key + "=" + kv.Value));
 
             public FileRequest(string strPage, string strQuery, byte[] arrBody) : base(strPage, strQuery, TextWriter.Null)
             {
@@ -43,6 +48,7 @@ namespace Norvivia.Tests
             {
                 if (arrBody != null && index == HeaderContentType) return "multipart/form-data; boundary=BND";
                 if (arrBody != null && index == HeaderContentLength) return arrBody.Length.ToString();
+                if (index == HeaderCookie) return strCookie;
                 return base.GetKnownRequestHeader(index);
             }
             public override byte[] GetPreloadedEntityBody() { return arrBody; }
@@ -68,13 +74,19 @@ namespace Norvivia.Tests
             }
         }
 
+        // the session and cookies of client c; a post carries the token of the page got first, as a browser's does
         private static FileRequest Run(Page p, string strQuery, byte[] arrBody = null, bool bFlush = true)
         {
+            if (arrBody != null)
+                arrBody = Encoding.UTF8.GetBytes("--BND\r\nContent-Disposition: form-data; name=\"_RequestVerificationToken\"\r\n\r\n" + Regex.Match(
+                    Run(new FormPage(), strQuery).Text(), "_RequestVerificationToken\" value=\"(\\w+)").Groups[1].Value + "\r\n").Concat(arrBody).ToArray();
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
             FileRequest wr = new FileRequest("p.aspx", strQuery, arrBody);
             HttpContext ctx = new HttpContext(wr);
             ctx.ApplicationInstance = new HttpApplication();
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer(c.SessionID, c.Items,
+                new HttpStaticObjectsCollection(), 20, false, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             HttpContext.Current = ctx;
             ctx.Handler = p;
             p.ProcessRequest(ctx);
@@ -106,6 +118,7 @@ namespace Norvivia.Tests
         public void Upload_TemplateSavesDiskFileBinaryRowAndHiddenBase64()
         {
             TestDb.Create();
+            LoginTests.Login(c, "admin", LoginTests.AdminPwd);
             Run(new Page(), "");
 
             FileRequest wr = Run(new FormPage(), "f=userfile&usernum=1", Post("__VIEWSTATE=", "doc_upPhoto_file:照片.gif=GIF89a", "doc_upPhoto_fileid=",
@@ -113,7 +126,7 @@ namespace Norvivia.Tests
                 "doc_hfSign_filecontent=" + Convert.ToBase64String(Encoding.UTF8.GetBytes("sign"))));
             Assert.Equal("/p.aspx?f=userfile&usernum=1", wr.dictHead["Location"]);
             Assert.Equal("1|2|3", Value("SELECT photo||'|'||attachment||'|'||signfile FROM dbUser WHERE usernum=1"));
-            Assert.Equal("照片.gif|1|1|-1", Value("SELECT filename||'|'||filetype||'|'||filepath||'|'||fileuser FROM tbUploadFiles WHERE fileid=1"));
+            Assert.Equal("照片.gif|1|1|1", Value("SELECT filename||'|'||filetype||'|'||filepath||'|'||fileuser FROM tbUploadFiles WHERE fileid=1"));
             Assert.Equal("inputfile|1|2", Value("SELECT filename||'|'||filetype||'|'||filepath FROM tbUploadFiles WHERE fileid=3"));
             Assert.Equal("GIF89a|sign", Value("SELECT group_concat(CAST(filecontent AS TEXT),'|') FROM tbBinaryFiles"));
             string strPath = (string)Value("SELECT filepath FROM tbUploadFiles WHERE fileid=2 AND filename='说明.txt' AND filetype=0");
@@ -125,6 +138,7 @@ namespace Norvivia.Tests
         public void FileControls_ShowLinksKeepOrClearIdsAndSaveZeroUploadsNothing()
         {
             TestDb.Create();
+            LoginTests.Login(c, "admin", LoginTests.AdminPwd);
             Run(new Page(), "");
             NorviviaGridEx.RegisterAllLib(true);
             DBAdapter db = NorviviaGrid.GetDBAdapter("");

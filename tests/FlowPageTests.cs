@@ -38,7 +38,7 @@ namespace Norvivia.Tests
     [Collection("Db")]
     public class FlowPageTests : IClassFixture<FlowSite>
     {
-        private class Browser
+        internal class Browser
         {
             private readonly CookieContainer jar = new CookieContainer();
             private readonly string strUrl;

@@ -91,6 +91,7 @@ namespace Norvivia.Tests
                 "LogoutDLL", "Norvivia.Tests/Norvivia.Tests.LoginTests/LogoutHook"))
             using (NorviviaGrid.CreateDBManager())
             {
+                Exec("INSERT INTO tbIpConfig (IP,type) VALUES ('',1)");
                 TestWeb.Client a = new TestWeb.Client(), b = new TestWeb.Client { IP = "10.0.0.2" };
                 Assert.Equal("", Login(a, "admin", AdminPwd));
                 HttpContext.Current.Application.Remove("ss");
@@ -112,7 +113,7 @@ namespace Norvivia.Tests
                 NorviviaWebUI.Logout(HttpContext.Current);
                 Assert.Equal(0, b.Items.Count);
                 Assert.Equal(2, nLogoutHook);
-                Assert.Equal(new[] { "退出登录", "退出登录" }, Rows("SELECT logcontent FROM tbUserAuditLog WHERE logtype='用户登录'"));
+                Assert.Equal(new[] { "退出登录", "退出登录", "退出登录" }, Rows("SELECT logcontent FROM tbUserAuditLog WHERE logcontent='退出登录'"));
             }
         }
 
@@ -169,6 +170,17 @@ namespace Norvivia.Tests
         }
 
         [Fact]
+        public void DormantUser_GetsTheWrongUserMessage()
+        {
+            TestDb.Create();
+            using (NorviviaGrid.CreateDBManager())
+            {
+                Exec("UPDATE dbUser SET usertype=2 WHERE userid='user2'");
+                Assert.Equal("用户名或密码错误，您还剩下4次机会！", Login(new TestWeb.Client { IP = "127.0.0.1" }, "user2", User2Pwd));
+            }
+        }
+
+        [Fact]
         public void PasswordRules_OuttimeDaysAndStrength()
         {
             TestDb.Create();
@@ -221,6 +233,73 @@ namespace Norvivia.Tests
                     Rows("SELECT usertype||':'||substr(ifnull(activetime,''),1,10) FROM dbUser ORDER BY usernum"));
                 Assert.Equal(1, Rows("SELECT logcontent FROM tbUserAuditLog WHERE logcontent='账号休眠扫描设置：3个月'").Count);
             }
+        }
+    }
+
+    /// <summary>
+    /// the guards of the started site (shipped config) as a browser meets them
+    /// </summary>
+    [Collection("Db")]
+    public class LoginSiteTests : IClassFixture<UserControlSite>
+    {
+        private readonly UserControlSite fixture;
+
+        public LoginSiteTests(UserControlSite f)
+        {
+            fixture = f;
+        }
+
+        private static List<string> Rows(string strSql)
+        {
+            using (NorviviaGrid.CreateDBManager())
+                return LoginTests.Rows(strSql);
+        }
+
+        [Fact]
+        public void AnonymousPost_ChangesNoRowAndLandsOnTheErrorPage()
+        {
+            Assert.Contains("越权访问：", fixture.Site.Send("/p.aspx?f=user&usernum=2", "__VIEWSTATE=&doc_txtUserName=x&doc_selUserType=2"));
+            Assert.Equal("用户二|1", Rows("SELECT username||'|'||usertype FROM dbUser WHERE usernum=2").Single());
+        }
+
+        [Fact]
+        public void PageRow_User2WithoutItsBitGoesToTheErrorPage_AdminOpensIt()
+        {
+            FlowPageTests.Browser b = new FlowPageTests.Browser(fixture.Site, "user2", "User2@123");
+            b.Open("/p.aspx?f=logtype");
+            Assert.Equal("/ErrorPage.aspx?e=3", b.Path);
+            Assert.Equal("用户二:地址：/p.aspx?f=logtype", Rows("SELECT logusername||':'||logcontent FROM tbUserAuditLog WHERE logtype='越权访问'").Last());
+            fixture.Admin.Open("/p.aspx?f=logtype");
+            Assert.Equal("/p.aspx?f=logtype", fixture.Admin.Path);
+        }
+
+        [Fact]
+        public void PostBack_WithoutTheRenderedTokenRefused_TheBrowsersOwnSaves()
+        {
+            fixture.Admin.Open("/p.aspx?f=logtype");
+            Assert.Equal("非法的数据请求！", fixture.Admin.Submit("_RequestVerificationToken=", "doc_txtDesc=无令牌"));
+            fixture.Admin.Open("/p.aspx?f=logtype");
+            fixture.Admin.Submit("doc_txtDesc=有令牌");
+            Assert.Equal(new[] { "有令牌" }, Rows("SELECT LOGTYPEDESC FROM tbuserauditlogtype"));
+        }
+
+        [Fact]
+        public void LoginAndLogout_WriteOneAuditRowEach()
+        {
+            int n = Rows("SELECT logid FROM tbUserAuditLog").Count;
+            new FlowPageTests.Browser(fixture.Site, "admin", "Admin@123").Open("/Logout.aspx");
+            Assert.Equal(new[] { "用户登录:登录系统", "用户登录:退出登录" }, Rows("SELECT logtype||':'||logcontent FROM tbUserAuditLog").Skip(n));
+        }
+
+        [Fact]
+        public void OriginHeader_GetsTheCrossOriginCheck()
+        {
+            fixture.Exec("INSERT INTO tbIpConfig (IP,type) VALUES ('http://good.example',3)");
+            System.Net.WebClient wc = new System.Net.WebClient();
+            wc.Headers.Add("Origin: http://good.example");
+            wc.DownloadString(fixture.Site.Url + "/Default.aspx");
+            Assert.Equal("http://good.example", wc.ResponseHeaders["Access-Control-Allow-Origin"]);
+            Assert.Equal("跨域请求", Rows("SELECT logtype FROM tbUserAuditLog").Last());
         }
     }
 }

@@ -11,6 +11,7 @@ namespace Norvivia.Tests
     public class UserControlSite : IDisposable
     {
         public readonly StartedSite Site;
+        internal readonly FlowPageTests.Browser Admin;
         private readonly string strDb;
 
         public UserControlSite()
@@ -18,6 +19,9 @@ namespace Norvivia.Tests
             TestSite.Init();
             strDb = TestDb.Create(true);
             Site = new StartedSite(strDb);
+            Site.Send("/Default.aspx", null);
+            Admin = new FlowPageTests.Browser(Site, "admin", "Admin@123");
+            Exec("DELETE FROM tbLoginInfo; DELETE FROM sqlite_sequence WHERE name='tbLoginInfo'"); // the pages need a login; its row is no test row
         }
 
         public void Exec(string strSql)
@@ -64,7 +68,7 @@ namespace Norvivia.Tests
         {
             fixture.Exec("INSERT INTO dbDept (deptidx,pDeptIdx,deptname) VALUES (2,1,'分部');"
                 + "INSERT INTO dbUser (usernum,userid,username,usertype,deptidx) VALUES (3,'t3','测试员',1,2),(4,'t4','停用者',2,2)");
-            string strHtml = site.Send("/p.aspx?f=tree", null);
+            string strHtml = fixture.Admin.Open("/p.aspx?f=tree");
             Assert.Contains("<script src=\"/conn/jsfile/TreeOperation.js\"", strHtml);
             Assert.Contains("<div id=\"tree\" class=\"ntree\" data-cmd=\"1\" data-csm=\"\" data-csf=\"\"", strHtml);
             // folders by pDeptIdx, then the folder's items grouped by GetNameGroup; the condition leaves out the dormant user
@@ -78,7 +82,7 @@ namespace Norvivia.Tests
         [Fact]
         public void Search_ShowsConditionsAndRunsItsOnclick()
         {
-            string strHtml = site.Send("/p.aspx?f=search", null);
+            string strHtml = fixture.Admin.Open("/p.aspx?f=search");
             Assert.Contains("<label>登录名</label> <input type=\"text\" id=\"sLoginId\" name=\"sLoginId\" />", strHtml);
             Assert.Contains("<label>用户</label> <select id=\"sUser\" name=\"sUser\"><option value=\"\"></option><option value=\"admin\">管理员</option>", strHtml);
             Assert.Contains("<select id=\"sFail\" name=\"sFail\"><option value=\"\"></option><option value=\"0\">成功</option><option value=\"1\">失败</option></select>", strHtml);
@@ -89,7 +93,7 @@ namespace Norvivia.Tests
         [Fact]
         public void TabBar_EmptyKeyFirstWithParsedHandlers()
         {
-            string strHtml = site.Send("/p.aspx?f=tabbar&deptidx=1", null);
+            string strHtml = fixture.Admin.Open("/p.aspx?f=tabbar&deptidx=1");
             Assert.Contains("<div id=\"doc_tabUser\" class=\"ntabbar rev\">\n<span data-v=\"\">全部</span><span data-v=\"admin\">管理员</span><span data-v=\"user2\">用户二</span>", strHtml);
             Assert.Contains(".tabFuncs = ['return value!=this.value;', '$Y(\\\"doc_frmTab\\\").ctrl.src=value?\\'/p.aspx?f=innertable&userid=\\'"
                 + "+encodeURIComponent(value):\\'/p.aspx?f=search\\';', true];", strHtml);
@@ -101,7 +105,7 @@ namespace Norvivia.Tests
         {
             fixture.Exec("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES ('2024-05-06 07:08:09','1.1.1.1','admin',0),"
                 + "('2024-05-07 07:08:09','2.2.2.2','user2',1),('2024-05-08 07:08:09','3.3.3.3','admin',1)");
-            string strHtml = site.Send("/p.aspx?f=innertable&userid=admin", null);
+            string strHtml = fixture.Admin.Open("/p.aspx?f=innertable&userid=admin");
             Assert.Contains("<span id=\"doc_lblUser\">管理员</span>", strHtml);
             Assert.Contains("<th>序号</th><th style=\"width:160px;text-align:center\">时间</th>", strHtml);
             Assert.Matches("<tr data-id=\"1\"><td>1</td><td>[^<]*</td><td>1.1.1.1</td><td>admin</td><td>0</td></tr>\r?\n<tr data-id=\"3\"><td>2</td>", strHtml);
@@ -121,7 +125,7 @@ namespace Norvivia.Tests
         {
             fixture.Exec("INSERT INTO tbItemHis (flowid,itemid,nodeid,usernum,opttime,opt) VALUES ('f','1','start',1,'2024-01-01 00:00:00','提交'),"
                 + "('f','1','check',2,'2024-01-03 00:00:00','提交'),('f','2','start',2,'2024-01-02 00:00:00','提交')");
-            string strHtml = site.Send("/p.aspx?f=gantte", null);
+            string strHtml = fixture.Admin.Open("/p.aspx?f=gantte");
             Assert.Contains("<script src=\"/conn/jsfile/Gantte.js\"", strHtml);
             Assert.Contains("<th style=\"width:60px\">项目</th><th style=\"width:80px\">节点</th><th style=\"width:60px\">操作</th><th>开始</th><th>结束</th>", strHtml);
             Assert.Contains("<tr data-id=\"1\" data-g=\"1\">", strHtml);
