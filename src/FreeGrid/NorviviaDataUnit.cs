@@ -147,12 +147,12 @@ namespace FreeGrid
         }
 
         /// <summary>
-        /// 可编辑且已有网页控件时取编辑值，否则取存放的值
+        /// 可编辑且已有网页控件时，回发取编辑值，否则取显示的值（存放的值，没有时为默认值）；没有网页控件时取存放的值
         /// </summary>
         public override object GetData()
         {
             if (Editable && GetWebControl() != null)
-                return GetEditWebCtrlData();
+                return Document.GetPage().IsPostBack ? GetEditWebCtrlData() : ((oData == null || oData == DBNull.Value) ? oDefault : oData);
             return oData;
         }
     }
