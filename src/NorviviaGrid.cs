@@ -93,7 +93,6 @@ public class NorviviaGrid
         doc.SetPage(p);
         doc.LoadFile(strPath, false, false);
         doc.GenerateColumns(doc.GetMainControl());
-        doc.InitFromRequest();
         if (fInit != null)
             fInit(doc);
         if (bLoadData)

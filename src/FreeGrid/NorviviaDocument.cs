@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Text;
+using System.Web;
 using System.Web.UI;
 using System.Xml;
 
@@ -91,7 +92,12 @@ namespace FreeGrid
                 if (nd.NodeType != XmlNodeType.Element)
                     continue;
                 if (nd.Name == "data")
+                {
                     ParseDataDefine(nd);
+                    // 显示页面的请求初始值在解析控件之前取得：母版页解析时替换 init@
+                    if (page != null && page == HttpContext.Current.Handler)
+                        InitFromRequest();
+                }
                 else if (nd.Name == "script")
                     ScriptBlock += nd.InnerText;
                 else
