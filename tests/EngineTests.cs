@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Data;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
+using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using System.Xml;
 using Xunit;
@@ -49,6 +52,42 @@ namespace Norvivia.Tests
             return sw.ToString();
         }
 
+        // p.aspx: TemplatePage in a form, as site/p.aspx
+        private class TemplateForm : TemplatePage
+        {
+            protected override void FrameworkInitialize()
+            {
+                base.FrameworkInitialize();
+                Controls.Add(new HtmlForm());
+            }
+        }
+
+        // p.aspx as the logged-in browser c opens it, or posts back strHtml's inputs and selected options
+        private static string Browse(TestWeb.Client c, string strQuery, string strHtml = null)
+        {
+            string strForm = null;
+            if (strHtml != null)
+            {
+                NameValueCollection nv = HttpUtility.ParseQueryString("");
+                foreach (Match m in Regex.Matches(strHtml, "<input[^>]* name=\"([^\"]+)\"[^>]* value=\"([^\"]*)\"|<select[^>]* name=\"([^\"]+)\">(?:<option[^>]*>[^<]*</option>)*?<option value=\"([^\"]*)\"[^>]*selected"))
+                    nv[m.Groups[1].Value + m.Groups[3].Value] = HttpUtility.HtmlDecode(m.Groups[2].Value + m.Groups[4].Value);
+                strForm = nv.ToString();
+            }
+            HttpContext ctx = TestWeb.Open(c, "p.aspx", strQuery, strForm, "Referer: http://127.0.0.1/Main.aspx");
+            ctx.ApplicationInstance = new HttpApplication();
+            ctx.Handler = new TemplateForm();
+            ctx.Handler.ProcessRequest(ctx);
+            return TestWeb.Flush(c);
+        }
+
+        private static TestWeb.Client Admin()
+        {
+            TestWeb.Client c = new TestWeb.Client { IP = "127.0.0.1" };
+            using (NorviviaGrid.CreateDBManager())
+                LoginTests.Login(c, "admin", LoginTests.AdminPwd);
+            return c;
+        }
+
         private static T Web<T>(NorviviaDocument doc, string strId) where T : Control
         {
             return (T)doc.GetMainControl().GetControlById(strId).GetWebControl();
@@ -70,7 +109,7 @@ namespace Norvivia.Tests
 
             NorviviaDocument doc;
             Page p;
-            string strHtml = Show("module", "f=module&moduleid=2&doc_selType=4&doc_selParent=", out doc, out p);
+            string strHtml = Show("module", "__EVENTTARGET=&f=module&moduleid=2&doc_selType=4&doc_selParent=", out doc, out p);
             Assert.Contains("<span id=\"doc_lblId\">2</span>", strHtml);
             Assert.Contains("value=\"用户\" name=\"doc_txtName\"", strHtml);
             Assert.Contains("optionlist=\"系统管理,流程管理,报表\"", strHtml);
@@ -92,7 +131,7 @@ namespace Norvivia.Tests
             Assert.Equal("用户管理|4||9|/i.gif", Value("SELECT modulename||'|'||moduletype||'|'||ifnull(pmoduleid,'')||'|'||moduleidx||'|'||img FROM tbModuleInfo WHERE moduleid=2"));
 
             // a new child: the parent comes from the request, the key is written back, linkurl is filled
-            strHtml = Show("module", "f=module&pmoduleid=1&doc_selType=2&doc_selParent=1&linkurl=/p.aspx%3ff%3dmodule%26moduleid%3d%7bmoduleid%7d", out doc, out p);
+            strHtml = Show("module", "__EVENTTARGET=&f=module&pmoduleid=1&doc_selType=2&doc_selParent=1&linkurl=/p.aspx%3ff%3dmodule%26moduleid%3d%7bmoduleid%7d", out doc, out p);
             Assert.Contains("<option value=\"1\" title=\"系统\" selected=\"selected\">", strHtml);
             Web<TextBox>(doc, "txtName").Text = "新模块";
             doc.Save();
@@ -114,7 +153,7 @@ namespace Norvivia.Tests
             TestDb.Create();
             NorviviaDocument doc;
             Page p;
-            string strHtml = Show("logtype", "f=logtype&doc_selLevel=2&doc_selToConfig=1", out doc, out p);
+            string strHtml = Show("logtype", "__EVENTTARGET=&f=logtype&doc_selLevel=2&doc_selToConfig=1", out doc, out p);
             Assert.Contains("<h3>审计日志类型</h3>", strHtml);
             Assert.True(strHtml.IndexOf("name=\"doc_txtDesc\"") < strHtml.IndexOf("name=\"doc_btnSave\""));
             Assert.Contains("onclick=\"var __thischecked__=this.checked;$Y(&quot;doc_rowConfig&quot;).ctrl.style.display=(__thischecked__?&#39;&#39;:&#39;none&#39;)", strHtml);
@@ -147,6 +186,28 @@ namespace Norvivia.Tests
             strHtml = Show("t_master", "f=t_master", out doc, out p);
             Assert.Contains("<h3>空</h3>", strHtml);
             Assert.Single(doc.GetMainControl().Find(c => c.GetTag() == "table").Children);
+        }
+
+        [Fact]
+        public void TemplatePage_UnchangedResaveKeepsDependentSelect()
+        {
+            TestDb.Create(true);
+            File.WriteAllText(strGrid + "t_dep.xml", "<n><data><tb name='tbModuleInfo'><w id='moduleid' col='moduleid'/></tb></data><div id='m'><c>"
+                + "<select id='selType'><d col='moduletype'><options type='list'><x key='1'>模块</x><x key='2'>页面</x></options></d></select>"
+                + "<select id='selParent'><d col='pmoduleid'><options type='sql'>select moduleid, modulename from tbModuleInfo where moduletype=$Y('selType')-1</options></d></select></c></div></n>");
+            TestWeb.Client c = Admin();
+            Browse(c, "f=t_dep&moduleid=3", Browse(c, "f=t_dep&moduleid=3"));
+            using (NorviviaGrid.CreateDBManager())
+                Assert.Equal("2|1", Value("SELECT moduletype||'|'||pmoduleid FROM tbModuleInfo WHERE moduleid=3"));
+        }
+
+        [Fact]
+        public void TemplatePage_MasterTitleShowsRequestInitValue()
+        {
+            TestDb.Create();
+            File.WriteAllText(strGrid + "t_init.xml", "<n><data><tb name='tbuserauditlogtype'><w id='typeid' col='LOGTYPEID'/></tb></data><div id='m'><c>"
+                + "<yshmasterpage id='mp' name='form' desc=''><a><xmlName><![CDATA[form]]></xmlName><title><![CDATA[init@typeid]]></title></a></yshmasterpage></c></div></n>");
+            Assert.Contains("<h3>7</h3>", Browse(Admin(), "f=t_init&typeid=7"));
         }
 
         [Fact]
