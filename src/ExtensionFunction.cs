@@ -1,7 +1,9 @@
+using AjaxPro;
 using DBAdapte;
 using System.Web;
 using System.Web.UI;
 using System.Data.OleDb;
+using SolteTec;
 
 public static class ExtensionFunction
 {

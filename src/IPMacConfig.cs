@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Collections.Generic;
 using System.Data;
+using DBAdapte;
 
 
 public class IPMacConfig

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Xml;
 using System.Web;
 using System.Text;
+using NorviviaJWT;
 using Newtonsoft.Json;
 using RedisService;
 

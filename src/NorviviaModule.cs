@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using Linger.Common;
 using DBAdapte;
 using NorviviaEncode;
 using FreeGrid;

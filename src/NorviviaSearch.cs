@@ -1,5 +1,6 @@
 using System.Xml;
 using System.Web.UI;
+using NorviviaClassExt;
 using System.Web.UI.WebControls;
 using FreeGrid;
 

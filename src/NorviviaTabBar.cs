@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using System.Web.UI;
+using NorviviaClassExt;
 using FreeGrid;
 using System.Web.UI.WebControls;
 

@@ -7,6 +7,7 @@ using System.Web;
 using AjaxPro;
 using DBAdapte;
 using SolteTec;
+using Newtonsoft.Json.Linq;
 using Norvivia;
 using NorviviaClassExt;
 using NorviviaEncode;

@@ -6,6 +6,8 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using AjaxPro;
+using JqPro;
+using WebUsing;
 using NorviviaClassExt;
 
 /// <summary>

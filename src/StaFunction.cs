@@ -8,7 +8,9 @@ using System.Data.SqlClient;
 using System.Data.OleDb;
 using System.Web;
 using System.Web.UI.WebControls;
+using DBAdapte;
 using FreeGrid;
+using Linger.Common;
 
 /// <summary>
 /// StaFunction 的摘要说明

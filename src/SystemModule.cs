@@ -1,5 +1,7 @@
 using System.Web;
 using System.Web.Services;
+using Linger.Common;
+using FreeGrid;
 using UserPrivilege;
 
 /// <summary>

@@ -4,7 +4,10 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
+using JqPro;
 
+using NorviviaClassExt;
+using WebUsing;
 
 namespace FreeGrid
 {

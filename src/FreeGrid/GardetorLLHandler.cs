@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text;
 using System.Web;
 using System.Threading;
+using DBAdapte;
 using System.Web.Script.Serialization;
 
 namespace FreeGrid

@@ -5,6 +5,8 @@ using System.Data;
 using System.Text;
 using System.Xml;
 using DBAdapte;
+using NorviviaClassExt;
+using FreeGrid;
 using SolteTec;
 
 namespace FreeGrid

@@ -2,6 +2,8 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
+using NorviviaClassExt;
+using XmlUsing;
 
 namespace FreeGrid
 {

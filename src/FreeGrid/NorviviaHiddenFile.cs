@@ -4,6 +4,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 
 using NorviviaClassExt;
+using XmlUsing;
 
 namespace FreeGrid
 {

@@ -5,6 +5,7 @@ using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
 using NorviviaClassExt;
+using XmlUsing;
 
 namespace FreeGrid
 {

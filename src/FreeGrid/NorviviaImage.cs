@@ -7,6 +7,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI;
 
 using NorviviaClassExt;
+using XmlUsing;
 
 namespace FreeGrid
 {

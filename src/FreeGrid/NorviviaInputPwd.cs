@@ -3,7 +3,13 @@ using System.Web.UI.WebControls;
 using System.Web.UI;
 
 
+using XmlUsing;
+using SolteTec;
+using WebUsing;
+using DBAdapte;
 
+using NorviviaClassExt;
+using Newtonsoft.Json;
 namespace FreeGrid
 {
     /// <summary>

@@ -7,9 +7,12 @@ using System.Web.UI.WebControls;
 
 using XmlUsing;
 using SolteTec;
+using AjaxPro;
 using DBAdapte;
+using WebUsing;
 
 using NorviviaClassExt;
+using Newtonsoft.Json;
 
 namespace FreeGrid
 {

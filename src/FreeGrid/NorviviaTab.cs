@@ -7,7 +7,10 @@ using System.Web.UI;
 using System.Xml;
 
 using XmlUsing;
+using SolteTec;
+using WebUsing;
 
+using DBAdapte;
 
 using NorviviaClassExt;
 using System;

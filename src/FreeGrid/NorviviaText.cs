@@ -8,8 +8,10 @@ using System.Xml;
 using XmlUsing;
 using SolteTec;
 using WebUsing;
+using DBAdapte;
 
 using NorviviaClassExt;
+using Newtonsoft.Json;
 
 namespace FreeGrid
 {

@@ -3,10 +3,14 @@ using System.Web.UI.WebControls;
 using System.Web.UI;
 
 
+using XmlUsing;
+using SolteTec;
 using WebUsing;
+using DBAdapte;
 
 using NorviviaClassExt;
 using System;
+using Newtonsoft.Json;
 namespace FreeGrid
 {
     /// <summary>

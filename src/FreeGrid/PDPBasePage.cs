@@ -5,7 +5,9 @@ using System.Web.UI.HtmlControls;
 using System.Web;
 using System.Collections.Generic;
 using System.Text;
+using UserPrivilege;
 using System.Xml;
+using SolteTec;
 using DBAdapte;
 using Linger.Common;
 

@@ -5,6 +5,8 @@ using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 using UserPrivilege;
+using SolteTec;
+using DBAdapte;
 
 namespace FreeGrid
 {

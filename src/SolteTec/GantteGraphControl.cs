@@ -5,6 +5,7 @@ using System.Web.UI;
 using System.Xml;
 using System.Reflection;
 using System.Web;
+using FreeGrid;
 namespace SolteTec
 {
 [Serializable]
