@@ -81,7 +81,14 @@ public class LoginInfo
         lsSession = (lsSession == null) ? new List<System.Web.SessionState.HttpSessionState>(): lsSession;
 
         lsSession.Add(s);
-        ((p != null) ? p.Application : HttpContext.Current.Application)["ss"] = lsSession;
+        if (p != null)
+        {
+            p.Application["ss"] = lsSession;
+        }
+        else
+        {
+            HttpContext.Current.Application["ss"] = lsSession;
+        }
     }
 
 #region 从redis中获取登录信息

@@ -198,7 +198,7 @@ public class NorviviaGridEx:NorviviaGrid
 		if (u.StartsWith("//") || u.StartsWith("/\\") || u.StartsWith("\\"))
 			return false;
 		Uri uri;
-		// Mono 把 "/路径" 也当作 file: 绝对地址，站内以 "/" 开头的路径直接算本站
+		// Mono parses "/path" as an absolute file: URI, so a path that starts with "/" is local.
 		return u.StartsWith("/") || !Uri.TryCreate(u, UriKind.Absolute, out uri) && u.IndexOf(':') < 0 || (u.IndexOf(':') > Math.Max(u.IndexOf('/'), -1) && u.IndexOf('/') >= 0 && !Uri.TryCreate(u, UriKind.Absolute, out uri));
 	}
 }

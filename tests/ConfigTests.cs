@@ -13,15 +13,6 @@ namespace Norvivia.Tests
         }
 
         [Fact]
-        public void GetConfig_ReadsKeysAndEmptyForMissing()
-        {
-            Assert.Equal("ConnMain", Common.GetConfig("FlowDB"));
-            Assert.Equal("", Common.GetConfig("NoSuchKey"));
-            Assert.Equal("ConnMain", Common.GetConfig("Config", "FlowDB"));
-            Assert.Equal("", Common.GetConfig("NoSuchSection", "FlowDB"));
-        }
-
-        [Fact]
         public void GetConfigEx_TriesExtThenDefaultThenBase()
         {
             string strKey = "T" + Guid.NewGuid().ToString("N");

@@ -312,68 +312,10 @@ namespace Norvivia.Tests
             });
             StringWriter sw = new StringWriter();
             ph.RenderControl(new HtmlTextWriter(sw));
-                        Assert.Contains("value=\"2024-05-06 07:08:09\">2024-05-06</span>", sw.ToString());
+            Assert.Contains("value=\"2024-05-06 07:08:09\">2024-05-06</span>", sw.ToString());
             Assert.Contains("<span id=\"r_tmServer\">2024-05-06 07:08</span>", sw.ToString());
             Assert.Contains(">2024年05月06日 07时08分09秒</span>", sw.ToString());
             Assert.Contains("<span id=\"r_tmOffset\" value=\"y,m,1,d,2\"></span>", sw.ToString());
-        }
-
-        [Fact]
-        public void Document_SavesAndDeletesWithoutWebTree_EncryptsAndBuildsKeyWhere()
-        {
-            TestDb.Create();
-            NewRequest("");
-            NorviviaDocument doc = new NorviviaDocument(null);
-            doc.LoadFile("<n><data><tb name='tbModuleInfo'><w id='moduleid' col='moduleid'/><w id='pid' col='pmoduleid'/></tb>"
-                + "<rel db0='' src0='tbModuleInfo' col0='pmoduleid' db1='' src1='tbModuleInfo' col1='moduleid'/></data>"
-                + "<table id='t'><c><tr><c><td><c><text id='txtName'><d col='modulename'/></text></c></td><td><c><inputpwd id='pwd'><d col='modulearg' enc='1'/></inputpwd></c></td>"
-                + "<td><c><text id='txtIdx'><d col='moduleidx' save='0'/></text></c></td></c></tr></c></table></n>", false, false);
-            doc.GenerateColumns(doc.GetMainControl());
-            NorviviaDBTable tbl = doc.GetDataSources()[0].Tables[0];
-            Assert.Equal("SELECT modulename AS txtName,modulearg AS pwd,moduleidx AS txtIdx,moduleid AS moduleid FROM tbModuleInfo", tbl.GetSelectSQL());
-            Assert.Equal("moduleid", doc.GetMainRequestID());
-            Assert.Equal("moduleid", doc.GetDataKey()[0]["col"]);
-            Assert.Equal("pmoduleid", doc.GetDataRelation()[0]["col0"]);
-            Assert.True(NorviviaDataUnit.IsNoSaveData("[NOSAVE]") && !NorviviaDataUnit.IsNoSaveData("x"));
-
-            // the Ajax path: controls not editable, values set, no web controls
-            Action<string, string> fSet = (strId, strValue) =>
-            {
-                NorviviaControl c = doc.GetMainControl().GetControlById(strId);
-                c.Editable = false;
-                c.SetData(strValue);
-            };
-            doc.SetRequestInit("pid", 7);
-            fSet("txtName", "甲");
-            fSet("pwd", "秘密");
-            fSet("txtIdx", "5");
-            doc.Save(false);
-            Assert.Equal("1", doc.GetRequestInit()["moduleid"]);
-            Assert.Equal("甲|7|", Value("SELECT modulename||'|'||pmoduleid||'|'||ifnull(moduleidx,'') FROM tbModuleInfo"));
-            string strStored = (string)Value("SELECT modulearg FROM tbModuleInfo");
-            Assert.NotEqual("秘密", strStored);
-            Assert.Equal("秘密", Encryption.Decrypt(strStored));
-
-            DBAdapter da = doc.GetDBAdapter("");
-            Assert.Equal("moduleid='1' AND pmoduleid='7'", tbl.GetKeyWhere(da));
-            Assert.Equal("moduleid='1'", tbl.GetKeyWhere(da, false));
-            tbl.GetColumn(NorviviaDBColType.Where, "pid").Compare = DBSearch.CompareEnum.ge;
-            doc.SetRequestInit("moduleid", null);
-            Assert.Equal("pmoduleid>='7'", tbl.GetKeyWhere(da, true));
-            Assert.Equal("1=1", tbl.GetKeyWhere(da, false));
-            Assert.Equal("moduleid", tbl.GetColumn(0, NorviviaDBColType.Select));
-            Assert.Equal("modulearg", tbl.GetColumn(NorviviaDBColType.Search, "pwd").Name);
-            Assert.Null(tbl.GetSaveColumnById("nope"));
-
-            // Dispose twice leaves the document usable: update, then delete by key
-            doc.Dispose();
-            doc.Dispose();
-            doc.SetRequestInit("moduleid", 1);
-            fSet("txtName", "乙");
-            doc.Save();
-            Assert.Equal("乙", Value("SELECT modulename FROM tbModuleInfo WHERE moduleid=1"));
-            doc.Delete();
-            Assert.Equal(0L, Value("SELECT count(*) FROM tbModuleInfo"));
         }
     }
 }

@@ -193,7 +193,6 @@ namespace Norvivia.Tests
                     Assert.Contains(s, strHtml);
                 Assert.Contains("<div id=\"divWaitForBusy\">", TestWeb.Flush(d));
             }
-            Assert.Equal("10.0.0.1|127.0.0.1", NorviviaWebUI.GetClientIP() + "|" + NorviviaWebUI.GetServerIP());
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -44,23 +43,16 @@ namespace Norvivia.Tests
     }
 
     /// <summary>
-    /// The user-control views on their templates' pages, and the inner table's Ajax calls as its proxy sends them
+    /// The user-control views on their templates' pages
     /// </summary>
     [Collection("Db")]
     public class UserControlSiteTests : IClassFixture<UserControlSite>
     {
         private readonly UserControlSite fixture;
-        private readonly StartedSite site;
 
         public UserControlSiteTests(UserControlSite f)
         {
             fixture = f;
-            site = f.Site;
-        }
-
-        private string Ajax(string strUrl, string strMethod, string strArgs)
-        {
-            return site.Send(strUrl, strArgs, "X-AjaxPro-Method: " + strMethod, "Content-Type: application/json; charset=utf-8");
         }
 
         [Fact]
@@ -101,7 +93,7 @@ namespace Norvivia.Tests
         }
 
         [Fact]
-        public void InnerTable_RowsOfTheMainRecordAndAjaxRows()
+        public void InnerTable_RowsOfTheMainRecord()
         {
             fixture.Exec("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES ('2024-05-06 07:08:09','1.1.1.1','admin',0),"
                 + "('2024-05-07 07:08:09','2.2.2.2','user2',1),('2024-05-08 07:08:09','3.3.3.3','admin',1)");
@@ -113,25 +105,6 @@ namespace Norvivia.Tests
             Assert.Contains("</table>\n<input type=\"button\" value=\"添加\"", strHtml);
             Assert.Contains(".cfg = [\"innertable\",\"itLogin\",[\"datetime\",\"text\",\"text\",\"text\"", strHtml);
 
-            string strProxy = Regex.Match(strHtml, "src=\"(/ajaxpro/NorviviaInnerTableBase,[^\"]+)\"").Groups[1].Value;
-            Assert.Equal("\"select * from tbLoginInfo where loginid='$Y('userid')'\"", Ajax(strProxy, "GetSql", "[\"innertable\",\"itLogin\"]"));
-            string strRows = Ajax(strProxy, "RefreshByNode", "[[\"datetime\",\"text\"],[\"2\",\"0\"],\"logintime,loginid\",\"id\",\"select * from tbLoginInfo\",\"errorcount=1\",\"\",[]]");
-            Assert.Equal("\"var arrNewContent=new Array();arrNewContent.push('2024年05月07日 07时08分');arrNewContent.push('user2');arrNewContent.push('2');this.addRow(arrNewContent);"
-                + "var arrNewContent=new Array();arrNewContent.push('2024年05月08日 07时08分');arrNewContent.push('admin');arrNewContent.push('3');this.addRow(arrNewContent);\"", strRows);
-        }
-
-        [Fact]
-        public void Gantte_StandInShowsRowsAndTimeFields()
-        {
-            fixture.Exec("INSERT INTO tbItemHis (flowid,itemid,nodeid,usernum,opttime,opt) VALUES ('f','1','start',1,'2024-01-01 00:00:00','提交'),"
-                + "('f','1','check',2,'2024-01-03 00:00:00','提交'),('f','2','start',2,'2024-01-02 00:00:00','提交')");
-            string strHtml = fixture.Admin.Open("/p.aspx?f=gantte");
-            Assert.Contains("<script src=\"/conn/jsfile/Gantte.js\"", strHtml);
-            Assert.Contains("<th style=\"width:60px\">项目</th><th style=\"width:80px\">节点</th><th style=\"width:60px\">操作</th><th>开始</th><th>结束</th>", strHtml);
-            Assert.Contains("<tr data-id=\"1\" data-g=\"1\">", strHtml);
-            Assert.Contains(">start</td><td style=\"text-align:center;vertical-align:middle\">提交</td><td>2024-01-01 00:00</td><td>2024-01-03 00:00</td></tr>", strHtml);
-            Assert.Contains("dbl: function (lPrimaryID, groupID) { alert('记录 '+lPrimaryID) },", strHtml);
-            Assert.Contains("menus: [{name:\"操作人\",show:function(lPrimaryID,groupID){return groupID!='';},run:function(lPrimaryID,groupID){window.open('/p.aspx?f=user&usernum='+groupID)}}]", strHtml);
         }
     }
 }

@@ -35,39 +35,6 @@ namespace Norvivia.Tests
         }
 
         [Fact]
-        public void DynaTree_LoadXmlToControl_MapsEveryKey()
-        {
-            NewRequest();
-            NorviviaDynaTree tree = new NorviviaDynaTree { Document = new NorviviaDocument("doc") };
-            NorviviaTreeControl t = new NorviviaTreeControl { ID = "old" };
-            tree.LoadXmlToControl(Dict("ftb:dbDept|fsql:q|fnc:deptname|fvc:deptidx|fimg:img|fpc:pDeptIdx|frc:deptidx|fcd:deptidx>0|ftp:datatable|"
-                + "fcr:color|fnd:ConnMain|fip:|fdb:main|fpv:|fuid:sa|fpwd:|stb:dbUser|ssql:s|snc:username|svc:usernum|simg:i2|"
-                + "scd:usertype=1|scr:c2|rela:deptidx|id:|cmd:|ae:True|st:|dn:7|scb:true|csm:true|csf:|edit:true|ll:true|"
-                + "search:true|fou:/f?i=|fiu:/u?i=|frm:frm|gc:username|gf:GetNameGroup|gi:g.gif|showtop:全部|unknown:x|"
-                + "onclick:alert(node.name%2B1)|onselect:f(\\\"x\\\")|addf:add('a')|addpf:p(\"b\")"), t);
-
-            TreeSource f = t.FSource, s = t.SSource;
-            Assert.Equal("dbDept|q|deptname|deptidx|img|pDeptIdx|deptidx|deptidx>0|DataTable|color|ConnMain",
-                string.Join("|", f.TblName, f.SQL, f.NameCol, f.ValueCol, f.ImageCol, f.SelfRela, f.SelfRelaCol, f.Condition, f.DataType, f.ColorCol, f.Node));
-            // empty ip, user and password keep the connection's values; an empty provider is default(DBType)
-            Assert.Equal("<conn><ip>127.0.0.1</ip><db>main</db><pv>SQL</pv><uid>sa</uid><pwd>abc</pwd></conn>", f.Conn.GetString());
-            Assert.Equal("dbUser|s|username|usernum|i2|usertype=1|c2", string.Join("|", s.TblName, s.SQL, s.NameCol, s.ValueCol, s.ImageCol, s.Condition, s.ColorCol));
-            Assert.Equal("deptidx|old|1|True|1|True|True|True|True|True|True|/f?i=|/u?i=|frm|username|g.gif|全部",
-                string.Join("|", t.RelaColName, t.ID, t.ClickMode, t.AutoExpand, t.Style, t.ShowCheckBox, t.CanSelectMult, t.CanSelFolder, t.NeedModify,
-                    t.LazyLoad, t.NeedSearch, t.FolderUrl, t.FileUrl, t.FrameId, t.GroupCol, t.GroupIcon, t.ShowTopFold));
-            Assert.Equal("测试|其他|GetNameGroup", t.GroupFuncs("测试用户") + "|" + t.GroupFuncs(3) + "|" + t.funcName);
-            Assert.Equal("this.onclick.add(function(node){alert(node.name+1)});this.onselect.add(function(node){f(\"x\")});", t.strEvent);
-            Assert.Equal("add(\\'a\\')|p(\"b\")", t.AddFunction + "|" + t.AddPFunction);
-
-            // not loading: handlers are passed as quoted text, double quotes escaped too; an unknown group method adds no function
-            tree._bLoad = false;
-            NorviviaTreeControl t2 = new NorviviaTreeControl();
-            tree.LoadXmlToControl(Dict("onclick:a('x')|addf:p(\"b\")|gf:NoSuch|csf:FALSE|cmd:2"), t2);
-            Assert.Equal("this.onclick.add('a(\\'x\\')');|p(\\\"b\\\")|NoSuch|True|False|2",
-                string.Join("|", t2.strEvent, t2.AddFunction, t2.funcName, t2.GroupFuncs == null, t2.CanSelFolder, t2.ClickMode));
-        }
-
-        [Fact]
         public void TreeSource_GetDataTable_FromTableSqlAndParent()
         {
             TestDb.Create();

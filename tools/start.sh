@@ -84,9 +84,9 @@ nginx -c "$run/nginx.conf" -g "daemon off;" > "$run/nginx/stdout.log" 2>&1 &
 echo $! > "$run/nginxd.pid"
 
 trap 'stop; exit 0' INT TERM
-# the first request starts the application: make it before anyone else does
+# the first request starts the application: make it before anyone else does, and wait for its answer
 for i in $(seq 1 60); do
-    curl -s -o /dev/null "http://127.0.0.1:$PORT/Web.config" && break
+    [ "$(curl -s -o /dev/null -w '%{http_code}' "http://127.0.0.1:$PORT/Default.aspx")" = 200 ] && break
     sleep 1
 done
 echo "Norvivia: http://127.0.0.1:$PORT/"

@@ -1,6 +1,0 @@
-<%@ Page Language="C#" Inherits="FullEditPage" %>
-<!DOCTYPE html>
-<html>
-<head runat="server"><meta charset="utf-8" /><title></title></head>
-<body><form id="form1" runat="server"></form></body>
-</html>
