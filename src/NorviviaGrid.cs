@@ -64,14 +64,8 @@ public class NorviviaGrid
     /// </summary>
     public static string GetSQLStatement(string strSql)
     {
-        string strFile = AppDomain.CurrentDomain.BaseDirectory + "Config/Sql.xml";
-        if (!System.Text.RegularExpressions.Regex.IsMatch(strSql.Trim(), @"^\w+$") || !File.Exists(strFile))
-            return strSql;
-        XmlDocument xd = new XmlDocument();
-        xd.XmlResolver = null;
-        xd.Load(strFile);
-        XmlNode nd = xd.DocumentElement.SelectSingleNode(strSql.Trim());
-        return nd == null ? strSql : nd.InnerText;
+        string strStored = System.Text.RegularExpressions.Regex.IsMatch(strSql.Trim(), @"^\w+$") ? ConfigHelper.GetConfig("Sql", strSql.Trim()) : "";
+        return strStored == "" ? strSql : strStored;
     }
 
     /// <summary>

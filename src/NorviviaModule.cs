@@ -113,27 +113,21 @@ public class NorviviaModule
             }
             else
             {
-                extraInfo = "tree.getNodeByData('" + Js(_parent) + "')";
+                extraInfo = "tree.getNodeByData('" + WebUsing.ClientHelper.GetClientScript(_parent) + "')";
             }
 
             if (_type == eNodeType.eFold)
             {
                 if (!_jump)
-                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}');", Js(_text), extraInfo, Js(_id), Js(_linkurl));
+                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}');", WebUsing.ClientHelper.GetClientScript(_text), extraInfo, WebUsing.ClientHelper.GetClientScript(_id), WebUsing.ClientHelper.GetClientScript(_linkurl));
                 else
-                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}').isLoaded = true;", Js(_text), extraInfo, Js(_id), Js(_linkurl));
+                    return String.Format("addMenuFolderItem('{0}',{1},'{2}','{3}').isLoaded = true;", WebUsing.ClientHelper.GetClientScript(_text), extraInfo, WebUsing.ClientHelper.GetClientScript(_id), WebUsing.ClientHelper.GetClientScript(_linkurl));
             }
             else
             {
                 if (_text == "欢迎") return "";
-                return String.Format("addMenuItem('{0}',{1},'{2}','{3}');", Js(_text), extraInfo, Js(_linkurl), Js(_data));
+                return String.Format("addMenuItem('{0}',{1},'{2}','{3}');", WebUsing.ClientHelper.GetClientScript(_text), extraInfo, WebUsing.ClientHelper.GetClientScript(_linkurl), WebUsing.ClientHelper.GetClientScript(_data));
             }
-        }
-
-        // 脚本中单引号串的内容
-        private static string Js(string str)
-        {
-            return System.Web.HttpUtility.JavaScriptStringEncode(str);
         }
     }
 

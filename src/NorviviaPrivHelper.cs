@@ -9,17 +9,12 @@ using DBAdapte;
 /// </summary>
 public class NorviviaPrivHelper
 {
-    private HashSet<string> setBits = new HashSet<string>();
+    private FlowServer.UserDB userDB = new FlowServer.UserDB(NorviviaGrid.GetUserDB());
+    private string strUserNum;
 
     public NorviviaPrivHelper(int nUserNum, bool bCheckVersion)
     {
-        DBAdapter db = NorviviaGrid.GetUserDB();
-        string strSql = "SELECT bitValue FROM tbUserGroupBit WHERE usernum={0}"
-            + " UNION SELECT g.bitValue FROM tbUserPrivGroup u JOIN tbPrivGroupBit g ON g.privgroupID=u.privgroupID WHERE u.usernum={0}";
-        using (IDataReader r = db.ExecuteReader(strSql, nUserNum))
-        {
-            while (r.Read()) setBits.Add(r[0].ToString());
-        }
+        strUserNum = nUserNum.ToString();
     }
 
     public bool Judge(string strPriv)
@@ -27,7 +22,7 @@ public class NorviviaPrivHelper
         if (string.IsNullOrWhiteSpace(strPriv)) return true;
         foreach (string strBit in strPriv.Split(','))
         {
-            if (setBits.Contains(strBit.Trim())) return true;
+            if (userDB.IsHasBitPriv(strUserNum, strBit.Trim())) return true;
         }
         return false;
     }

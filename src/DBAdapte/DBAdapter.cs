@@ -106,7 +106,7 @@ namespace DBAdapte
             return o;
         }
 
-        private static string ValueText(object o)
+        internal static string ValueText(object o)
         {
             if (o is DateTime) return ((DateTime)o).ToString("yyyy-MM-dd HH:mm:ss");
             return Convert.ToString(o, CultureInfo.InvariantCulture);

@@ -116,17 +116,8 @@ namespace FlowServer
 
         internal string GetSQL(List<object> lstArg)
         {
-            string strOp = "=";
-            switch (compare)
-            {
-                case CompareEnum.Greater: strOp = ">"; break;
-                case CompareEnum.GreaterEqual: strOp = ">="; break;
-                case CompareEnum.Less: strOp = "<"; break;
-                case CompareEnum.LessEqual: strOp = "<="; break;
-                case CompareEnum.NoEqual: strOp = "<>"; break;
-            }
             lstArg.Add(oValue);
-            return strColumn + strOp + "{" + (lstArg.Count - 1) + "}";
+            return strColumn + FreeGrid.NorviviaDBTable.GetOperator(compare) + "{" + (lstArg.Count - 1) + "}";
         }
     }
 

@@ -48,12 +48,6 @@ namespace FreeGrid
             Register(tag, () => (NorviviaControl)Activator.CreateInstance(asm.GetType(className, true)));
         }
 
-        internal static bool IsRegistered(string tag)
-        {
-            lock (dictFactory)
-                return dictFactory.ContainsKey(tag);
-        }
-
         internal static NorviviaControl Create(string tag)
         {
             GetFunc<NorviviaControl> f;
@@ -119,12 +113,6 @@ namespace FreeGrid
         public abstract string GetTag();
 
         #region 解析
-        internal static string GetAttr(XmlNode nd, string name)
-        {
-            XmlAttribute a = nd.Attributes == null ? null : nd.Attributes[name];
-            return a == null ? "" : a.Value;
-        }
-
         public virtual void Parse(XmlNode nd)
         {
             ParseBaseInfo(nd);
@@ -141,9 +129,9 @@ namespace FreeGrid
 
         protected virtual void ParseBaseInfo(XmlNode nd)
         {
-            Id = GetAttr(nd, "id");
-            Name = GetAttr(nd, "name");
-            Description = GetAttr(nd, "desc");
+            Id = XmlUsing.XMLHelper.GetAttribute(nd, "id");
+            Name = XmlUsing.XMLHelper.GetAttribute(nd, "name");
+            Description = XmlUsing.XMLHelper.GetAttribute(nd, "desc");
         }
 
         /// <summary>

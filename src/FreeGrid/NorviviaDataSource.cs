@@ -66,7 +66,7 @@ namespace FreeGrid
             return "SELECT " + (lstCols.Count == 0 ? "*" : string.Join(",", lstCols)) + " FROM " + Name;
         }
 
-        private static string GetOperator(CompareEnum ce)
+        internal static string GetOperator(CompareEnum ce)
         {
             switch (ce)
             {

@@ -39,14 +39,14 @@ namespace FreeGrid
         /// </summary>
         protected override void ParseData(XmlNode nd)
         {
-            strDB = GetAttr(nd, "db");
-            strTable = GetAttr(nd, "tb");
-            strCol = GetAttr(nd, "col");
+            strDB = XmlUsing.XMLHelper.GetAttribute(nd, "db");
+            strTable = XmlUsing.XMLHelper.GetAttribute(nd, "tb");
+            strCol = XmlUsing.XMLHelper.GetAttribute(nd, "col");
             if (nd.Attributes["def"] != null)
-                oDefault = GetAttr(nd, "def");
-            strDefType = GetAttr(nd, "type");
-            bEncrypt = GetAttr(nd, "enc") == "1";
-            bSave = GetAttr(nd, "save") != "0";
+                oDefault = XmlUsing.XMLHelper.GetAttribute(nd, "def");
+            strDefType = XmlUsing.XMLHelper.GetAttribute(nd, "type");
+            bEncrypt = XmlUsing.XMLHelper.GetAttribute(nd, "enc") == "1";
+            bSave = XmlUsing.XMLHelper.GetAttribute(nd, "save") != "0";
         }
 
         public override void SetData(object o)

@@ -124,14 +124,14 @@ namespace FreeGrid
             {
                 if (n.Name == "tb")
                 {
-                    NorviviaDBTable t = GetTable(NorviviaControl.GetAttr(n, "db"), NorviviaControl.GetAttr(n, "name"));
+                    NorviviaDBTable t = GetTable(XmlUsing.XMLHelper.GetAttribute(n, "db"), XmlUsing.XMLHelper.GetAttribute(n, "name"));
                     foreach (XmlNode w in n.ChildNodes)
                     {
                         if (w.Name != "w")
                             continue;
                         NorviviaDBColumn col = new NorviviaDBColumn();
-                        col.Id = NorviviaControl.GetAttr(w, "id");
-                        col.Name = NorviviaControl.GetAttr(w, "col");
+                        col.Id = XmlUsing.XMLHelper.GetAttribute(w, "id");
+                        col.Name = XmlUsing.XMLHelper.GetAttribute(w, "col");
                         col.Type = NorviviaDBColType.Where;
                         t.lstWhere.Add(col);
                         dictInit[col.Id] = null;

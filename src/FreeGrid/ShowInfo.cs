@@ -190,19 +190,13 @@ namespace FreeGrid
             }
             else
             {
-                strParentNode = "tree.getNodeByData('" + Js(_parent) + "')";
+                strParentNode = "tree.getNodeByData('" + WebUsing.ClientHelper.GetClientScript(_parent) + "')";
             }
 
             if (_type == eNodeType.eFold)
-                return string.Format("addMenuFolderItem('{0}',{1},'{2}');", Js(_text), strParentNode, Js(_id));
+                return string.Format("addMenuFolderItem('{0}',{1},'{2}');", WebUsing.ClientHelper.GetClientScript(_text), strParentNode, WebUsing.ClientHelper.GetClientScript(_id));
             else
-                return string.Format("addMenuItem('{0}',{1},'{2}','{3}');",Js(_text), strParentNode, Js(_linkurl),Js(_data));            
-        }
-
-        // 脚本中单引号串的内容
-        private static string Js(string str)
-        {
-            return System.Web.HttpUtility.JavaScriptStringEncode(str);
+                return string.Format("addMenuItem('{0}',{1},'{2}','{3}');",WebUsing.ClientHelper.GetClientScript(_text), strParentNode, WebUsing.ClientHelper.GetClientScript(_linkurl),WebUsing.ClientHelper.GetClientScript(_data));            
         }
 
         private static string Encode(string str)

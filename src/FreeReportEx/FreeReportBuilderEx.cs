@@ -62,21 +62,15 @@ namespace FreeReportEx
             SetMode(ContentMode.Server);
         }
 
-        private static string ShowText(object o)
-        {
-            if (o is DateTime) return ((DateTime)o).ToString("yyyy-MM-dd HH:mm:ss");
-            return Convert.ToString(o, CultureInfo.InvariantCulture);
-        }
-
         public void SetMode(ContentMode mode)
         {
             if (mode == ContentMode.Server)
             {
-                ShowStringFunc = ShowDoubleFunc = ShowTimeFunc = ShowSpecialFunc = ShowText;
+                ShowStringFunc = ShowDoubleFunc = ShowTimeFunc = ShowSpecialFunc = DBAdapter.ValueText;
                 return;
             }
-            ShowStringFunc = ShowTimeFunc = ShowSpecialFunc = o => HttpUtility.JavaScriptStringEncode(ShowText(o), true);
-            ShowDoubleFunc = o => o == null ? "null" : ShowText(o);
+            ShowStringFunc = ShowTimeFunc = ShowSpecialFunc = o => HttpUtility.JavaScriptStringEncode(DBAdapter.ValueText(o), true);
+            ShowDoubleFunc = o => o == null ? "null" : DBAdapter.ValueText(o);
         }
 
         /// <summary>

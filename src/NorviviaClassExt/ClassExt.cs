@@ -40,7 +40,7 @@ namespace NorviviaClassExt
 
         public static string Link(this IEnumerable<string> lst, string strSep)
         {
-            return string.Join(strSep, lst);
+            return SolteTec.StringHelper.LinkArray(lst, strSep);
         }
 
         /// <summary>

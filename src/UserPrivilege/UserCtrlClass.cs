@@ -10,10 +10,6 @@ namespace UserPrivilege
     /// </summary>
     public class UserCtrlClass
     {
-        // 用户持有的权限位：直接授予(tbUserGroupBit)或经角色(tbUserPrivGroup + tbPrivGroupBit)
-        private const string SQL_HOLDBIT = "SELECT (SELECT COUNT(*) FROM tbUserGroupBit WHERE usernum={0} AND bitValue={1})"
-            + " + (SELECT COUNT(*) FROM tbUserPrivGroup u JOIN tbPrivGroupBit g ON g.privgroupID=u.privgroupID WHERE u.usernum={0} AND g.bitValue={1})";
-
         private DBAdapter dbU = null;
 
         public UserCtrlClass(DBAdapter db)
@@ -90,7 +86,7 @@ namespace UserPrivilege
         /// </summary>
         public int GetBitPrivilege(int nUserNum, int nBitValue)
         {
-            return Convert.ToInt32(GetValue(SQL_HOLDBIT, nUserNum, nBitValue)) > 0 ? 1 : 0;
+            return new FlowServer.UserDB(dbU).IsHasBitPriv(nUserNum.ToString(), nBitValue.ToString()) ? 1 : 0;
         }
 
         /// <summary>
