@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using DBAdapte;
-
 /// <summary>
 /// 模块权限判断：modulepriv 为空时人人可见；否则是以逗号分隔的权限位值(tbprivbits.bitValue)，
 /// 用户持有其中任一位即可（直接授予或经角色）
