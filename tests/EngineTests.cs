@@ -26,7 +26,7 @@ namespace Norvivia.Tests
     {
         private static readonly string strGrid = TestSite.Base + "conn/gridxml/";
 
-        private static Page NewRequest(string strQuery)
+        internal static Page NewRequest(string strQuery)
         {
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Web;
-using System.Web.Hosting;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using AjaxPro;
@@ -22,7 +21,7 @@ namespace Norvivia.Tests
         public void RelatedSelect_ReloadsItemsForTheRelatedValue()
         {
             TestDb.Create();
-            NewRequest("f=module&moduleid=3");
+            EngineTests.NewRequest("f=module&moduleid=3");
             NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO tbModuleInfo (modulename,moduletype,moduleidx) VALUES ('甲',1,2),('丙',1,1),('页',2,3)");
 
             NorviviaDocument doc = new NorviviaDocument("my_doc");
@@ -46,7 +45,7 @@ namespace Norvivia.Tests
 <select id='selNone'/><select id='selBad'><d><options type='bogus'/></d></select>
 <select id='selSql'><d><options type='sql'>select 1 as ""k"",
 'x' as ""v""</options></d></select><checkbox id='chk'/></c></div></n>");
-            NewRequest("f=t_ctrls");
+            EngineTests.NewRequest("f=t_ctrls");
             NorviviaDocument doc = new NorviviaDocument("doc");
             string strHtml = Render(doc, "t_ctrls", d => d.GetMainControl().GetControlById("chk").SetData("true"));
             Assert.Contains("<select id=\"doc_selNone\" name=\"doc_selNone\"></select><select id=\"doc_selBad\" name=\"doc_selBad\"></select>", strHtml);
@@ -54,17 +53,6 @@ namespace Norvivia.Tests
             Assert.Contains("options:{ db:\"\",sql :\"select 1 as \\\"k\\\",\\n\\u0027x\\u0027 as \\\"v\\\"\"}", doc.GetMainControl().GetControlById("selSql").GetJSON(false));
             Assert.Contains("name=\"doc_chk\" checked=\"checked\"", strHtml);
             Assert.Equal("", Items(NorviviaGrid.GetSelectItems("bogus", new JavaScriptObject(), new JavaScriptObject())));
-        }
-
-        private static void NewRequest(string strQuery)
-        {
-            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
-            HttpContext ctx = new HttpContext(new SimpleWorkerRequest("p.aspx", strQuery, new StringWriter()));
-            HttpContext.Current = ctx;
-            Page p = new Page();
-            p.ProcessRequest(ctx);
-            ctx.Handler = p;
         }
 
         private static string Render(NorviviaDocument doc, string strFile, NorviviaClassExt.DoFunc1<NorviviaDocument> fInit)
