@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using System.Web;
 using System.Web.SessionState;
 using System.Web.UI;
@@ -216,6 +218,26 @@ namespace Norvivia.Tests
                 Assert.False(TestWeb.Sent.ContainsKey("Access-Control-Allow-Origin"));
                 Assert.Equal(new[] { "跨域请求:【请求来源】http://good.example:8080", "异常跨域请求:【请求来源】http://evil.example" },
                     Rows("SELECT logtype||':'||logcontent FROM tbUserAuditLog ORDER BY logid"));
+            }
+        }
+
+        [Fact]
+        public void BeginRequest_ChecksOnlyAForeignOrigin()
+        {
+            TestDb.Create();
+            using (NorviviaGrid.CreateDBManager())
+            {
+                HttpApplication app = new HttpApplication();
+                new DBAdapte.DBManagerModule().Init(app);
+                object key = typeof(HttpApplication).GetField("BeginRequestEvent", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                EventHandler begin = (EventHandler)((EventHandlerList)typeof(HttpApplication).GetProperty("Events", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app))[key];
+                TestWeb.Client c = new TestWeb.Client();
+                foreach (string strOrigin in new[] { "http://127.0.0.1", "http://other.example" })
+                {
+                    typeof(HttpApplication).GetField("context", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(app, TestWeb.Open(c, "Default.aspx", "", "x=1", "Origin: " + strOrigin));
+                    begin(app, EventArgs.Empty);
+                }
+                Assert.Equal(new[] { "异常跨域请求:【请求来源】http://other.example" }, Rows("SELECT logtype||':'||logcontent FROM tbUserAuditLog ORDER BY logid"));
             }
         }
 

@@ -98,9 +98,11 @@ namespace DBAdapte
         {
             app.BeginRequest += (sender, e) =>
             {
-                // 带 Origin 头的请求做跨域检查
+                // Origin 不是本站（请求地址的协议、主机与端口）的请求做跨域检查
                 HttpContext ctx = ((HttpApplication)sender).Context;
-                if (ctx.Request.Headers["Origin"] != null) NorviviaWebUI.CheckAcrossOrigin(ctx.Request, ctx.Response);
+                string strOrigin = ctx.Request.Headers["Origin"];
+                if (strOrigin != null && !string.Equals(strOrigin, ctx.Request.Url.GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
+                    NorviviaWebUI.CheckAcrossOrigin(ctx.Request, ctx.Response);
             };
             app.EndRequest += (sender, e) =>
             {
