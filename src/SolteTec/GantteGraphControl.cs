@@ -406,6 +406,7 @@ public class GantteGraphControl : FreeGrid.NorviviaUserControl
 		#endregion
 		protected override void OnInit(EventArgs e)
 		{
+			base.OnInit(e);
 			HttpContext.Current.Session[strGantteID+"Gantte"] = this;
 		}
 	}

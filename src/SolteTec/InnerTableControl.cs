@@ -271,6 +271,7 @@ namespace SolteTec
 
 		protected override void OnInit(EventArgs e)
 		{
+			base.OnInit(e);
 			string[] arrCol = connKey.Split(new char[]{','});
 			string[] arrKey = (strItem+connControl).Split(new char[]{','});
 
@@ -306,7 +307,8 @@ namespace SolteTec
 					if(i<arrCol.Length-1)
 						strSql += " AND ";
 				}
-				strSql += string.Format(" ORDER BY {0} ASC",dataIdentity);
+				if(!string.IsNullOrEmpty(dataIdentity))
+					strSql += string.Format(" ORDER BY {0} ASC",dataIdentity);
 				using(IDataReader dr = db.ExecuteReader(strSql))
 				{
 					dtRes.Load(dr);
