@@ -138,6 +138,8 @@ namespace Norvivia.Tests
                 base.OnLoad(e);
                 if (strMode == "get") GetAutiCSRF();
                 if (strMode == "post") CheckAutiCSRF();
+                if (strMode == "fail") m.GetDBAdapter("").BeginTransaction();
+                if (strMode == "fail") throw new Exception(m.GetDBAdapter("").ExecuteCommand("DELETE FROM tbUserAuditLog") + "");
                 if (strMode == "jump") RedirectToUrl("已保存", "javascript:history.back()");
             }
 
@@ -164,6 +166,10 @@ namespace Norvivia.Tests
                 Assert.StartsWith("非法的数据请求！<", TestWeb.Flush(c));
                 using (NorviviaGrid.CreateDBManager())
                     Assert.Equal(new[] { "【非法的数据请求】eval(1)", "【非法的数据请求】drop  table t" }, LoginTests.Rows("SELECT logcontent FROM tbUserAuditLog ORDER BY logid"));
+                // a failed page commits nothing
+                Assert.ThrowsAny<Exception>(() => TestWeb.Run(new TestPage { strMode = "fail" }, c, "t.aspx"));
+                using (NorviviaGrid.CreateDBManager())
+                    Assert.Equal(2, LoginTests.Rows("SELECT logid FROM tbUserAuditLog").Count);
             }
             finally
             {
@@ -177,6 +183,12 @@ namespace Norvivia.Tests
             TestWeb.Run(new TestPage { strMode = "post" }, d, "t.aspx", "", "_RequestVerificationToken=" + strToken);
             Assert.StartsWith("<", TestWeb.Flush(d));
             TestWeb.Run(new TestPage { strMode = "post" }, d, "t.aspx", "", "_RequestVerificationToken=" + strToken);
+            Assert.StartsWith("非法的数据请求！<", TestWeb.Flush(d));
+            // an upload's fields or an ignored page in the query skip no check
+            TestWeb.Run(new TestPage { strMode = "post" }, d, "t.aspx", "", "Filename=a&Upload=b");
+            Assert.StartsWith("非法的数据请求！<", TestWeb.Flush(d));
+            using (new TestConfig("IgnorePages", "a.aspx"))
+                TestWeb.Run(new TestPage { strMode = "post" }, d, "t.aspx", "x=a.aspx");
             Assert.StartsWith("非法的数据请求！<", TestWeb.Flush(d));
 
             // the page's script helpers

@@ -23,6 +23,7 @@ namespace FreeGrid
             this.PreLoad += new EventHandler(PDPBasePage_PreLoad);
             this.Unload += new EventHandler(PDPBasePage_Unload);
             this.Load += new EventHandler(PDPBasePage_Load);
+            this.Error += new EventHandler(PDPBasePage_Error);
         }
         #region 安全检查 黑白名单检查
         private System.Collections.Generic.List<string> lsXssPatten = null;
@@ -105,9 +106,15 @@ namespace FreeGrid
         {
             if (m != null)
             {
-                m.CommitTransaction();
-                m.Dispose();
+                using (m) m.CommitTransaction();
             }
+        }
+
+        //处理出错时不提交，释放即回滚
+        protected virtual void PDPBasePage_Error(object sender, System.EventArgs e)
+        {
+            if (m != null) m.Dispose();
+            m = null;
         }
 
         protected virtual void PDPBasePage_PreLoad(object sender, System.EventArgs e)
@@ -181,11 +188,11 @@ namespace FreeGrid
                 if (Request.UrlReferrer == null || Request.UrlReferrer.Host != this.Request.Url.Host)//防止外部网站发起攻击
                 {
                     string ignoreUrl = Common.GetConfig("IgnorePages");
-                    string[] pages = ignoreUrl.Split(',');
+                    string[] pages = ignoreUrl.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     bool isContain = false;
                     for (int i = 0; i < pages.Length; i++)
                     {
-                        isContain = isContain || this.Request.Url.ToString().ToLower().Contains(pages[i]);
+                        isContain = isContain || this.Request.Url.AbsolutePath.ToLower().Contains(pages[i]);
                         if (isContain)
                         {
                             break;
@@ -197,9 +204,9 @@ namespace FreeGrid
             }
             if (this.Request.HttpMethod.Equals("POST", StringComparison.CurrentCultureIgnoreCase))//POST
             {
-                //如果是上传附件的内容，不检查
-                if (!string.IsNullOrEmpty(Request.Form["Filename"]) && !string.IsNullOrEmpty(Request.Form["Upload"])) return true;
-                if (Request.UrlReferrer != null && Request.UrlReferrer.Host != this.Request.Url.Host)
+                //如果是上传附件的内容，不检查来源（token 照样检查）
+                bool bUpload = !string.IsNullOrEmpty(Request.Form["Filename"]) && !string.IsNullOrEmpty(Request.Form["Upload"]);
+                if (!bUpload && Request.UrlReferrer != null && Request.UrlReferrer.Host != this.Request.Url.Host)
                 {
                     ExitBecauseIllegal("Refer:" + Request.UrlReferrer.Host + ";url:" + Request.Url.ToString());
                 }
