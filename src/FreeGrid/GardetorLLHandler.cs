@@ -8,8 +8,9 @@ using System.Web.Script.Serialization;
 
 namespace FreeGrid
 {
-    public class GardetorLLHandler : IHttpAsyncHandler
+    public class GardetorLLHandler : IHttpAsyncHandler, System.Web.SessionState.IReadOnlySessionState
     {
+        private static readonly object objLock = new object();//应用级的客户列表只在此锁内读写
         public IAsyncResult BeginProcessRequest(HttpContext context, AsyncCallback cb, object extraData)
         {//响应请求                        
             context.Response.ContentType = "text/html";
@@ -32,26 +33,35 @@ namespace FreeGrid
         }
         private void Connect(HttpContext context, GardetorAsynResult asyncResult, string id)
         {
-            List<GardetorAsynResult> lstClient = GetClientList(context, true);
-            asyncResult.User = context.Request.Params["user"];
-            GardetorAsynResult oldResult = GetResultById(lstClient, id);
-            if (oldResult != null)
+            lock (objLock)
             {
-                if(oldResult.User == asyncResult.User)
-                    asyncResult.CopyMsg(oldResult);
-                //id 重复，可能页面还没来得及发送断开请求，但已刷新页面，因此，需要断开原有请求，重新建立连接
-                lstClient.Remove(oldResult);
-                oldResult.Send(null);
+                List<GardetorAsynResult> lstClient = GetClientList(context, true);
+                asyncResult.User = Convert.ToString(context.Session["usernum"]);
+                GardetorAsynResult oldResult = GetResultById(lstClient, id);
+                if (oldResult != null)
+                {
+                    if(oldResult.User == asyncResult.User)
+                        asyncResult.CopyMsg(oldResult);
+                    //id 重复，可能页面还没来得及发送断开请求，但已刷新页面，因此，需要断开原有请求，重新建立连接
+                    lstClient.Remove(oldResult);
+                    oldResult.Send(null);
+                }
+                //带过来的消息立即发出
+                if (asyncResult.HasMessage) asyncResult.Send(null);
+                if (!asyncResult.IsCompleted) lstClient.Add(asyncResult);
             }
-            lstClient.Add(asyncResult);
         }
         private void Disconnect(HttpContext context, GardetorAsynResult asyncResult, string id)
         {
-            List<GardetorAsynResult> lstClient = GetClientList(context, true);
-            GardetorAsynResult oldResult = GetResultById(lstClient, id);
-            if (oldResult != null)
+            lock (objLock)
             {
-                lstClient.Remove(oldResult);
+                List<GardetorAsynResult> lstClient = GetClientList(context, true);
+                GardetorAsynResult oldResult = GetResultById(lstClient, id);
+                if (oldResult != null)
+                {
+                    lstClient.Remove(oldResult);
+                    oldResult.Send(null);
+                }
             }
             asyncResult.Send(null);
         }
@@ -59,7 +69,7 @@ namespace FreeGrid
         {//发消息
             string strContent = context.Request.Params["content"];
             strContent = context.Server.UrlDecode(strContent);
-            string user = context.Request.Params["user"];
+            string user = Convert.ToString(context.Session["usernum"]);
             string users = context.Request.Params["users"];
             string type = context.Request.Params["type"];
             asyncResult.Send(null);
@@ -123,23 +133,26 @@ namespace FreeGrid
             string[] receiveUsers = null;
             if (!String.IsNullOrEmpty(userReceives))
                 receiveUsers = userReceives.Split(',');
-            List<GardetorAsynResult> lstClient = GetClientList(context, true);
-            List<GardetorAsynResult> lstClient2 = new List<GardetorAsynResult>();
-            string strLog = string.Empty;
-            for (int i = 0; i < lstClient.Count; i++)
+            lock (objLock)
             {
-                lstClient2.Add(lstClient[i]);
-                strLog = strLog + lstClient[i].User + ",";
-            }
-            foreach (GardetorAsynResult ar in lstClient2)
-            {
-                if (ar.Id != sendId)
+                List<GardetorAsynResult> lstClient = GetClientList(context, true);
+                List<GardetorAsynResult> lstClient2 = new List<GardetorAsynResult>();
+                string strLog = string.Empty;
+                for (int i = 0; i < lstClient.Count; i++)
                 {
-                    if (IsReceiveUser(receiveUsers, ar.User))
+                    lstClient2.Add(lstClient[i]);
+                    strLog = strLog + lstClient[i].User + ",";
+                }
+                foreach (GardetorAsynResult ar in lstClient2)
+                {
+                    if (ar.Id != sendId)
                     {
-                        ar.Send( new { time = Time.Format.GetDateTimeStr(DateTime.Now, false), type = msgType, send = userSend, receive = ar.User, content = msgContent });
-                        if (!ar.HasMessage)
-                            lstClient.Remove(ar);
+                        if (IsReceiveUser(receiveUsers, ar.User))
+                        {
+                            ar.Send( new { time = Time.Format.GetDateTimeStr(DateTime.Now, false), type = msgType, send = userSend, receive = ar.User, content = msgContent });
+                            if (!ar.HasMessage)
+                                lstClient.Remove(ar);
+                        }
                     }
                 }
             }
