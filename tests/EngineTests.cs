@@ -121,6 +121,9 @@ namespace Norvivia.Tests
             Assert.Contains("<img id=\"doc_imgIcon\" src=\"/i.gif\" />", strHtml);
             Assert.Contains("href=\"/p.aspx?f=module&amp;pmoduleid=2\"", strHtml);
             Assert.Contains("<span onclick=\"TabEvent.binding(this);\">图标</span>", strHtml);
+            StringWriter sw = new StringWriter();
+            new NorviviaTabTitleControl { ID = "t", TabId = "d1" }.RenderControl(new HtmlTextWriter(sw));
+            Assert.Contains("TabEvent.change(&quot;d1&quot;);", sw.ToString());
             Assert.Contains("onclick=\"$Y(&quot;doc_ifrView&quot;).ctrl.src=$Y(&quot;doc_txtArg&quot;).ctrl.value;return false;\"", strHtml);
             Assert.Contains("<iframe id=\"doc_ifrView\" src=\"\"", strHtml);
 

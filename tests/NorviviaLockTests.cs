@@ -23,6 +23,8 @@ namespace Norvivia.Tests
             // a lock held by another user stays
             lockable.RemoveCtrls(new List<LockControl> { ctrlA, ctrlB }, "admin");
             Assert.Equal(new List<LockControl> { ctrlB }, lockable.LstLockCtrl);
+            lockable.RemoveCtrls(new List<LockControl> { new LockControl("a.xml", "1", "7", "sel", "dept", null) }, "other");
+            Assert.Empty(lockable.LstLockCtrl);
         }
     }
 }

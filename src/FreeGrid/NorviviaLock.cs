@@ -50,7 +50,7 @@ namespace FreeGrid
         {
             foreach (LockControl subCtrl in lstLockCtrl)
             {
-                if (subCtrl.LockUser == null || subCtrl.LockUser.Equals(lockUser)) LstLockCtrl.Remove(subCtrl);
+                LstLockCtrl.RemoveAll(c => c.CheckExist(subCtrl) && (c.LockUser == null || c.LockUser.Equals(lockUser)));
             }
         }
     }

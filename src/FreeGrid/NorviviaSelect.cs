@@ -88,7 +88,7 @@ namespace FreeGrid
         /// </summary>
         private void RefreshItems(NorviviaDocument doc)
         {
-            dictItems = data.GetItems(doc);
+            dictItems = new Dictionary<string, string>(data.GetItems(doc));
 
             if (IsCfgTrue(dictSelfAttr.GetValue<string, string>("addempty","")))
                     dictItems[dictSelfAttr.GetValue<string, string>("emptyvalue", "")]

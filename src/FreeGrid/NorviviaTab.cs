@@ -277,7 +277,7 @@ namespace FreeGrid
             {
                 writer.AddAttribute(attrName, this.Attributes[attrName]);
             }
-            writer.AddAttribute(HtmlTextWriterAttribute.Onclick, "TabEvent.change(" + div_Id + TabId + ");");
+            writer.AddAttribute(HtmlTextWriterAttribute.Onclick, "TabEvent.change(" + NorviviaControl.Quote(div_Id + TabId) + ");");
             writer.RenderBeginTag(HtmlTextWriterTag.Div);
             writer.Write(Text);
             writer.RenderEndTag();

@@ -92,9 +92,9 @@ var TabEvent =
             divs[i].style.display = lis[i] == li ? "" : "none";
         }
     },
-    change: function (div)
+    change: function (id)
     {
-        var divs = div.parentNode.children;
+        var div = document.getElementById(id), divs = div.parentNode.children;
         for (var i = 0; i < divs.length; i++)
             divs[i].style.display = divs[i] == div ? "" : "none";
     }
