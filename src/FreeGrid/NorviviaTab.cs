@@ -133,7 +133,7 @@ namespace FreeGrid
 
             if (data != null)
             {
-                this.dictItems = this.data.GetItems(doc);
+                this.dictItems = new Dictionary<string, string>(this.data.GetItems(doc));
                 // The empty entry is added after loading, so an emptyvalue that matches an
                 // existing key replaces that item's text.
                 if (IsCfgTrue(this.DictSelfAttr.GetValue("addempty", "")))
