@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Data;
 using System.Reflection;
+using System.Web;
 using DBAdapte;
 
 public class DataElementManage
@@ -65,7 +66,7 @@ public class DataElementManage
                 DataElement md = new DataElement();
                 md.Title = f;
                 md.Value = dr[f].ToString();
-                if (string.IsNullOrEmpty(strShow))
+                if (strTitle == null)
                     md.strShow = f;
                 else
                     md.strShow = GetShowNameByTitle(f, strShow);
@@ -113,7 +114,7 @@ public class DataElementManage
         {
             DataElement md = new DataElement();
             md.Title = f;
-            if (string.IsNullOrEmpty(strShow))
+            if (strTitle == null)
                 md.strShow = f;
             else
                 md.strShow = GetShowNameByTitle(f, strShow);
@@ -179,7 +180,7 @@ public class DataElementManage
         string[] strShows = Regex.Split(Regex.Split(strShow, "#")[1], ",");
         for (int i = 0; i < strTitles.Length; i++)
         {
-            if (strTitles[i] == strTitle_)
+            if (strTitles[i].ToLower() == strTitle_)
             {
                 if (strShows.Length >= i + 1)
                     return strShows[i];
@@ -237,10 +238,10 @@ public class DataElementManage
         switch (model.EditControl)
         {
             case 0:
-                strHTML = "<span id=\"" + strID + "\" style=\"color:" + model.ShowColor + ";width:100%;\" value=\"" + (string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\">" + (string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "</span>";
+                strHTML = "<span id=\"" + strID + "\" style=\"color:" + model.ShowColor + ";width:100%;\" value=\"" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\">" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "</span>";
                 break;
             case 1:
-                strHTML = "<input id=\"" + strID + "\" style=\"width:100%;\" type=\"text\" value=\"" + (string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\" />";
+                strHTML = "<input id=\"" + strID + "\" style=\"width:100%;\" type=\"text\" value=\"" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\" />";
 
                 break;
             case 2:
@@ -248,15 +249,15 @@ public class DataElementManage
                 Dictionary<string, string> dd = dicData[model.DataSetKey];
                 foreach (KeyValuePair<string, string> kv in dd)
                 {
-                    strHTML += "<option " + ((string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) == kv.Value.Trim() ? "selected" : "") + " value=\"" + kv.Value.Trim() + "\">" + kv.Key.Trim() + "</option>";
+                    strHTML += "<option " + ((string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) == kv.Value.Trim() ? "selected" : "") + " value=\"" + HttpUtility.HtmlEncode(kv.Value.Trim()) + "\">" + HttpUtility.HtmlEncode(kv.Key.Trim()) + "</option>";
                 }
                 strHTML += "</select>";
                 break;
             case 3:
-                strHTML = "<script>document.write(show_input_datetime(\"" + strID + "\", \"" + (string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\", \"1\", \"111100\"));</script>";
+                strHTML = "<script>document.write(show_input_datetime(\"" + strID + "\", \"" + HttpUtility.JavaScriptStringEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\", \"1\", \"111100\"));</script>";
                 break;
             case 4:
-                strHTML = "<span id=\"" + strID + "\">" + (string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "</span>";
+                strHTML = "<span id=\"" + strID + "\">" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "</span>";
                 break;
         }
         return strHTML;

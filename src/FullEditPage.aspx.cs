@@ -130,17 +130,18 @@ public partial class FullEditPage : System.Web.UI.Page
                             break;
                         }
                     }
+                    NorviviaDBTable tblRel = null; // 关联表；列表仍读 tbl
                     foreach (NorviviaDBTable item in ds.Tables)
                     {
                         if (item.Name == doc.GetDataRelation()[0]["src1"])
                         {
-                            tbl = item;
+                            tblRel = item;
                             break;
                         }
                     }
                     List<string> arrRel = new List<string>();
                     DBAdapter adp = doc.GetDBAdapter(ds.Name);
-                    string strRelSql = tbl.GetSelectSQL() + " WHERE " + tbl.GetKeyWhere(adp);
+                    string strRelSql = tblRel.GetSelectSQL() + " WHERE " + tblRel.GetKeyWhere(adp);
                     using (IDataReader reader = adp.ExecuteReader(strRelSql))
                     {
                         arrRel = ReaderHelper.ReadList<string>(reader, delegate
@@ -149,7 +150,7 @@ public partial class FullEditPage : System.Web.UI.Page
                         });
                     }
                     if (arrRel.Count > 0)
-                        strSql += " AND " + doc.GetDataRelation()[0]["col0"] + " IN(" + string.Join(",", arrRel) + ")";
+                        strSql += " AND " + doc.GetDataRelation()[0]["col0"] + " IN(" + arrRel.LinkArray(",", delegate(string str) { return "'" + str.Replace("'", "''") + "'"; }) + ")";
                     else
                         strSql += " AND " + doc.GetDataRelation()[0]["col0"] + " IN('')";
                 }
@@ -423,6 +424,7 @@ public partial class FullEditPage : System.Web.UI.Page
                 string indexCol = strOrderName;//字段名
                 string strSql2 = string.Format("SELECT {2} FROM {0} WHERE {1}={3}", tbl.Name, ctrlKeyName, indexCol, "{0}");
                 int goalIndex = DBHelper.GetIntFromDB(adapter.GetSingleValue(adapter.Format(strSql2,idGoal)),-1);
+                if (goalIndex < 0) return strId; // 目标记录不存在：留在末尾
                 int idIndex = DBHelper.GetIntFromDB(adapter.GetSingleValue(adapter.Format(strSql2, strId)), -1);
                 if (bUp)
                 {

@@ -72,13 +72,14 @@ public class ListEditPage:ShowPage
                         {
                             if (item.Name == doc.GetDataRelation()[0]["db1"]){source0 = item; break;}
                         }
+                        NorviviaDBTable tableRelation = null; // 关联表；列表仍读 table
                         foreach (var item in source0.Tables)
                         {
-                            if (item.Name == doc.GetDataRelation()[0]["src1"]){table = item; break;}
+                            if (item.Name == doc.GetDataRelation()[0]["src1"]){tableRelation = item; break;}
                         }
                         List<string> vals = new List<string>();
                         DBAdapter adapterRelation = doc.GetDBAdapter(source0.Name);
-                        string sqlrelation= table.GetSelectSQL() + " WHERE " + table.GetKeyWhere(adapterRelation, true);
+                        string sqlrelation= tableRelation.GetSelectSQL() + " WHERE " + tableRelation.GetKeyWhere(adapterRelation, true);
                         using (IDataReader reader = adapterRelation.ExecuteReader(sqlrelation))
                         {
                             vals = ReaderHelper.ReadList<string>(reader, () => {
@@ -86,7 +87,7 @@ public class ListEditPage:ShowPage
                             });
                         }
                         if (vals.Count > 0)
-                            sql += " AND " + doc.GetDataRelation()[0]["col0"] + " IN(" + string.Join(",", vals) + ")";
+                            sql += " AND " + doc.GetDataRelation()[0]["col0"] + " IN(" + vals.LinkArray(",", (string str) => "'" + str.Replace("'", "''") + "'") + ")";
                         else
                             sql += " AND " + doc.GetDataRelation()[0]["col0"] + " IN('')";
                     }
@@ -147,7 +148,7 @@ public class ListEditPage:ShowPage
                 NorviviaDBTable table = source0.Tables[0];
                 NorviviaControl control = doc.GetMainControl().Children[0].Children[1];
 
-                lstCols = new List<string>();
+                List<string> lstCols = new List<string>();
                 for (int i = 0; i < control.Children.Count - 1; i++)
                 {
                     foreach (NorviviaControl child in control.Children[i].Children)
@@ -401,6 +402,7 @@ public class ListEditPage:ShowPage
                     string strIndex = string.Format("SELECT {2} FROM {0} WHERE {1}={3}",
                                            table.Name, strCol, strSortCol, "{0}");
                     int nNewIndex = DBHelper.GetIntFromDB(adapter0.GetSingleValue(adapter0.Format(strIndex, idGoal)), -1);
+                    if (nNewIndex < 0) return strID; // 目标记录不存在：留在末尾
                     int nOldIndex = DBHelper.GetIntFromDB(adapter0.GetSingleValue(adapter0.Format(strIndex, strID)), -1);
 
                      if (bUp)

@@ -52,7 +52,9 @@ public class ListShowHelper
                 {
                     if (((JavaScriptArray)jobj["value"]).Count > 0 && ((JavaScriptArray)jobj["value"])[0].ToString() != "")
                     {
-                        conditionStr.Add(((JavaScriptArray)jobj["value"])[0].ToString());
+                        // 自定义条件：Config/Sql.xml 中存放的条件名
+                        if (!Regex.IsMatch(((JavaScriptArray)jobj["value"])[0].ToString(), @"^\w+$")) throw new ArgumentException("自定义条件无效！");
+                        conditionStr.Add(NorviviaGrid.GetSQLStatement(((JavaScriptArray)jobj["value"])[0].ToString()));
                     }
                     continue;
                 }
@@ -94,6 +96,7 @@ public class ListShowHelper
                 {
                     if (!string.IsNullOrEmpty(arrTrans[0].ToString()))
                     {
+                        arrTrans[0] = arrTrans[0].ToString().Split(',').LinkArray(",", delegate(string str) { return "'" + str.Replace("'", "''") + "'"; });
                         if (!string.IsNullOrEmpty(condition.Descrptn))
                             conditionStr.Add(condition.Descrptn + " IN(" + arrTrans[0].ToString() + ")");
                     }
@@ -333,7 +336,7 @@ public class ListShowHelper
             }
             if (!string.IsNullOrEmpty(strExtraSQL))
             {
-                if (strExtraSQL.ToLower().Contains("order") || strExtraSQL.ToLower().Contains("union"))
+                if (Regex.IsMatch(strExtraSQL, @"^\s*(order|union)\b", RegexOptions.IgnoreCase))
                     strSql += strExtraSQL;
                 else
                     strSql += " AND (" + strExtraSQL + ")";
@@ -355,6 +358,7 @@ public class ListShowHelper
             object obj=fr.GetConditionContent(0);
             if(obj==null) return ;
             string order=obj.ToString();
+            if (!Regex.IsMatch(order, @"^[a-zA-Z\s,]*$")) throw new ArgumentException("排序字段无效！");
                 Regex reg = new Regex(@"\b[a-zA-Z]+\b");
 		        Match match=reg.Match(order);
                 while (match.Success)
@@ -362,11 +366,12 @@ public class ListShowHelper
                     FRField field = doc.GetObject("field", match.ToString()) as FRField;
                     if (field == null)
                     {
+                        if (!Regex.IsMatch(match.ToString(), "^(?i:asc|desc)$")) throw new ArgumentException("排序字段无效！");
                         match = match.NextMatch();
                         continue;
                     }
-                    order = order.Replace(match.ToString(), field.GetColumn(doc));
-                    match = match.NextMatch();
+                    order = order.Remove(match.Index, match.Length).Insert(match.Index, field.GetColumn(doc));
+                    match = reg.Match(order, match.Index + field.GetColumn(doc).Length);
                 }
                 if(!string.IsNullOrEmpty(order))
                 fr.SetConditionContent("order by "+order);

@@ -53,6 +53,7 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
         strContent += "</innertable>";
 
         c.LoadFromXml(strContent);
+        HttpContext.Current.Session["InnerTableSql:" + c.ConnlUnitData] = true; // 本会话页面给出的对接数据SQL
     }
 
     [AjaxPro.AjaxMethod(AjaxPro.HttpSessionStateRequirement.Read)]
@@ -109,6 +110,7 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
         string strSql, string itemSql, DBAdapter db, string[] args)
     {
         string[] lstConnColu = strConnColumn.Split(',');
+        if (HttpContext.Current.Session["InnerTableSql:" + strSql] == null) throw new Exception("对接数据SQL无效！");
         DataRow[] dataRows = db.ExecuteDataSet(db.GetSQL(NorviviaGrid.GetSQLStatement(strSql), args)).Tables[0].Select(itemSql);
         StringBuilder sb = new StringBuilder("");
         for (int i = 0; i < dataRows.Length; i++)
@@ -121,7 +123,7 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
                         Timer.getCNDateTime(Convert.ToDateTime(dataRows[i][lstConnColu[j]]), Convert.ToInt32(lstTimeStyle[j])));
                 else
                     sb.AppendFormat("arrNewContent.push('{0}');",
-                        dataRows[i][lstConnColu[j]].ToString().Replace("\r", "\\r").Replace("\n", "\\n").Replace("'", "\'").Replace("'", "#$#$"));
+                        dataRows[i][lstConnColu[j]].ToString().Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n").Replace("'", "\'").Replace("'", "#$#$"));
             }
             string strIdentity;
             try
@@ -132,7 +134,7 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
             {
                 strIdentity = "";
             }
-            sb.AppendFormat("arrNewContent.push('{0}');", strIdentity);
+            sb.AppendFormat("arrNewContent.push('{0}');", HttpUtility.JavaScriptStringEncode(strIdentity));
 
             sb.AppendFormat("this.addRow(arrNewContent);");
         }

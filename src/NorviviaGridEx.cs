@@ -167,7 +167,7 @@ public class NorviviaGridEx:NorviviaGrid
 			foreach (var kv in dict)
 			{
 				// Placeholders use lower-case keys, e.g. {id} is replaced by the value of "Id".
-				s = s.Replace("{" + kv.Key.ToLower() + "}", kv.Value);
+				s = s.Replace("{" + kv.Key.ToLower() + "}", HttpUtility.UrlEncode(kv.Value));
 			}
 			//只允许跳转到本站内的地址
 			if (!IsLocalUrl(s))
@@ -178,7 +178,7 @@ public class NorviviaGridEx:NorviviaGrid
 		if (string.IsNullOrEmpty(s))
 		{
 			s = hr.ServerVariables["URL"] + "?";
-			s += StringHelper.LinkArray<KeyValuePair<string, string>>(dict, "&", kv => kv.Key + "=" + kv.Value);
+			s += StringHelper.LinkArray<KeyValuePair<string, string>>(dict, "&", kv => HttpUtility.UrlEncode(kv.Key) + "=" + HttpUtility.UrlEncode(kv.Value));
 		}
 		return s;
 	}

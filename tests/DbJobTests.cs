@@ -82,6 +82,7 @@ namespace Norvivia.Tests
                 Dictionary<string, DataElement> dictModel = dem.GetAddModelBySQL(strSql, "id,ip,mac#编号,地址,网卡");
                 Assert.Equal("网卡", dictModel["mac"].strShow);
                 Assert.Null(dictModel["mac"].Value);
+                Assert.Equal("ip", dem.GetAddModelBySQL(strSql, "ip")["ip"].strShow);
 
                 dem.EditDataProperty(arrRows, "mac", "EditControl", "2");
                 dem.EditDataProperty(arrRows, "mac", "DataSetKey", "macs");
@@ -98,7 +99,11 @@ namespace Norvivia.Tests
                 Assert.Equal("<script>document.write(show_input_datetime(\"c\", \"v\", \"1\", \"111100\"));</script>", dem.GetEditControlHTML(de, "c", dictData));
                 de.EditControl = 4;
                 Assert.Equal("<span id=\"c\">v</span>", dem.GetEditControlHTML(de, "c", dictData));
-                Assert.Contains("<option selected value=\"m'1\">网卡一</option><option  value=\"m2\">网卡二</option></select>", dem.GetEditControlHTML(dictRow["mac"], "c", dictData));
+                de.Value = "<\"";
+                Assert.Equal("<span id=\"c\">&lt;&quot;</span>", dem.GetEditControlHTML(de, "c", dictData));
+                de.EditControl = 3;
+                Assert.Contains("\"\\u003c\\\"\"", dem.GetEditControlHTML(de, "c", dictData));
+                Assert.Contains("<option selected value=\"m&#39;1\">网卡一</option><option  value=\"m2\">网卡二</option></select>", dem.GetEditControlHTML(dictRow["mac"], "c", dictData));
                 Assert.DoesNotContain("option selected", dem.GetEditControlHTML(arrRows, "mac", "c", dictData));
 
                 Assert.Equal("网卡一", dem.ShowValue(new DataElement { EditControl = 2, DataSetKey = "macs", Value = "m'1" }, dictData));

@@ -156,8 +156,9 @@ namespace Norvivia.Tests
 <tb name='tbUserPrivGroup'><w id='usernum' col='usernum'/><w id='groupid' col='privgroupID'/></tb>
 <rel db0='' src0='dbUser' col0='usernum' db1='' src1='tbUserPrivGroup' col1='usernum'/></data>
 <div id='m'><c><table id='t'><c><tr><c><td/><td/><td/></c></tr><tr><c><td><c><label id='lblNum'><d col='usernum'/></label></c></td>
-<td><c><text id='txtName'><d col='username'/></text></c></td><td/></c></tr></c></table></c></div></n>");
-            NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO dbUser (usernum,username) VALUES (101,'甲'),(102,'乙'),(103,'丙');INSERT INTO tbUserPrivGroup VALUES (101,7),(103,7),(102,8)");
+<td><c><text id='txtName'><d col='username' enc='1'/></text></c></td><td/></c></tr></c></table></c></div></n>");
+            NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO dbUser (usernum,username) VALUES (101,{0}),(102,'乙'),(103,{1});INSERT INTO tbUserPrivGroup VALUES (101,7),(103,7),(102,8)",
+                SolteTec.Encryption.Encrypt("甲"), SolteTec.Encryption.Encrypt("丙"));
             Assert.Equal(strExpect, Call(t, "GetList", A("t_userrole", A(O("id", "groupid", "value", "7")), null), 10, 1));
             Assert.Equal("[true,[0,0,0,\"\"]]", Call(t, "GetList", A("t_userrole", A(O("id", "groupid", "value", "9")), null), 10, 1));
         }

@@ -120,7 +120,9 @@ namespace Norvivia.Tests
                 Assert.Equal("1,2,3", Sorted(Cond("time", "2021-01-01", ""), null));
                 Assert.Equal("4", Sorted(Cond("time", "", "2020-12-31"), null));
                 Assert.Equal("1,2,3,4", Sorted(Cond("who", "-2"), null));
-                Assert.Equal("2,3,4", Sorted(Cond("customSql", "h.itemid <> '1'"), null));
+                Assert.Equal("4", Sorted(Cond("user", "2,x'"), null));
+                Assert.Equal("", Sorted(Cond("customSql", "NULL"), null));
+                Assert.ThrowsAny<Exception>(() => Rows(Cond("customSql", "h.itemid <> '1'"), null));
 
                 // 附加 SQL：一般的 AND (…)，含 order/union 的原样接上
                 Assert.Equal("1,2", Sorted(null, null, "h.itemid IN ('1','2')"));
@@ -130,6 +132,7 @@ namespace Norvivia.Tests
                 // 用户排序：字段 id 换成列
                 Assert.Equal("4,3,2,1", Ids(Rows(null, null, "", Cond("order", "id desc"), "true")));
                 Assert.Equal("4,1,2,3", Ids(Rows(null, null, "", Cond("order", "time"), "true")));
+                Assert.ThrowsAny<Exception>(() => Rows(null, null, "", Cond("order", "itemid"), "true"));
 
                 // 流程状态：单个流程时为流程列表（itemstate、OperatingCol1）
                 lst = Rows(null, State("state", "check"));

@@ -63,11 +63,17 @@ namespace Norvivia.Tests
         public void InnerTable_AjaxRows_ArgsQuotesAndIdentity()
         {
             TestDb.Create();
-            NewRequest();
+            TestWeb.Open(new TestWeb.Client(), "p.aspx");
             using (NorviviaGrid.CreateDBManager())
                 NorviviaGrid.GetDBAdapter("").ExecuteCommand("INSERT INTO tbLoginInfo (logintime,loginip,loginid,errorcount) VALUES "
                     + "('2024-05-06 07:08:09','1.2.3.4','o''k',0),('2024-05-07 07:08:09','1.2.3.4','b',1),('2024-05-08 07:08:09','5.6.7.8','c',0)");
             NorviviaInnerTableBase it = new NorviviaInnerTableBase();
+            // only the SQL that a page of the session gave
+            Assert.ThrowsAny<Exception>(() => it.RefreshByNode(new[] { "text" }, new[] { "0" }, "userid", "", "select * from dbUser", "", "", new string[0]));
+            foreach (string s in new[] { "select * from tbLoginInfo where loginip={0}", "select * from tbLoginInfo", "select 'a\\' x, 'i''d' id" })
+                HttpContext.Current.Session["InnerTableSql:" + s] = true;
+            Assert.Equal("var arrNewContent=new Array();arrNewContent.push('a\\\\');arrNewContent.push('i\\u0027d');this.addRow(arrNewContent);",
+                it.RefreshByNode(new[] { "text" }, new[] { "0" }, "x", "id", "select 'a\\' x, 'i''d' id", "", "", new string[0]));
             string[] arrTypes = { "datetime", "text" }, arrStyles = { "1", "0" };
             string strRows = "var arrNewContent=new Array();arrNewContent.push('2024年05月06日');arrNewContent.push('o#$#$k');arrNewContent.push('1');this.addRow(arrNewContent);";
             Assert.Equal(strRows, it.RefreshByNode(arrTypes, arrStyles, "logintime,loginid", "id", "select * from tbLoginInfo where loginip={0}", "errorcount=0", "", new[] { "1.2.3.4" }));
