@@ -66,7 +66,7 @@ public class ListShowHelper
                     continue;
 
                 FRCondition condition = doc.GetObject("condition", strType) as FRCondition;
-                if (condition == null) continue;
+                if (condition == null || condition.GetFilterType() == FRCondition.eFilterType.Sql) continue;
 
                 object[] arrTrans = new object[arrValue.Count];
                 for (int i = 0; i < arrTrans.Length; i++) arrTrans[i] = HttpContext.Current.Server.UrlDecode( arrValue[i].ToString() );
@@ -142,10 +142,15 @@ public class ListShowHelper
                     continue;
 
                 FRCondition condition = doc.GetObject("condition", strType) as FRCondition;
-                if (condition == null) continue;
+                if (condition == null || condition.GetFilterType() == FRCondition.eFilterType.Sql && strType != "order") continue; // SQL条件只收排序
 
                 object[] arrTrans = new object[arrValue.Count];
                 for (int i = 0; i < arrTrans.Length; i++) arrTrans[i] = HttpContext.Current.Server.UrlDecode(arrValue[i].ToString());
+                if (strType == "order") // 排序只收字段名与 asc/desc
+                    foreach (string s in arrTrans[0].ToString().Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        if (doc.GetObject("field", s) == null && !Regex.IsMatch(s, "^(?i:asc|desc)$")) throw new ArgumentException("排序字段无效！");
+                if (condition.GetFilterType() == FRCondition.eFilterType.List)
+                    arrTrans[0] = arrTrans[0].ToString().Split(',').LinkArray(",", delegate(string str) { return "'" + str.Replace("'", "''") + "'"; });
 
                 condition.SetConditionContent(arrTrans);
             }
@@ -358,7 +363,6 @@ public class ListShowHelper
             object obj=fr.GetConditionContent(0);
             if(obj==null) return ;
             string order=obj.ToString();
-            if (!Regex.IsMatch(order, @"^[a-zA-Z\s,]*$")) throw new ArgumentException("排序字段无效！");
                 Regex reg = new Regex(@"\b[a-zA-Z]+\b");
 		        Match match=reg.Match(order);
                 while (match.Success)
@@ -366,7 +370,6 @@ public class ListShowHelper
                     FRField field = doc.GetObject("field", match.ToString()) as FRField;
                     if (field == null)
                     {
-                        if (!Regex.IsMatch(match.ToString(), "^(?i:asc|desc)$")) throw new ArgumentException("排序字段无效！");
                         match = match.NextMatch();
                         continue;
                     }
