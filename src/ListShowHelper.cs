@@ -52,7 +52,9 @@ public class ListShowHelper
                 {
                     if (((JavaScriptArray)jobj["value"]).Count > 0 && ((JavaScriptArray)jobj["value"])[0].ToString() != "")
                     {
-                        conditionStr.Add(((JavaScriptArray)jobj["value"])[0].ToString());
+                        // 自定义条件：Config/Sql.xml 中存放的条件名
+                        if (!Regex.IsMatch(((JavaScriptArray)jobj["value"])[0].ToString(), @"^\w+$")) throw new ArgumentException("自定义条件无效！");
+                        conditionStr.Add(NorviviaGrid.GetSQLStatement(((JavaScriptArray)jobj["value"])[0].ToString()));
                     }
                     continue;
                 }
@@ -64,7 +66,7 @@ public class ListShowHelper
                     continue;
 
                 FRCondition condition = doc.GetObject("condition", strType) as FRCondition;
-                if (condition == null) continue;
+                if (condition == null || condition.GetFilterType() == FRCondition.eFilterType.Sql) continue;
 
                 object[] arrTrans = new object[arrValue.Count];
                 for (int i = 0; i < arrTrans.Length; i++) arrTrans[i] = HttpContext.Current.Server.UrlDecode( arrValue[i].ToString() );
@@ -94,6 +96,7 @@ public class ListShowHelper
                 {
                     if (!string.IsNullOrEmpty(arrTrans[0].ToString()))
                     {
+                        arrTrans[0] = arrTrans[0].ToString().Split(',').LinkArray(",", delegate(string str) { return "'" + str.Replace("'", "''") + "'"; });
                         if (!string.IsNullOrEmpty(condition.Descrptn))
                             conditionStr.Add(condition.Descrptn + " IN(" + arrTrans[0].ToString() + ")");
                     }
@@ -139,10 +142,15 @@ public class ListShowHelper
                     continue;
 
                 FRCondition condition = doc.GetObject("condition", strType) as FRCondition;
-                if (condition == null) continue;
+                if (condition == null || condition.GetFilterType() == FRCondition.eFilterType.Sql && strType != "order") continue; // SQL条件只收排序
 
                 object[] arrTrans = new object[arrValue.Count];
                 for (int i = 0; i < arrTrans.Length; i++) arrTrans[i] = HttpContext.Current.Server.UrlDecode(arrValue[i].ToString());
+                if (strType == "order") // 排序只收字段名与 asc/desc
+                    foreach (string s in arrTrans[0].ToString().Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        if (doc.GetObject("field", s) == null && !Regex.IsMatch(s, "^(?i:asc|desc)$")) throw new ArgumentException("排序字段无效！");
+                if (condition.GetFilterType() == FRCondition.eFilterType.List)
+                    arrTrans[0] = arrTrans[0].ToString().Split(',').LinkArray(",", delegate(string str) { return "'" + str.Replace("'", "''") + "'"; });
 
                 condition.SetConditionContent(arrTrans);
             }
@@ -333,7 +341,7 @@ public class ListShowHelper
             }
             if (!string.IsNullOrEmpty(strExtraSQL))
             {
-                if (strExtraSQL.ToLower().Contains("order") || strExtraSQL.ToLower().Contains("union"))
+                if (Regex.IsMatch(strExtraSQL, @"^\s*(order|union)\b", RegexOptions.IgnoreCase))
                     strSql += strExtraSQL;
                 else
                     strSql += " AND (" + strExtraSQL + ")";
@@ -365,8 +373,8 @@ public class ListShowHelper
                         match = match.NextMatch();
                         continue;
                     }
-                    order = order.Replace(match.ToString(), field.GetColumn(doc));
-                    match = match.NextMatch();
+                    order = order.Remove(match.Index, match.Length).Insert(match.Index, field.GetColumn(doc));
+                    match = reg.Match(order, match.Index + field.GetColumn(doc).Length);
                 }
                 if(!string.IsNullOrEmpty(order))
                 fr.SetConditionContent("order by "+order);
