@@ -241,9 +241,9 @@ public class FlowMaster : PDPBasePage
             }
 
             strHTMLButton = strHTMLButton + "<span id=\"spanFlowButton\">" + fhr.GetItemNodeHTML() + "</span>";
-            strHTMLButton = strHTMLButton + "<input id='save_flowid' name='save_flowid' type='hidden' value='" + strFlow + "'>";
-            strHTMLButton = strHTMLButton + "<input id='save_itemid' name='save_itemid' type='hidden' value='" + strItem + "'>";
-            strHTMLButton = strHTMLButton + "<input id='save_nodeid' name='save_nodeid' type='hidden' value='" + strNode + "'>";
+            strHTMLButton = strHTMLButton + "<input id='save_flowid' name='save_flowid' type='hidden' value='" + Server.HtmlEncode(strFlow) + "'>";
+            strHTMLButton = strHTMLButton + "<input id='save_itemid' name='save_itemid' type='hidden' value='" + Server.HtmlEncode(strItem) + "'>";
+            strHTMLButton = strHTMLButton + "<input id='save_nodeid' name='save_nodeid' type='hidden' value='" + Server.HtmlEncode(strNode) + "'>";
         }
 
         bool bDelete = false;

@@ -125,7 +125,7 @@ public class FlowUsing
         return dic;
     }
 
-    [AjaxPro.AjaxMethod(Description = "获取流程数据并改变结点状态")]
+    [AjaxPro.AjaxMethod(AjaxPro.HttpSessionStateRequirement.Read, Description = "获取流程数据并改变结点状态")]
     public static AjaxPro.JavaScriptArray GetItemFlowHtml(string strItem, string strFlow, string strNode, AjaxPro.JavaScriptArray arrState)
     {
 
@@ -145,7 +145,7 @@ public class FlowUsing
         return arr;
     }
 
-    [AjaxPro.AjaxMethod(Description = "获取一个或多个项目的流程数据（仅支持相同flow、相同node的条件）")]
+    [AjaxPro.AjaxMethod(AjaxPro.HttpSessionStateRequirement.Read, Description = "获取一个或多个项目的流程数据（仅支持相同flow、相同node的条件）")]
     public static AjaxPro.JavaScriptArray GetItemsFlowHtml(string[] arrItem, string strFlow, string strNode)
     {
         AjaxPro.JavaScriptArray arr = new AjaxPro.JavaScriptArray();

@@ -109,9 +109,10 @@ public class IPMacConfig
     {
         using (IDataReader dr = db.ExecuteReader("SELECT IP FROM tbIpConfig WHERE type = {0}", type))
         {
+            Uri uri;
             while (dr.Read())
             {
-                if (origin.IndexOf(dr[0].ToString()) >= 0)
+                if (Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.Host == dr[0].ToString())
                 {
                     return true;
                 }

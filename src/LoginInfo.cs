@@ -65,6 +65,7 @@ public class LoginInfo
         return null;
     }
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static void SetCurLoginInfo(System.Web.UI.Page p, System.Web.SessionState.HttpSessionState s)
     {
         List<System.Web.SessionState.HttpSessionState> lsSession = null;
@@ -78,7 +79,8 @@ public class LoginInfo
             lsSession = HttpContext.Current.Application["ss"] as List<System.Web.SessionState.HttpSessionState>;
         }
 
-        lsSession = (lsSession == null) ? new List<System.Web.SessionState.HttpSessionState>(): lsSession;
+        // 换成新表再存，正在遍历旧表的请求不受影响
+        lsSession = (lsSession == null) ? new List<System.Web.SessionState.HttpSessionState>(): new List<System.Web.SessionState.HttpSessionState>(lsSession);
 
         lsSession.Add(s);
         if (p != null)

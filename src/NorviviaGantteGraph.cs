@@ -44,7 +44,7 @@ public class NorviviaGantteGraph : NorviviaAscxControl
         {
             // Each attribute becomes an element named by its key, so keys must be valid XML
             // element names.
-            strxml += "<" + kvp.Key + ">" + NorviviaScriptParser.Parse(Document, kvp.Value) + "</" + kvp.Key + ">";
+            strxml += "<" + kvp.Key + ">" + System.Security.SecurityElement.Escape(NorviviaScriptParser.Parse(Document, kvp.Value)) + "</" + kvp.Key + ">";
         }
         strxml += "</gantte>";
         g.LoadFromXml(strxml);

@@ -122,7 +122,7 @@ public class NorviviaMasterPage : NorviviaControl
         for (int x = 0; x < Attrs.Count; x++)
         {
             string newvalue = GetValue(Attrs[x][1]);
-            ret = Regex.Replace(ret, @"{{" + Attrs[x][0] + ".*?}}", newvalue);
+            ret = Regex.Replace(ret, @"{{" + Attrs[x][0] + ".*?}}", newvalue.Replace("$", "$$"));
         }
 
         if (Ctrls.Count == 0)               //如果没有替换项 删除掉yshmasterpageitem节点
@@ -132,9 +132,9 @@ public class NorviviaMasterPage : NorviviaControl
         else
         {
             MatchCollection mc = Regex.Matches(ret, @"<yshmasterpageitem .*?</yshmasterpageitem>");
-            for (int x = 0; x < Ctrls.Count; x++)
+            for (int x = 0; x < Ctrls.Count && x < mc.Count; x++)
             {
-                ret = Regex.Replace(ret, mc[x].ToString(), Ctrls[x]);
+                ret = ret.Replace(mc[x].ToString(), Ctrls[x]);
             }
         }
         return ret;

@@ -139,7 +139,7 @@ public static class PageExtend
         string str = "<script type='text/javascript' language='JavaScript'>";
         str += "var pageProperty = (function(){";
         str += "  return {";
-        str += "    url: '" + p.Request.Url.AbsoluteUri + "'";
+        str += "    url: '" + WebUsing.ClientHelper.GetClientScript(p.Request.Url.AbsoluteUri) + "'";
         str += "  }";
         str += "})()";
         str += "</script>\n";

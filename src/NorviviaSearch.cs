@@ -32,7 +32,7 @@ public class NorviviaSearch : NorviviaAscxControl
         SearchControl c = GetSearchControl();
         string strContent = "<search>";
         foreach (var one in dictSelfAttr)
-            strContent += "<" + one.Key + ">" + FreeGrid.NorviviaScriptParser.Parse(Document, one.Value) + "</" + one.Key + ">";
+            strContent += "<" + one.Key + ">" + System.Security.SecurityElement.Escape(FreeGrid.NorviviaScriptParser.Parse(Document, one.Value)) + "</" + one.Key + ">";
         strContent += "</search>";
         c.LoadFromXml(strContent);
     }

@@ -513,6 +513,9 @@ public class NorviviaWebUI
                 if (Pager.getSession("username") == strUser && !string.IsNullOrEmpty(Pager.getSession("userid"))) return true;
                 strSql = "SELECT userid FROM dbUser WHERE username={0}";
             }
+            // 用户须是来源系统 C.aspx 所签令牌中的用户（两系统 JwtKey 相同）
+            NorviviaJWT.UserInfo userToken = NorviviaJWT.JwtHelper.CheckUserToken(Pager.getRequest("token", "")).User;
+            if (userToken == null || (userToken.UserID != strUser && userToken.UserName != strUser)) strUser = string.Empty;
         }
 
         string strErr = "";

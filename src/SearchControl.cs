@@ -166,7 +166,7 @@ public class SearchControl:NorviviaUserControl
         xml.LoadXml(strXml);
         
 
-        XmlNode root = xml.ChildNodes[0];
+        XmlNode root = xml.DocumentElement;
         foreach (XmlNode nd in root.ChildNodes)
         {
             Type t = this.GetType();
@@ -229,7 +229,7 @@ public class SearchControl:NorviviaUserControl
 
     protected override void OnInit(EventArgs e)
     {
-        
+        base.OnInit(e);
     }
 
     public override FreeGrid.SaveType GetSaveType()

@@ -139,6 +139,7 @@ namespace Norvivia.Tests
 
                 Assert.True(IPMacConfig.IsMeetOrigin(db, 3, "http://a.example.com"));
                 Assert.False(IPMacConfig.IsMeetOrigin(db, 3, "http://b.example.com"));
+                Assert.False(IPMacConfig.IsMeetOrigin(db, 3, "http://xa.example.com"));
             }
         }
 

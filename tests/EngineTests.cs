@@ -186,6 +186,8 @@ namespace Norvivia.Tests
             strHtml = Show("t_master", "f=t_master", out doc, out p);
             Assert.Contains("<h3>空</h3>", strHtml);
             Assert.Single(doc.GetMainControl().Find(c => c.GetTag() == "table").Children);
+            File.WriteAllText(strGrid + "t_master.xml", "<n><div id='m'><c><yshmasterpage id='mp'><a><xmlName><![CDATA[form]]></xmlName></a><c><yshmasterpageitem id='a'></yshmasterpageitem><yshmasterpageitem id='b'></yshmasterpageitem></c></yshmasterpage></c></div></n>");
+            Show("t_master", "f=t_master", out doc, out p);
         }
 
         [Fact]

@@ -267,6 +267,7 @@ namespace Norvivia.Tests
                 Assert.Equal("/f.aspx?flowid=approve&itemid=" + strItem, b.Path);
                 b.Submit("flow_type=4");
                 Assert.Equal("0", Value("SELECT count(*) FROM tbApprove WHERE itemid={0}", strItem));
+                Assert.Contains("value='check&#39;'>", b.Open("/f.aspx?flowid=approve&itemid=" + strItem + "&nodeid=check'"));
             }
         }
 

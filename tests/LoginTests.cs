@@ -98,6 +98,8 @@ namespace Norvivia.Tests
                 Assert.Equal("", Login(a, "admin", AdminPwd));
                 HttpContext.Current.Application.Remove("ss");
                 LoginInfo.SetCurLoginInfo(null, HttpContext.Current.Session);
+                foreach (object o in (System.Collections.IList)HttpContext.Current.Application["ss"])
+                    LoginInfo.SetCurLoginInfo(null, HttpContext.Current.Session);
                 Assert.Equal("您已经在 10.0.0.1 登录，请先退出！", Login(b, "admin", AdminPwd));
                 Assert.Equal("系统已达到用户上限，请稍后再使用", Login(b, "user2", User2Pwd));
 
@@ -128,12 +130,14 @@ namespace Norvivia.Tests
                 TestWeb.Client c = new TestWeb.Client();
                 using (new TestConfig("EmbedSystem", "sso,oa"))
                 {
-                    Page p = TestWeb.Run(new Page(), c, "Main.aspx", "flag=oa&userid=user2");
+                    string strToken = "&token=" + NorviviaJWT.JwtHelper.CreateToken(new NorviviaJWT.UserInfo { UserID = "user2", UserName = "无人" }, 9, true);
+                    Assert.False(NorviviaWebUI.PreLogin(TestWeb.Run(new Page(), c, "Main.aspx", "flag=oa&userid=user2")));
+                    Page p = TestWeb.Run(new Page(), c, "Main.aspx", "flag=oa&userid=user2" + strToken);
                     Assert.True(NorviviaWebUI.PreLogin(p));
                     Assert.Equal("user2", c.Items["userid"]);
                     Assert.True(NorviviaWebUI.CheckLogin(p));
 
-                    p = TestWeb.Run(new Page(), c, "Main.aspx", "flag=sso&username=" + HttpUtility.UrlEncode("无人"));
+                    p = TestWeb.Run(new Page(), c, "Main.aspx", "flag=sso&username=" + HttpUtility.UrlEncode("无人") + strToken);
                     Assert.False(NorviviaWebUI.PreLogin(p));
                     Assert.Contains("alert(\"用户[无人]不存在，请换用户登录！\");location.href=\"Default.aspx\";", TestWeb.Flush(c));
                 }
@@ -204,7 +208,7 @@ namespace Norvivia.Tests
             TestDb.Create();
             using (NorviviaGrid.CreateDBManager())
             {
-                Exec("INSERT INTO tbIpConfig (IP,type) VALUES ('http://good.example',3)");
+                Exec("INSERT INTO tbIpConfig (IP,type) VALUES ('good.example',3)");
                 TestWeb.Client c = new TestWeb.Client();
                 HttpContext ctx = TestWeb.Open(c, "GardetorLL.ashx", "", null, "Origin: http://good.example:8080", "Access-Control-Request-Headers: X-AjaxPro-Method");
                 NorviviaWebUI.CheckAcrossOrigin(ctx.Request, ctx.Response);

@@ -182,14 +182,14 @@ namespace Norvivia.Tests
             // the page's script helpers
             using (new TestConfig("SketchScheme", "1"))
             {
-                TestPage p = TestWeb.Run(new TestPage { strMode = "jump" }, d, "Main.aspx");
+                TestPage p = TestWeb.Run(new TestPage { strMode = "jump" }, d, "Main.aspx", "a='");
                 NorviviaWebUI.IncludeCss(p, "/conn/cssfile/a.css");
                 NorviviaWebUI.RegisterGraphSketch(p);
                 p.RegisterPageUrlScript();
                 NorviviaWebUI.ShowWaiting(p, p.Form);
                 string strHtml = p.Html();
                 foreach (string s in new[] { "<script src=\"/conn/jsfile/pdp.core.js\"", "href=\"/conn/cssfile/a.css\"", "m_GraphConfig.IsNeedViewScheme = true;",
-                    "url: 'http://127.0.0.1/Main.aspx'", "onclick=\"history.back()\"", "alert(\"已保存\");document.getElementById(\"aJumpTo\").click();", "finishWait();" })
+                    "url: 'http://127.0.0.1/Main.aspx?a=\\u0027'", "onclick=\"history.back()\"", "alert(\"已保存\");document.getElementById(\"aJumpTo\").click();", "finishWait();" })
                     Assert.Contains(s, strHtml);
                 Assert.Contains("<div id=\"divWaitForBusy\">", TestWeb.Flush(d));
             }

@@ -86,7 +86,7 @@ namespace Norvivia.Tests
                 string strTo;
                 using (HttpWebResponse res = fOpen("/SingleConnect/C.aspx?S=PDP&U=/Main.aspx", null))
                     strTo = res.Headers["Location"];
-                Assert.Equal(site.Url + "/Main.aspx?flag=PDP&userid=admin", strTo);
+                Assert.StartsWith(site.Url + "/Main.aspx?flag=PDP&userid=admin&token=", strTo);
                 // 子系统的页面（另一会话）登录为同一用户
                 Assert.Contains("| 管理员 <a href=\"Logout.aspx\">", site.Send(strTo.Substring(site.Url.Length), null));
                 using (HttpWebResponse res = fOpen("/SingleConnect/C.aspx?S=X&U=/Main.aspx", null))

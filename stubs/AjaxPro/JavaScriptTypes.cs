@@ -13,8 +13,7 @@ namespace AjaxPro
     }
 
     /// <summary>
-    /// Marks a method that the Ajax handler may call. Without an argument the session is readable,
-    /// because such methods read Session (FlowUsing.GetItemFlowHtml).
+    /// Marks a method that the Ajax handler may call. Without an argument the session is readable.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public class AjaxMethodAttribute : Attribute
