@@ -134,6 +134,20 @@ namespace Norvivia.Tests
         }
 
         [Fact]
+        public void SearchAndGantte_AttributeValuesWithLessThanAndAmpersand()
+        {
+            NewRequest();
+            foreach (NorviviaAscxControl c in new NorviviaAscxControl[] { new NorviviaSearch(), new NorviviaGantteGraph() })
+            {
+                c.Parse(new System.Xml.XmlDocument { InnerXml = "<x><sa><ConniDataSql>a&lt;b&amp;c</ConniDataSql></sa></x>" }.DocumentElement);
+                System.Web.UI.Control w = c is NorviviaSearch ? (System.Web.UI.Control)new SearchControl() : new SolteTec.GantteGraphControl();
+                typeof(NorviviaControl).GetField("webCtrl", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(c, w);
+                c.DoLoad(null);
+                Assert.Equal("a<b&c", w.GetType().GetProperty("ConniDataSql").GetValue(w));
+            }
+        }
+
+        [Fact]
         public void GraphControl_DefaultGraphList_FromAttributeConfigOrNone()
         {
             NewRequest();
