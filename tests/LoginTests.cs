@@ -320,7 +320,7 @@ namespace Norvivia.Tests
         [Fact]
         public void OriginHeader_GetsTheCrossOriginCheck()
         {
-            fixture.Exec("INSERT INTO tbIpConfig (IP,type) VALUES ('http://good.example',3)");
+            fixture.Exec("INSERT INTO tbIpConfig (IP,type) VALUES ('good.example',3)");
             System.Net.WebClient wc = new System.Net.WebClient();
             wc.Headers.Add("Origin: http://good.example");
             wc.DownloadString(fixture.Site.Url + "/Default.aspx");
