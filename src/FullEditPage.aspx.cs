@@ -27,7 +27,7 @@ public partial class FullEditPage : System.Web.UI.Page
 
     public void RegisterClientScript(Page p)
     {
-        JqPro.Utility.RegisterTypeForAjax(GetType());
+        AjaxPro.Utility.RegisterTypeForAjax(GetType());
         AjaxHelper.RegisterCheckScript(p,"");
     }
 

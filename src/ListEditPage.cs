@@ -19,7 +19,7 @@ public class ListEditPage:ShowPage
 
         public void RegisterClientScript(Page p,string ID,string TableID,int TitleRows,int Columns)
         {
-            JqPro.Utility.RegisterTypeForAjax(this.GetType());
+            AjaxPro.Utility.RegisterTypeForAjax(this.GetType());
             AjaxHelper.RegisterCheckScript(p, "");
             WebUsing.ClientHelper.RegisterFileScript(p, "/conn/jsfile/ShowPage.js");
             WebUsing.ClientHelper.RegisterFileScript(p, "/conn/jsfile/EditPage.js");

@@ -39,7 +39,7 @@ public class ListShowPage : FreeGrid.PDPBasePage
                 sb.AppendFormat("<th data-id=\"{0}\">{1}</th>", f.ID, HttpUtility.HtmlEncode(f.Descrptn));
             strHeadHtml = sb.ToString();
         }
-        JqPro.Utility.RegisterTypeForAjax(typeof(ListShowPage));
+        AjaxPro.Utility.RegisterTypeForAjax(typeof(ListShowPage));
     }
 
     [AjaxMethod(HttpSessionStateRequirement.Read)]

@@ -38,7 +38,7 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
 
     public override void DoLoad(NorviviaDocument doc)
     {
-        JqPro.Utility.RegisterTypeForAjax(typeof(NorviviaInnerTableBase));
+        AjaxPro.Utility.RegisterTypeForAjax(typeof(NorviviaInnerTableBase));
 
         InnerTableControl c = GetInnerControl();
         //inner table

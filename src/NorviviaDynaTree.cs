@@ -50,7 +50,7 @@ public class NorviviaDynaTree : NorviviaAscxControl
 		NorviviaTreeControl t = GetInnerControl();
 		LoadXmlToControl(dictSelfAttr, t);
 		if (t.LazyLoad)
-			JqPro.Utility.RegisterTypeForAjax(typeof(NorviviaWebUI));
+			AjaxPro.Utility.RegisterTypeForAjax(typeof(NorviviaWebUI));
 	}
 
 	/// <summary>

@@ -77,7 +77,7 @@ public class NorviviaGrid
     {
         Page p = HttpContext.Current.Handler as Page;
         if (tGrid != null)
-            JqPro.Utility.RegisterTypeForAjax(tGrid);
+            AjaxPro.Utility.RegisterTypeForAjax(tGrid);
 
         string strBase = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "conn/gridxml/");
         string strPath = Path.GetFullPath(strBase + strFile + ".xml");

@@ -6,7 +6,6 @@ using System.Web.UI.WebControls;
 using System.Web.UI.HtmlControls;
 
 using AjaxPro;
-using JqPro;
 using WebUsing;
 using NorviviaClassExt;
 
@@ -29,7 +28,7 @@ public abstract class ShowPage : Page
 	                                 string PageNoID, int TitleRows, int Columns, 
 	                                 int Arguments, string strEditObj, int nMode)
 	{
-		JqPro.Utility.RegisterTypeForAjax(this.GetType());
+		AjaxPro.Utility.RegisterTypeForAjax(this.GetType());
         AjaxHelper.RegisterCheckScript(p, ""); //调用Ajax	
         WebUsing.ClientHelper.RegisterFileScript(p, "/conn/jsfile/ShowPage.js");
         WebUsing.ClientHelper.RegisterFileScript(p, "/conn/jsfile/EditPage.js");

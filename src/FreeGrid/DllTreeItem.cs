@@ -4,7 +4,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
 
-using JqPro;
+using AjaxPro;
 
 using NorviviaClassExt;
 using WebUsing;

@@ -189,7 +189,7 @@ namespace FreeGrid
             List<NorviviaControl> lstRelates = data.GetRelateControl(Document);
             if (lstRelates.Count > 0)
             {
-                JqPro.Utility.RegisterTypeForAjax(typeof(NorviviaGrid));
+                AjaxPro.Utility.RegisterTypeForAjax(typeof(NorviviaGrid));
 
                 foreach (NorviviaControl ctrl in lstRelates)
                 {

@@ -1,8 +1,9 @@
+// Stand-in for the third-party AjaxPro library: registers a type's client proxy script on the page.
 using System;
 using System.Web;
 using System.Web.UI;
 
-namespace JqPro
+namespace AjaxPro
 {
     /// <summary>
     /// Ajax代理脚本注册
