@@ -311,7 +311,7 @@ public class GantteGraphControl : FreeGrid.NorviviaUserControl
 			private string styleAlign = "center";
 			private string styleVAlign = "middle";
 			private bool bSort = false;
-			private int colType = 1;
+			private int colType = (int)GantteGraphControl.ColType.Input;
 			private bool bEdit = false;
 			public GantteCol()
 			{
