@@ -52,7 +52,7 @@ public class DataElementManage
         //取得表字段数组
         string[] strFiled = new string[dt.Columns.Count];
         for (int i = 0; i < dt.Columns.Count; i++)
-            strFiled[i] = dt.Columns[i].ColumnName.ToString().ToLower();
+            strFiled[i] = dt.Columns[i].ColumnName.ToLower();
 
 
         object[] obj = new object[dt.Rows.Count];
@@ -107,7 +107,7 @@ public class DataElementManage
         //取得表字段数组
         string[] strFiled = new string[dt.Columns.Count];
         for (int i = 0; i < dt.Columns.Count; i++)
-            strFiled[i] = dt.Columns[i].ColumnName.ToString().ToLower();
+            strFiled[i] = dt.Columns[i].ColumnName.ToLower();
 
         Dictionary<string, DataElement> mdl = new Dictionary<string, DataElement>();
         foreach (String f in strFiled)

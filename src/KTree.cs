@@ -130,7 +130,7 @@ public class KTree<T>
         foreach (XmlNode ndChild in nd.ChildNodes)
         {
             T t = GetEmptyObejct();
-            KTree<T> ktChild = (object)t as KTree<T>;
+            KTree<T> ktChild = t as KTree<T>;
             AddChild(t);
             ktChild.LoadXml(ndChild);
         }

@@ -15,7 +15,7 @@ using AjaxPro;
 
 public class ListEditPage:ShowPage
     {
-        private NorviviaDocument doc = new NorviviaDocument((string)null);
+        private NorviviaDocument doc = new NorviviaDocument(null);
 
         public void RegisterClientScript(Page p,string ID,string TableID,int TitleRows,int Columns)
         {
@@ -674,7 +674,7 @@ public class ListEditPage:ShowPage
                         strTable, strMoveCol, strWhere, strCol, "{0}"));
                     }
 
-                    foreach (object id in (ArrayList)arrId)
+                    foreach (object id in arrId)
                     {
                         if (!string.IsNullOrEmpty(strMoveCol))
                         {
@@ -709,7 +709,7 @@ public class ListEditPage:ShowPage
                     ListEditPage listEditPagePro = new ListEditPage();
 
                     string strTableID = table.ClientID;
-                    string strTableName = ((table).GetWebControl()).ClientID;
+                    string strTableName = table.GetWebControl().ClientID;
                     NorviviaTableRow row = table.Children[table.Children.Count - 1] as NorviviaTableRow;
                     int nColCount = row.Children.Count;//nColCount是记录中的列网格数，比如5个
 

@@ -47,7 +47,7 @@ public class ListShowHelper
         {
             foreach (JavaScriptObject jobj in arrCondition)
             {
-                string strType = ((object)jobj["id"]).ToString();
+                string strType = jobj["id"].ToString();
                 if (strType == "customSql")
                 {
                     if (((JavaScriptArray)jobj["value"]).Count > 0 && ((JavaScriptArray)jobj["value"])[0].ToString() != "")
@@ -133,7 +133,7 @@ public class ListShowHelper
         {
             foreach (JavaScriptObject jobj in arrPage)
             {
-                string strType = ((object)jobj["id"]).ToString();
+                string strType = jobj["id"].ToString();
 
                 JavaScriptArray arrValue = jobj["value"] as JavaScriptArray;
                 if (arrValue == null || arrValue.Count == 0)
@@ -167,22 +167,22 @@ public class ListShowHelper
 
         JavaScriptObject jobj0 = arrState[0] as JavaScriptObject;
 
-        if (((object)jobj0["type"]).ToString() != "flowid") return null;
-        string strIds = ((object)jobj0["arg"]).ToString();
+        if (jobj0["type"].ToString() != "flowid") return null;
+        string strIds = jobj0["arg"].ToString();
 
         string[] arrFlows = strIds.Split(',');
 
         foreach (string strFlow in arrFlows)
         {
-            Flow flow = fs.GetFlow(strFlow.ToString());
+            Flow flow = fs.GetFlow(strFlow);
             for (int i = 1; i < arrState.Count; ++i)
             {
                 if (lst == null) lst = new List<string>();
 
                 JavaScriptObject jobj = arrState[i] as JavaScriptObject;
 
-                string strType = ((object)jobj["type"]).ToString();
-                string strArg = ((object)jobj["arg"]).ToString();
+                string strType = jobj["type"].ToString();
+                string strArg = jobj["arg"].ToString();
 
                 if (string.IsNullOrEmpty(strType)) continue;
 
@@ -295,7 +295,7 @@ public class ListShowHelper
         if (arrState != null && arrState.Count > 0)
         {
             JavaScriptObject jobj0 = arrState[0] as JavaScriptObject;
-            string strIds = ((object)jobj0["arg"]).ToString();
+            string strIds = jobj0["arg"].ToString();
             if (strIds.IndexOf(',') < 0)
                 return new FlowListShowBase(m, strIds);
         }
