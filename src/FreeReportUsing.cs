@@ -8,7 +8,7 @@ using System.Web.UI;
 using SolteTec.Fill;
 
 #region old
-public class _FreeReportUsing
+public class OldFreeReportUsing
 {
     public static FreeReportBuilderEx LoadReport(DBAdapter db, InitConditionFunc fInit, LoadDoneFunc fDone, params string[] arrXml)
     {

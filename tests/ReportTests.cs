@@ -198,7 +198,7 @@ namespace Norvivia.Tests
                 Assert.Equal(new List<string> { "admin" }, fb.GetContent("uid"));
 
                 // 旧接口：同一引擎，不解密
-                fb = _FreeReportUsing.LoadReport(m.GetDBAdapter(""), null, null, strXmlDir + "base.xml", strXmlDir + "t_rep.xml");
+                fb = OldFreeReportUsing.LoadReport(m.GetDBAdapter(""), null, null, strXmlDir + "base.xml", strXmlDir + "t_rep.xml");
                 Assert.Equal(new List<string> { "admin" }, fb.GetContent("uid"));
                 Assert.NotEqual("\"密\"", fb.GetContent("pwd")[0]);
             }
