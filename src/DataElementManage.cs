@@ -237,14 +237,14 @@ public class DataElementManage
         string strHTML = string.Empty;
         switch (model.EditControl)
         {
-            case 0:
+            case (int)DataElement.eEditControl.enone:
                 strHTML = "<span id=\"" + strID + "\" style=\"color:" + model.ShowColor + ";width:100%;\" value=\"" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\">" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "</span>";
                 break;
-            case 1:
+            case (int)DataElement.eEditControl.etxt:
                 strHTML = "<input id=\"" + strID + "\" style=\"width:100%;\" type=\"text\" value=\"" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\" />";
 
                 break;
-            case 2:
+            case (int)DataElement.eEditControl.eddl:
                 strHTML = "<select style=\"width:100%;\" id=\"" + strID + "\" onchange=\"this.value = this.options[this.selectedIndex].value;\"><option value=\"\">请选择</option>";
                 Dictionary<string, string> dd = dicData[model.DataSetKey];
                 foreach (KeyValuePair<string, string> kv in dd)
@@ -253,10 +253,10 @@ public class DataElementManage
                 }
                 strHTML += "</select>";
                 break;
-            case 3:
+            case (int)DataElement.eEditControl.etime:
                 strHTML = "<script>document.write(show_input_datetime(\"" + strID + "\", \"" + HttpUtility.JavaScriptStringEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "\", \"1\", \"111100\"));</script>";
                 break;
-            case 4:
+            case (int)DataElement.eEditControl.edivtxt:
                 strHTML = "<span id=\"" + strID + "\">" + HttpUtility.HtmlEncode(string.IsNullOrEmpty(model.Value) ? string.Empty : model.Value.Trim()) + "</span>";
                 break;
         }
@@ -391,7 +391,7 @@ public class DataElementManage
     {
         switch (model.EditControl)
         {
-            case 2:
+            case (int)DataElement.eEditControl.eddl:
                 Dictionary<string, string> dd = dicData[model.DataSetKey];
                 foreach (KeyValuePair<string, string> kv in dd)
                 {
@@ -399,7 +399,7 @@ public class DataElementManage
                         return kv.Key.Trim();
                 }
                 return model.Value.Trim();
-            case 3:
+            case (int)DataElement.eEditControl.etime:
                 if (model.Value == "")
                     return "";
                 return Convert.ToDateTime(model.Value).ToString("yyyy年MM月dd日 HH时");
