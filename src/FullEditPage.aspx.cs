@@ -740,7 +740,7 @@ public partial class FullEditPage : System.Web.UI.Page
                 NorviviaGrid.LoadForDisplay(tNorviviaGrid, p, strFile, d, null, GetTable, fInit);
 
                 NorviviaTableControl table = GetTable(d);
-                FullEditPage page_1 = new FullEditPage();//编辑页面
+                FullEditPage pageEdit = new FullEditPage();//编辑页面
                 string tableid = table.ClientID;
                 string tableid2 = table.GetWebControl().ClientID;
                 NorviviaTableRow rowIn = table.Children[table.Children.Count - nCtrlRows - 1] as NorviviaTableRow;
@@ -781,7 +781,7 @@ public partial class FullEditPage : System.Web.UI.Page
                     if (string.IsNullOrEmpty(item.Value)) continue;
                     arrInit.Add("{ id : \"" + page.Server.HtmlEncode(item.Key) + "\",value : \"" + page.Server.HtmlEncode(item.Value) + "\"}");
                 }
-                page_1.RegisterClientScript(page);
+                pageEdit.RegisterClientScript(page);
                 string jsonInit = StringHelper.LinkArray(arrInit, ",");
                 StringBuilder script = new StringBuilder();
                 script.Append("var " + strId + "EditObj = null;$(document).ready(function() {");

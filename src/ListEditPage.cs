@@ -239,15 +239,15 @@ public class ListEditPage:ShowPage
         private void SetDocumentInit(JavaScriptArray arrArg)
         {
             if (arrArg == null) return;
-            foreach (JavaScriptObject small in arrArg)
+            foreach (JavaScriptObject obj in arrArg)
             {
-                string strID = small["id"].ToString();
-                object val = small["value"];
+                string strID = obj["id"].ToString();
+                object val = obj["value"];
                 doc.SetRequestInit(strID, val);
 
-                if (small.Contains("oper"))
+                if (obj.Contains("oper"))
                 {
-                    object oper = small["oper"];
+                    object oper = obj["oper"];
                     if (oper != null)
                     {
                         CompareEnum compare = GetCompare(oper.ToString());
