@@ -15,7 +15,7 @@ using AjaxPro;
 
 public class ListEditPage:ShowPage
     {
-        private NorviviaDocument doc = new NorviviaDocument((string)null);
+        private NorviviaDocument doc = new NorviviaDocument(null);
 
         public void RegisterClientScript(Page p,string ID,string TableID,int TitleRows,int Columns)
         {
@@ -239,15 +239,15 @@ public class ListEditPage:ShowPage
         private void SetDocumentInit(JavaScriptArray arrArg)
         {
             if (arrArg == null) return;
-            foreach (JavaScriptObject small in arrArg)
+            foreach (JavaScriptObject obj in arrArg)
             {
-                string strID = small["id"].ToString();
-                object val = small["value"];
+                string strID = obj["id"].ToString();
+                object val = obj["value"];
                 doc.SetRequestInit(strID, val);
 
-                if (small.Contains("oper"))
+                if (obj.Contains("oper"))
                 {
-                    object oper = small["oper"];
+                    object oper = obj["oper"];
                     if (oper != null)
                     {
                         CompareEnum compare = GetCompare(oper.ToString());
@@ -674,7 +674,7 @@ public class ListEditPage:ShowPage
                         strTable, strMoveCol, strWhere, strCol, "{0}"));
                     }
 
-                    foreach (object id in (ArrayList)arrId)
+                    foreach (object id in arrId)
                     {
                         if (!string.IsNullOrEmpty(strMoveCol))
                         {
@@ -709,7 +709,7 @@ public class ListEditPage:ShowPage
                     ListEditPage listEditPagePro = new ListEditPage();
 
                     string strTableID = table.ClientID;
-                    string strTableName = ((table).GetWebControl()).ClientID;
+                    string strTableName = table.GetWebControl().ClientID;
                     NorviviaTableRow row = table.Children[table.Children.Count - 1] as NorviviaTableRow;
                     int nColCount = row.Children.Count;//nColCount是记录中的列网格数，比如5个
 
