@@ -56,7 +56,7 @@ namespace FreeGrid
                 foreach (var item in li.dictItems)
                 {
                     Panel tabDiv = new Panel();
-                    tabDiv.ID = this.Id + index + "_" + item.Key.ToString();
+                    tabDiv.ID = this.Id + index + "_" + item.Key;
                     tabDiv.Attributes.Add("tabType", "li-create");
 
                     Label lbl = new Label();
@@ -70,15 +70,15 @@ namespace FreeGrid
                     //创建div
                     NorviviaTabContentDIv ycDiv = yc.Children[index] as NorviviaTabContentDIv;
 
-                    Panel 选项板div = new Panel();
+                    Panel itemDiv = new Panel();
                     // Item panel IDs combine the content div's id and the item key, as the headers
                     // above combine the li's index and the key, so equal keys in two lis do not clash.
-                    选项板div.ID = ycDiv.Id + "_" + item.Key;
-                    选项板div.Attributes.Add("tid", item.Key);
-                    选项板div.Attributes.Add("tabType", "div-create");
-                    选项板div.Attributes.Add("div-temp-id", ycDiv.Id);
+                    itemDiv.ID = ycDiv.Id + "_" + item.Key;
+                    itemDiv.Attributes.Add("tid", item.Key);
+                    itemDiv.Attributes.Add("tabType", "div-create");
+                    itemDiv.Attributes.Add("div-temp-id", ycDiv.Id);
 
-                    yc.GetWebControl().Controls.AddAt(index + plus, 选项板div);
+                    yc.GetWebControl().Controls.AddAt(index + plus, itemDiv);
                     plus += 1;
 
                 }
@@ -238,13 +238,13 @@ namespace FreeGrid
 
             NorviviaTabLI li = ylx.Children[index] as NorviviaTabLI;
 
-            Panel rex = new Panel();
-            rex.ID = this.Id;
+            Panel wc = new Panel();
+            wc.ID = this.Id;
             if (li.dictItems.Count>0)
             {
-                rex.Attributes.Add("tabType", "div-temp");
+                wc.Attributes.Add("tabType", "div-temp");
             }
-            return rex;
+            return wc;
         }
         public object Clone()
         {
