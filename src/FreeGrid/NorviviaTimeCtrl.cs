@@ -118,8 +118,7 @@ namespace FreeGrid
             else
             {
                 //暂时只作本地时间的处理，不调整时区时间
-                DateTime dtTransed = tm;
-                return Time.Format.GetDateTimeStr(dtTransed, arrDisStyle[5], arrDisStyle[4], arrDisStyle[3], arrDisStyle[2], arrDisStyle[1], arrDisStyle[0], false);
+                return Time.Format.GetDateTimeStr(tm, arrDisStyle[5], arrDisStyle[4], arrDisStyle[3], arrDisStyle[2], arrDisStyle[1], arrDisStyle[0], false);
             }
         }
 

@@ -132,7 +132,7 @@ namespace FreeGrid
             {
                 span.AddText(NorviviaUpdown.GetFileName(doc.GetDBAdapter(string.Empty), strFile));
                 span.AddHTML("<span style=\"width:10px\"></span>");
-                HyperLink l= span.AddLink(string.Empty, "/GetFile.aspx?arg=attachment;&id=" + strFile.ToString(),string.Empty);
+                HyperLink l= span.AddLink(string.Empty, "/GetFile.aspx?arg=attachment;&id=" + strFile,string.Empty);
                 l.AddImage("~/Images/download.gif");                
                 l.AddText("下载");
 
