@@ -109,12 +109,12 @@ namespace FreeGrid
         }
 
         /// <summary>
-        /// 条件SQL文本；b为false时只按主键
+        /// 条件SQL文本；bAll为false时只按主键
         /// </summary>
-        public string GetKeyWhere(DBAdapter a, bool b)
+        public string GetKeyWhere(DBAdapter a, bool bAll)
         {
             List<object> lstArgs = new List<object>();
-            string strWhere = BuildWhere(b, lstArgs);
+            string strWhere = BuildWhere(bAll, lstArgs);
             return lstArgs.Count == 0 ? strWhere : a.GetSQL(strWhere, lstArgs.ToArray());
         }
 

@@ -67,7 +67,7 @@ namespace FreeGrid
         }
 
         /// <summary>
-        /// strFile为模板文件路径或模板XML文本；bDesign设计状态；bReadOnly时所有控件不可编辑；dictInit为请求初始值
+        /// strFile为模板文件路径或模板XML文本；bDesign设计状态；bReadOnly时所有控件不可编辑；dictArgs为请求初始值
         /// </summary>
         public void LoadFile(string strFile, bool bDesign, bool bReadOnly, Dictionary<string, string> dictArgs = null)
         {
