@@ -3,7 +3,6 @@
 // POST with header X-AjaxPro-Method: <name> and a JSON array of arguments: calls that [AjaxMethod]
 // method and answers its result as JSON (HTTP 500 with the message when the call throws).
 using System;
-using System.Collections;
 using System.IO;
 using System.Reflection;
 using System.Text;
