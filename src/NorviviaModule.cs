@@ -224,10 +224,10 @@ public class NorviviaModule
                 case eModuleType.ePDP:
                     SolteTec.WebServiceObject webService = new SolteTec.WebServiceObject();
                     webService.OpenWeb(m._arg);
-                    string strSystemID = ((object)webService.Invoke(
-                        "SystemModule", "GetSystemID", new object[] { })).ToString();
-                    string strAllShowInfos = ((object)webService.Invoke(
-                        "SystemModule", "GetAllShowInfoXml", new object[] { Int32.Parse(strUser), m._name })).ToString();
+                    string strSystemID = webService.Invoke(
+                        "SystemModule", "GetSystemID", new object[] { }).ToString();
+                    string strAllShowInfos = webService.Invoke(
+                        "SystemModule", "GetAllShowInfoXml", new object[] { Int32.Parse(strUser), m._name }).ToString();
                     List<ShowInfo> lstAllShowInfo = ModuleHelper.GetShowInfoFromXml(strAllShowInfos);
 
                     string strParentData = Common.GetConfig("SubSystemName") + "_" + m._id.ToString() + "_";
