@@ -17,7 +17,7 @@ using Linger.Web;
 using WebUsing;
 public class NorviviaWebUI
 {
-    #region ???????·????
+    #region 登录与权限检查
 
     private class CheckResult
     {
@@ -730,7 +730,7 @@ public class NorviviaWebUI
         return u1.TrimStart('~', '/') == u2.TrimStart('~', '/');
     }
 
-    #region ????????????
+    #region 引用脚本与样式
     public static void Include(System.Web.UI.Page p, string strFile)
     {
         ClientHelper.RegisterFileScript(p, strFile);
@@ -761,7 +761,7 @@ public class NorviviaWebUI
     }
     #endregion
 
-    #region ????????????IP
+    #region 服务器与客户端IP
     public static string GetServerIP()
     {
         return WebUIHelper.GetServerIP(System.Web.HttpContext.Current.Request);
@@ -778,7 +778,7 @@ public class NorviviaWebUI
     }
     #endregion
 
-    #region ???ͼ???
+    #region 示意图设置
     public static void RegisterGraphSketch(System.Web.UI.Page p)
     {
         string sKey = "SketchSetting";
@@ -790,7 +790,7 @@ public class NorviviaWebUI
     }
     #endregion
 
-    #region AjaxPro???????
+    #region AjaxPro方法
     [AjaxPro.AjaxMethod(HttpSessionStateRequirement.Read)]
     public JavaScriptArray GetLazyScript(object nodekey)
     {
