@@ -62,13 +62,12 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
         string strSql = "";
         string strGridXMLPath = String.Format(@"{0}conn\gridxml\{1}.xml", AppDomain.CurrentDomain.BaseDirectory, xmlName);
         XElement xeXml = XElement.Load(strGridXMLPath);
-        string str = xeXml.ToString();
 
         List<XElement> lstSrcXYSAllCtrl = xeXml.GetAllElements();
         foreach (var xeOne in lstSrcXYSAllCtrl)
         {
             if (xeOne.GetAttribute("id") == ctrlId)
-                strSql = (((xeOne.Element("sa")).Element("ConnlUnitData"))).Value;
+                strSql = xeOne.Element("sa").Element("ConnlUnitData").Value;
         }
 
         return strSql;
