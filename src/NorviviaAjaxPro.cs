@@ -63,8 +63,8 @@ public class NorviviaInnerTableBase : NorviviaAscxControl
         string strGridXMLPath = String.Format(@"{0}conn\gridxml\{1}.xml", AppDomain.CurrentDomain.BaseDirectory, xmlName);
         XElement xeXml = XElement.Load(strGridXMLPath);
 
-        List<XElement> lstSrcXYSAllCtrl = xeXml.GetAllElements();
-        foreach (var xeOne in lstSrcXYSAllCtrl)
+        List<XElement> lstAllCtrl = xeXml.GetAllElements();
+        foreach (var xeOne in lstAllCtrl)
         {
             if (xeOne.GetAttribute("id") == ctrlId)
                 strSql = xeOne.Element("sa").Element("ConnlUnitData").Value;
