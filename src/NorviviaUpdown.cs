@@ -109,7 +109,7 @@ public class NorviviaUpdown
 
         string strdir = "~/UploadFiles/";
         string strExt = Path.GetExtension(f.PostedFile.FileName).ToUpper();
-        string strFileName = Path.GetFileName(f.PostedFile.FileName).ToString();
+        string strFileName = Path.GetFileName(f.PostedFile.FileName);
 
         //生成一个新的文件名，加一个Salt
         string salt = GetSalt();
@@ -140,7 +140,7 @@ public class NorviviaUpdown
         //保存二进制文件
         try
         {
-            string strFileName = Path.GetFileName(f.PostedFile.FileName).ToString();
+            string strFileName = Path.GetFileName(f.PostedFile.FileName);
             byte[] content = new byte[nLength];
 
             f.PostedFile.InputStream.Read(content, 0, nLength);
