@@ -54,9 +54,9 @@ public class NorviviaUpdown
     {
         string strSql = "UPDATE tbBinaryFiles SET filecontent={0} WHERE fileid={1}";
 
-        byte[] tt = Convert.FromBase64String(strBase64);
+        byte[] content = Convert.FromBase64String(strBase64);
 
-        db.ExecuteCommand(strSql, tt, nId);
+        db.ExecuteCommand(strSql, content, nId);
 
     }
 
