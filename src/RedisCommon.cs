@@ -177,7 +177,7 @@ using Newtonsoft.Json;
         }
 
         public static readonly string strCfgFile = "bin/ConnCfg.xml";
-        private static XmlNode strNode = null;
+        private static XmlNode ndConn = null;
         public void SetConn(string strConn = "")
         {
             if (!string.IsNullOrEmpty(strConn))
@@ -185,7 +185,7 @@ using Newtonsoft.Json;
                 if(strConnNode != "ROOT/" + strConn)
                 {
                     strConnNode = "ROOT/" + strConn;
-                    strNode = null;
+                    ndConn = null;
                     InitConnectNode();
                 }
             }
@@ -194,13 +194,13 @@ using Newtonsoft.Json;
         private XmlNode InitConnectNode()//加载连接点
         {
             // The node is cached statically; SetConn clears it when the node path changes.
-            if (strNode == null)
+            if (ndConn == null)
             {
                 System.Xml.XmlDocument xmldoc = new System.Xml.XmlDocument();
                 xmldoc.Load(AppDomain.CurrentDomain.BaseDirectory + strCfgFile);
-                strNode = xmldoc.SelectSingleNode(strConnNode);
+                ndConn = xmldoc.SelectSingleNode(strConnNode);
             }
-            return strNode;
+            return ndConn;
         }
        
         /// <summary>
