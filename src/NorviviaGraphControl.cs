@@ -8,7 +8,7 @@ using System.Web.UI.HtmlControls;
 using FreeGrid;
 
 /// <summary>
-/// Graph STST0013
+/// Graph
 /// </summary>
 public abstract class NorviviaGraphControl : NorviviaUserControl
 {
@@ -17,7 +17,7 @@ public abstract class NorviviaGraphControl : NorviviaUserControl
 	{}
 
     /// <summary>
-    /// 从配置文件中获取显示"DefaultGraphList"STST0016
+    /// 从配置文件中获取显示"DefaultGraphList"
     /// </summary>
     /// <returns></returns>
     protected string GetDefaultGraphList()

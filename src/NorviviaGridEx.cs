@@ -121,7 +121,7 @@ public class NorviviaGridEx:NorviviaGrid
 	{
 		List<CtrlInfo> listCtrlInfo = HttpContext.Current.Application["ctrllist"] as List<CtrlInfo>;
 		if (listCtrlInfo == null)
-		{	//退而求其次STST0013
+		{	//退而求其次
 			RegisterAllLib(true);
 
 			listCtrlInfo = HttpContext.Current.Application["ctrllist"] as List<CtrlInfo>;
@@ -137,7 +137,7 @@ public class NorviviaGridEx:NorviviaGrid
 	}
 
 	/// <summary>
-	/// 获取页面后续STST0013
+	/// 获取页面后续
 	/// </summary>
 	/// <param name="p"></param>
 	/// <param name="doc"></param>
