@@ -39,7 +39,7 @@ public class NorviviaMasterPage : NorviviaControl
         }
 
         Set(nd.OuterXml);
-        NorviviaDocument d = new NorviviaDocument(string.IsNullOrEmpty(MstPg.Id) ? Document.ID : MstPg.Id); ;
+        NorviviaDocument d = new NorviviaDocument(string.IsNullOrEmpty(MstPg.Id) ? Document.ID : MstPg.Id);
         XmlDocument xmlDocument = new XmlDocument();
         string xmlPath = string.Format(@"{0}/conn/gridxml/{1}.master.xml", AppDomain.CurrentDomain.BaseDirectory, XmlName);
         xmlDocument.Load(xmlPath);
