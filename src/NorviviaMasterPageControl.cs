@@ -63,7 +63,7 @@ public class NorviviaMasterPage : NorviviaControl
     {
         //找到不是母版页的父类
         Control p = null;
-        for (NorviviaControl cCharedParent = Parent; p == null && cCharedParent != null; p = cCharedParent.GetWebControl(), cCharedParent = cCharedParent.Parent)
+        for (NorviviaControl cAncestor = Parent; p == null && cAncestor != null; p = cAncestor.GetWebControl(), cAncestor = cAncestor.Parent)
         { } if (p == null) { return; }
         p.Controls.Add(cChild);
     }
