@@ -14,7 +14,7 @@ using FreeGrid;
 using DBAdapte;
 
 /// <summary>
-/// NorviviaSearchControl 的摘要说明
+/// SearchControl 的摘要说明
 /// </summary>
 public class SearchControl:NorviviaUserControl
 {
