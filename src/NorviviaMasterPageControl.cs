@@ -39,7 +39,7 @@ public class NorviviaMasterPage : NorviviaControl
         }
 
         Set(nd.OuterXml);
-        NorviviaDocument d = new NorviviaDocument(string.IsNullOrEmpty(MstPg.Id) ? Document.ID : MstPg.Id); ;
+        NorviviaDocument d = new NorviviaDocument(string.IsNullOrEmpty(MstPg.Id) ? Document.ID : MstPg.Id);
         XmlDocument xmlDocument = new XmlDocument();
         string xmlPath = string.Format(@"{0}/conn/gridxml/{1}.master.xml", AppDomain.CurrentDomain.BaseDirectory, XmlName);
         xmlDocument.Load(xmlPath);
@@ -63,7 +63,7 @@ public class NorviviaMasterPage : NorviviaControl
     {
         //找到不是母版页的父类
         Control p = null;
-        for (NorviviaControl cCharedParent = Parent; p == null && cCharedParent != null; p = cCharedParent.GetWebControl(), cCharedParent = cCharedParent.Parent)
+        for (NorviviaControl cAncestor = Parent; p == null && cAncestor != null; p = cAncestor.GetWebControl(), cAncestor = cAncestor.Parent)
         { } if (p == null) { return; }
         p.Controls.Add(cChild);
     }
